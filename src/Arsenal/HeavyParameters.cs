@@ -1,0 +1,4 @@
+namespace ForgeOrdnance.Arsenal;
+
+/// <summary>A heavy weapon's spec together with the gear it is fitted to.</summary>
+internal sealed record HeavyParameters(HeavyWeaponSpec Spec, uint GearId);

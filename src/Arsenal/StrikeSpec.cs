@@ -1,0 +1,179 @@
+using System.Text.Json;
+using ForgeCore;
+
+namespace ForgeOrdnance.Arsenal;
+
+/// <summary>
+/// One parsed strike: the kind and the knobs the file may move.
+/// </summary>
+internal sealed class StrikeSpec : IOrdnanceDescribed
+{
+    public const string TypeName = "arsenal.Strike";
+
+    /// <summary>
+    /// Caps for both Area shells and Creeping rows; a creeping barrage can reach 12 * 32 = 384
+    /// shells.
+    /// </summary>
+    private const double MaximumShells = 32;
+    private const double MaximumRows = 12;
+
+    /// <summary>
+    /// The values a description fills in, in a fixed order; the slow is given as a percentage.
+    /// </summary>
+    public IReadOnlyList<double> DescriptionValues => [Damage, BlastRadius, Force, Shells, Spread,
+        Duration, Rows, Length, Width, RowInterval, Tick, TickDamage, ZoneRadius, Speed, Slow * 100];
+
+    public StrikeKind Kind { get; internal set; }
+
+    public float Damage { get; internal set; }
+    public float BlastRadius { get; internal set; }
+    public float Force { get; internal set; }
+    public int Shells { get; internal set; }
+    public float Spread { get; internal set; }
+    public float Duration { get; internal set; }
+    public int Rows { get; internal set; }
+    public float Length { get; internal set; }
+    public float Width { get; internal set; }
+    public float RowInterval { get; internal set; }
+    public float Tick { get; internal set; }
+    public float TickDamage { get; internal set; }
+    public float ZoneRadius { get; internal set; }
+    public float Speed { get; internal set; }
+    public float Slow { get; internal set; }
+
+    private readonly struct Field(
+        string name,
+        double fallback,
+        double min,
+        double max,
+        Action<StrikeSpec, double> set,
+        bool integer = false)
+    {
+        internal readonly string Name = name;
+        internal readonly double Fallback = fallback;
+        internal readonly double Min = min;
+        internal readonly double Max = max;
+        internal readonly Action<StrikeSpec, double> Set = set;
+        internal readonly bool Integer = integer;
+    }
+
+    /// <summary>
+    /// Beam raises the ceiling to 50000; every other kind keeps 20000.
+    /// </summary>
+    private static Field Damage_(double d, double max = 20000)
+        => new("Damage", d, 0, max, (s, v) => s.Damage = (float)v);
+
+    private static Field Blast(double d)
+        => new("BlastRadius", d, 0.5, 30, (s, v) => s.BlastRadius = (float)v);
+
+    private static Field Force_(double d)
+        => new("Force", d, 0, 5000, (s, v) => s.Force = (float)v);
+
+    private static Field Shells_(double d)
+        => new("Shells", d, 1, MaximumShells, (s, v) => s.Shells = (int)v, integer: true);
+
+    private static Field Spread_(double d)
+        => new("Spread", d, 0, 60, (s, v) => s.Spread = (float)v);
+
+    /// <summary>
+    /// Zone kinds pass a minimum of 1 so a zone never lasts zero seconds.
+    /// </summary>
+    private static Field Duration_(double d, double min = 0)
+        => new("Duration", d, min, 120, (s, v) => s.Duration = (float)v);
+
+    private static Field Tick_(double d)
+        => new("Tick", d, 0.1, 5, (s, v) => s.Tick = (float)v);
+
+    private static Field TickDamage_(double d)
+        => new("TickDamage", d, 0, 2000, (s, v) => s.TickDamage = (float)v);
+
+    private static Field Speed_(double d)
+        => new("Speed", d, 0.5, 20, (s, v) => s.Speed = (float)v);
+
+    private static Field Zone(double d)
+        => new("ZoneRadius", d, 0.5, 30, (s, v) => s.ZoneRadius = (float)v);
+
+    // The keys each kind may carry, with their defaults and ranges.
+    private static readonly Dictionary<StrikeKind, Field[]> Fields = new()
+    {
+        [StrikeKind.Precision] = [Damage_(600), Blast(5), Force_(800)],
+
+        [StrikeKind.Area] =
+        [
+            Damage_(180), Blast(4.5), Force_(500),
+            Shells_(7), Spread_(15), Duration_(3.5),
+        ],
+
+        [StrikeKind.Creeping] =
+        [
+            Damage_(160), Blast(4.5), Force_(500),
+            Shells_(3), new Field("Rows", 5, 1, MaximumRows, (s, v) => s.Rows = (int)v, integer: true),
+            new Field("Length", 5, 1, 20, (s, v) => s.Length = (float)v),
+            new Field("Width", 10, 0, 30, (s, v) => s.Width = (float)v),
+            new Field("RowInterval", 0.8, 0.2, 10, (s, v) => s.RowInterval = (float)v),
+        ],
+
+        [StrikeKind.Cluster] =
+        [
+            Damage_(90), Blast(3.5), Force_(300), Shells_(10),
+            Duration_(1.5), new Field("Length", 20, 1, 60, (s, v) => s.Length = (float)v),
+        ],
+
+        [StrikeKind.Gas] = [Damage_(80), Blast(3.5), Force_(300), Duration_(10, 1),
+            Tick_(0.5), TickDamage_(3), Zone(6)],
+
+        [StrikeKind.Incendiary] = [Duration_(12, 1), Tick_(0.5), TickDamage_(2.5), Zone(7)],
+
+        [StrikeKind.Stasis] =
+        [
+            Duration_(20, 1), Zone(8), new Field("Slow", 0.2, 0.05, 0.95, (s, v) => s.Slow = (float)v),
+        ],
+
+        [StrikeKind.Hunter] =
+        [
+            Duration_(10, 1), Tick_(0.2), TickDamage_(6), Spread_(18), Speed_(4),
+        ],
+
+        [StrikeKind.Strafe] =
+        [
+            Damage_(150), Tick_(0.1),
+            new Field("Length", 30, 5, 100, (s, v) => s.Length = (float)v),
+            new Field("Width", 4, 1, 20, (s, v) => s.Width = (float)v),
+            new Field("Speed", 30, 5, 80, (s, v) => s.Speed = (float)v),
+        ],
+
+        [StrikeKind.Beam] =
+        [
+            Damage_(1050, 50000), Blast(3), Force_(800), Spread_(25),
+            TickDamage_(60),
+        ],
+    };
+
+    /// <summary>
+    /// Accepted alongside the kind's own keys so the file may name the type without being rejected.
+    /// </summary>
+    private static readonly string[] KindFields = ["Type", "Kind"];
+
+    public static StrikeSpec Parse(JsonElement payload)
+    {
+        if (payload.ValueKind != JsonValueKind.Object)
+            throw new StrictJsonException("Payload", "must be an object.");
+        // Kind is read first, because it selects which keys are allowed and their defaults.
+        var kind = StrictJson.Enum<StrikeKind>(payload, "", "Kind");
+        // Throws for a kind with no entry here, so each new kind needs one.
+        var fields = Fields[kind];
+        StrictJson.OnlyKnown(payload, "", Array.ConvertAll(fields, f => f.Name), KindFields, kind.ToString());
+
+        var spec = new StrikeSpec { Kind = kind };
+        foreach (var field in fields)
+        {
+            var value = field.Integer
+                ? StrictJson.Integer(payload, "", field.Name, field.Fallback, field.Min, field.Max)
+                : StrictJson.Number(payload, "", field.Name, field.Fallback, field.Min, field.Max);
+            // Values arrive already clamped to Min and Max, and whole for integer fields, so the
+            // setter's cast drops nothing.
+            field.Set(spec, value);
+        }
+        return spec;
+    }
+}
