@@ -26,6 +26,39 @@ internal static class BeaconItem
 
     internal static event Action<BeaconSpawn> Spawned;
 
+    /// <summary>Adds the ball's block, a copy of the glow stick block under its own id and name,
+    /// once. Runs before the game sets up its items and again when game data is ready, whichever
+    /// comes first adds it. A failure is kept in Failure and the call-ins stay off.</summary>
+    internal static void Register()
+    {
+        if (_registered != null) return;
+        try
+        {
+            var block = GameData.GameDataBlockBase<GameData.ItemDataBlock>.GetBlock(BlockId);
+            if (block == null)
+            {
+                var glowStick = GameData.GameDataBlockBase<GameData.ItemDataBlock>.GetBlock(GlowStickId)
+                    ?? throw new InvalidOperationException("the game has no glow stick item block " + GlowStickId + " to copy.");
+                // A field-for-field copy through the block's own JSON form.
+                var options = new System.Text.Json.JsonSerializerOptions { IncludeFields = true };
+                block = System.Text.Json.JsonSerializer.Deserialize<GameData.ItemDataBlock>(
+                    System.Text.Json.JsonSerializer.Serialize(glowStick, options), options)
+                    ?? throw new InvalidOperationException("the glow stick item block could not be copied.");
+                block.persistentID = BlockId;
+                block.name = BlockName;
+                GameData.GameDataBlockBase<GameData.ItemDataBlock>.AddBlock(block, -1);
+            }
+            _registered = block;
+            Failure = null;
+            Ready = true;
+        }
+        catch (Exception ex)
+        {
+            Failure = ex.Message;
+            Plugin.Logger.ErrorOnce("The summoning ball could not be added to the game's items; call-ins stay off: " + ex);
+        }
+    }
+
     /// <summary>Prefix for ItemReplicationManager.ThrowItem: wraps the
     /// caller-supplied callback so the local throw callback runs first.
     /// Non-beacon throws pass through untouched.</summary>

@@ -238,23 +238,23 @@ internal static class DefinitionParser
             throw new StrictJsonException("Payload", $"the '{payloadType}' parser returned no parameters.");
 
         return new OrdnanceDefinition(
-            Id: id,
-            Name: displayName,
-            Category: category,
-            BeamColour: beamColour,
-            Icon: icon,
-            Description: description,
-            Code: code,
-            Cooldown: cooldown,
-            Uses: (int)uses,
-            CallInDelay: callInDelay,
-            PayloadType: payloadType,
-            PayloadElement: payloadElement.Clone(),
-            Parameters: parameters,
-            SourceFile: fileName,
-            BeamColourOverride: colour,
-            Stats: stats,
-            Callable: callable);
+            id: id,
+            name: displayName,
+            category: category,
+            categoryBeam: beamColour,
+            icon: icon,
+            description: description,
+            code: code,
+            cooldown: cooldown,
+            uses: (int)uses,
+            callInDelay: callInDelay,
+            payloadType: payloadType,
+            payload: payloadElement.Clone(),
+            parameters: parameters,
+            sourceFile: fileName,
+            beamColour: colour,
+            stats: stats,
+            callable: callable);
     }
 
     private static OrdnanceStat[] ParseStats(JsonElement entry)

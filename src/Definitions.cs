@@ -40,6 +40,7 @@ internal enum Rejection : byte
     NoUses,
     TooFar,
     InvalidLanding,
+    Malformed,
     /// <summary>
     /// The numbers are explicit from here on, so 7 and 8 are never sent; these values travel as
     /// bytes and must keep their numbers.

@@ -126,11 +126,11 @@ internal static class LobbyRules
             if (_current != null) return;
             var published = HostRulesSnapshot.From(levelKey,
                 OrdnanceContent.Set, hostSource);
-            byte[] bytes = HostRulesWire.Encode(published);
+            byte[] encoded = HostRulesWire.Encode(published);
             // The bytes are encoded before SetCurrent, so an encoding failure leaves no
             // half-committed state.
-            SetCurrent(published, bytes, hostSource);   // commit after bytes
-            _rules.Set(bytes);
+            SetCurrent(published, encoded, hostSource);   // commit after bytes
+            _rules.Set(encoded);
             return;
         }
         // Follower path. Versions avoid every-tick byte copies.

@@ -5,7 +5,7 @@ internal enum OrdnanceSound
 {
     KeyUp, KeyDown, KeyLeft, KeyRight, KeyWrong, CodeComplete,
     CallOpen, CallCancel, Denied, Click, SlotSelect,
-    PickConfirm, PickClear,
+    EquipAdd, EquipRemove,
     BeaconThrow, BeaconLand, BeaconTick,
     DropUnlatch, DropLeave, DropDebris, LidBlast,
 }
@@ -19,7 +19,7 @@ internal enum OrdnancePhase
 }
 
 /// <summary>Network ids, lobby keys and limits.</summary>
-internal static class Messages
+internal static class OrdnanceId
 {
     /// <summary>
     /// Both ids must match on every peer for messages to reach their handlers.

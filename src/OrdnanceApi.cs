@@ -397,17 +397,6 @@ public static class OrdnanceApi
 /// </summary>
 internal sealed record RegisteredPayload(string Name, uint Key, IOrdnancePayload Payload);
 
-/// <summary>How a called ordnance arrives.</summary>
-public enum OrdnanceArrivalMode
-{
-    /// <summary>
-    /// The numeric values travel as enum values, so reordering these members changes their meaning
-    /// for existing callers.
-    /// </summary>
-    Descend,
-    Commando,
-}
-
 /// <summary>One call for a payload to execute on the host: its definition, where it lands, who called it and the chosen overrides.</summary>
 public sealed class OrdnanceExecution
 {

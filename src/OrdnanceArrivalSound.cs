@@ -10,6 +10,8 @@ public enum OrdnanceArrivalSound
     Debris,
     Open,
     Leave,
+    DeployableSettle,
+    DeployableFold,
 }
 
 /// <summary>What part of delivery an ordinance fires at the moment of impact.</summary>

@@ -7,7 +7,7 @@ namespace ForgeOrdnance;
 public static class OrdnanceArrivalSounds
 {
     /// <summary>Cues the ordnance set must define.</summary>
-    private static readonly string[] Cues = new[] { "drop.incoming", "drop.impact", "drop.debris", "drop.open", "drop.leave" };
+    private static readonly string[] Cues = new[] { "drop.incoming", "drop.impact", "drop.debris", "drop.open", "drop.leave", "drop.open", "drop.unlatch" };
 
     /// <summary>
     /// The enum value is used as the index, so a value outside Cues throws

@@ -1,3 +1,4 @@
+using ForgeCore;
 using UnityEngine;
 using ForgeVisual;
 

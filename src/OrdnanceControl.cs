@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using ForgeCore;
 using ForgeOrdnance.Arsenal;
 using ForgeOrdnance.Frames;

@@ -1,6 +1,7 @@
 using ForgeCore;
 using ForgeOrdnance;
 using ForgeUI;
+using Player;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

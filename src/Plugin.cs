@@ -231,7 +231,7 @@ internal sealed class Plugin : BasePlugin
                     arsenalModels.AddRange(ForgeOrdnance.Arsenal.ArsenalArt.ShellLooks);
                     arsenal = true;
                     break;
-                case ForgeOrdnance.Arsenal.HeavyWeaponSpec heavy:
+                case ForgeOrdnance.Arsenal.HeavyParameters { Spec: var heavy }:
                     arsenalModels.Add(ForgeOrdnance.Arsenal.ArsenalArt.Weapon(heavy.Model));
                     arsenalModels.Add(ForgeOrdnance.Arsenal.ArsenalArt.Rocket);
                     arsenalModels.Add(ForgeOrdnance.Arsenal.ArsenalArt.Grenade);

@@ -25,8 +25,8 @@ internal static class PodImpactEffects
             "the bundle has no pod-impact prefab");
         var dust = OrdnanceFx.Channel(pool, "dust-ring", DustCapacity);
         var debris = OrdnanceFx.Channel(pool, "debris-puffs", DebrisCapacity);
-        OrdnanceFx.Look(bundle, dust, "vfx-mist");
-        OrdnanceFx.Look(bundle, debris, "vfx-mist");
+        OrdnanceFx.Look(bundle, dust, "vfx-mist", FxBlend.Lit);
+        OrdnanceFx.Look(bundle, debris, "vfx-mist", FxBlend.Lit);
         if (!pool.Warm())
             throw new System.InvalidOperationException(
                 "the impact systems could not be made");

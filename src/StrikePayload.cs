@@ -3,7 +3,7 @@ using ForgeCore;
 using ForgeOrdnance.Arsenal;
 using UnityEngine;
 
-namespace ForgeOrdnance;
+namespace ForgeOrdnance.Arsenal;
 
 /// <summary>
 ///     The strike payload. It carries only hooks; <see cref="Strikes" /> holds the gameplay and

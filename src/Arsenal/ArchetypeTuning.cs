@@ -36,7 +36,7 @@ internal sealed class ArchetypeTuning
     /// <summary>The values joined with commas, for use as a lookup key.</summary>
     public string Key => string.Join(",", _v);
 
-    public ArchetypeTuning(float[] values)
+    public ArchetypeTuning(params float[] values)
     {
         if (values.Length != Count)
             throw new ArgumentException($"An archetype tuning has {Count} values.");

@@ -34,4 +34,29 @@ internal sealed class BeamRoute(float x, float y, float z)
 		_count++;
 		return true;
 	}
+
+	/// <summary>
+	/// Walks up to <paramref name="distance"/> along the stored points from where the route stands,
+	/// adding what it walks to Moved. A piece the blocker refuses stops the walk where it stands.
+	/// </summary>
+	public RouteStep Step<TBlocker>(float distance, ref TBlocker blocker) where TBlocker : IBlocker
+	{
+		while (_next < _count)
+		{
+			float dx = _x[_next] - X, dy = _y[_next] - Y, dz = _z[_next] - Z;
+			var length = System.MathF.Sqrt(dx * dx + dy * dy + dz * dz);
+			// The point is reached in this step, or the walk ends part way toward it.
+			var share = length <= distance ? 1f : distance / length;
+			float nx = X + dx * share, ny = Y + dy * share, nz = Z + dz * share;
+			if (blocker.Blocked(X, Y, Z, nx, ny, nz)) return RouteStep.Blocked;
+			X = nx;
+			Y = ny;
+			Z = nz;
+			Moved += length * share;
+			distance -= length * share;
+			if (share < 1f) return RouteStep.Moving;
+			_next++;
+		}
+		return RouteStep.Arrived;
+	}
 }

@@ -71,12 +71,12 @@ internal static class DeployableActions
         // Sweeps every Scan seconds; for example, a Scan of 2 tags at 0, 2 and 4.
         if (now < u.NextAt) return;
         u.NextAt = now + u.Spec.Scan;
-        var near = Enemies.Near(u.Position, u.Spec.Range);
+        var near = ForgeCore.Enemies.Near(u.Position, u.Spec.Range);
         for (var i = 0; i < near.Length; i++)
         {
             var enemy = near[i];
             // Only enemies that are not yet tagged and are sighted or in combat are tagged.
-            if (enemy != null && !enemy.IsTagged && Enemies.Alert(enemy) is EnemyAlert.Sighted or EnemyAlert.Combat)
+            if (enemy != null && !enemy.IsTagged && ForgeCore.Enemies.Alert(enemy) is EnemyAlert.Sighted or EnemyAlert.Combat)
                 ToolSyncManager.WantToTagEnemy(enemy);
         }
     }

@@ -1,3 +1,4 @@
+using System;
 using ForgeUI;
 
 namespace ForgeOrdnance.Arsenal;

@@ -1070,7 +1070,7 @@ internal static class HeavyWeapons
                 // Any step other than None from the loan, such as an empty weapon, the drop key,
                 // or death, sends the weapon back.
                 if (_loan.Update(now, actual.GetCurrentClip(), backpack.AmmoStorage.SpecialAmmo.BulletsInPack,
-                        dropPressed, !local.Alive) != HeavyLoan.Step.None)
+                        dropPressed, !local.Alive) != LoanEnd.None)
                 {
                     Return(now);
                     break;
@@ -1553,7 +1553,7 @@ internal static class HeavyWeapons
             // Level-start calls are summoned by lookup 0, and their throw id comes from the drop's
             // name.
             var call = (0ul, DeveloperDrops.LevelStartCall(drop.Name));
-            if (drop.When != OrdnanceCallTrigger.LevelStart || drop.Arrival != OrdnanceArrivalMode.Direct ||
+            if (drop.When != DropWhen.LevelStart || drop.Arrival != OrdnanceArrivalMode.Direct ||
                 drop.Overrides is not { } overrides ||
                 SupplyRule.From(overrides) is not { } rule ||
                 !Laid.TryGetValue(call, out var laid) ||

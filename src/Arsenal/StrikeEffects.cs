@@ -1,6 +1,7 @@
 using ForgeCore;
 using ForgeVisual;
 using UnityEngine;
+using Sprite = ForgeVisual.Sprite;
 
 namespace ForgeOrdnance.Arsenal;
 

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Text.Json;
 using ForgeCore;
 
@@ -58,7 +60,7 @@ internal sealed class StrikeSpec : IOrdnanceDescribed
     }
 
     /// <summary>
-    /// Beam raises the ceiling to 50000; every other kind keeps 20000.
+    /// Hunter raises the ceiling to 50000; every other kind keeps 20000.
     /// </summary>
     private static Field Damage_(double d, double max = 20000)
         => new("Damage", d, 0, max, (s, v) => s.Damage = (float)v);
@@ -119,17 +121,17 @@ internal sealed class StrikeSpec : IOrdnanceDescribed
             Duration_(1.5), new Field("Length", 20, 1, 60, (s, v) => s.Length = (float)v),
         ],
 
-        [StrikeKind.Gas] = [Damage_(80), Blast(3.5), Force_(300), Duration_(10, 1),
+        [StrikeKind.Incendiary] = [Damage_(80), Blast(3.5), Force_(300), Duration_(10, 1),
             Tick_(0.5), TickDamage_(3), Zone(6)],
 
-        [StrikeKind.Incendiary] = [Duration_(12, 1), Tick_(0.5), TickDamage_(2.5), Zone(7)],
+        [StrikeKind.Gas] = [Duration_(12, 1), Tick_(0.5), TickDamage_(2.5), Zone(7)],
 
         [StrikeKind.Stasis] =
         [
             Duration_(20, 1), Zone(8), new Field("Slow", 0.2, 0.05, 0.95, (s, v) => s.Slow = (float)v),
         ],
 
-        [StrikeKind.Hunter] =
+        [StrikeKind.Beam] =
         [
             Duration_(10, 1), Tick_(0.2), TickDamage_(6), Spread_(18), Speed_(4),
         ],
@@ -142,7 +144,7 @@ internal sealed class StrikeSpec : IOrdnanceDescribed
             new Field("Speed", 30, 5, 80, (s, v) => s.Speed = (float)v),
         ],
 
-        [StrikeKind.Beam] =
+        [StrikeKind.Hunter] =
         [
             Damage_(1050, 50000), Blast(3), Force_(800), Spread_(25),
             TickDamage_(60),

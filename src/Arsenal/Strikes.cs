@@ -311,7 +311,7 @@ internal static class Strikes
                     NextTick = firstAt,
                     Length = reach
                 });
-                Send(call, (DataTag)ArsenalTag.Strafe, Wire.Strafe(new StrafeRecord(
+                Send(call, DataTag.Strafe, Wire.Strafe(new StrafeRecord(
                     e.Position.x, e.Position.y, e.Position.z, ahead.x, ahead.z,
                     reach, spec.Speed, 1.2f, spec.Width * 0.5f)));
                 break;
@@ -393,7 +393,7 @@ internal static class Strikes
                     // Shells that leave an area behind show the area's radius; the rest
                     // show their blast.
                     var groundFires = kind is StrikeKind.Incendiary or StrikeKind.Gas or StrikeKind.Stasis;
-                    Send(call, (DataTag)ArsenalTag.Shell, Wire.Shell(new ShellRecord(look, kind,
+                    Send(call, DataTag.Shell, Wire.Shell(new ShellRecord(look, kind,
                         impact.x, impact.y, impact.z, top, open,
                         groundFires ? s.Call.Spec.ZoneRadius : s.Call.Spec.BlastRadius)));
                 }
@@ -607,7 +607,7 @@ internal static class Strikes
         // Sends are spaced at least 0.1 s apart. Lock, fire and abort also go through here, so
         // they reset that spacing.
         h.NextSend = now + 0.1f;
-        Send(h.Call, (DataTag)ArsenalTag.Laser, Wire.Laser(new LaserRecord(
+        Send(h.Call, DataTag.Laser, Wire.Laser(new LaserRecord(
             phase, point.x, point.y, point.z, floor, Top(new Vector3(point.x, floor, point.z)).y,
             velocity.x, velocity.z, left)));
     }
@@ -661,7 +661,7 @@ internal static class Strikes
         var spec = call.Spec;
         // 1 is the factor sent for areas that do not slow.
         var slow = spec.Kind == StrikeKind.Stasis ? spec.Slow : 1f;
-        State(call, (DataTag)ArsenalTag.Zone, Wire.Zone(new ZoneRecord(spec.Kind, centre.x, centre.y, centre.z, spec.ZoneRadius, spec.Duration, slow)));
+        State(call, DataTag.Zone, Wire.Zone(new ZoneRecord(spec.Kind, centre.x, centre.y, centre.z, spec.ZoneRadius, spec.Duration, slow)));
     }
 
     /// Lays a route from `from` to `enemy` around the walls into `route`; false when
@@ -794,7 +794,7 @@ internal static class Strikes
             : BeamSendSeconds);
         b.WasMoving = moving;
         // Sent as retained state, so clients that join late see the beam where it stands.
-        State(b.Call, (DataTag)ArsenalTag.Beam, Wire.Beam(new BeamRecord(b.Call.Generation,
+        State(b.Call, DataTag.Beam, Wire.Beam(new BeamRecord(b.Call.Generation,
             b.Top.x, b.Top.y, b.Top.z, floor.x, floor.y, floor.z, target is not null)));
     }
 

@@ -110,10 +110,10 @@ internal static class FrameAssets
             var missing = FrameBodyRig.MissingNodes(spec, name => ForgeVisual.Models.Find(suit.transform, name) != null).ToList();
             if (missing.Count > 0)
             {
-                // The step names the first missing node's custom field, so the log points at the
+                // The step names the first missing node's field, so the log points at the
                 // setting to correct.
-                step = missing[0].Custom;
-                throw new InvalidDataException("Model '" + spec.Model + "' lacks " + string.Join(", ", missing.Select(m => m.Custom + " -> '" + m.Model + "'")) + ".");
+                step = missing[0].Path;
+                throw new InvalidDataException("Model '" + spec.Model + "' lacks " + string.Join(", ", missing.Select(m => m.Path + " -> '" + m.Node + "'")) + ".");
             }
             // The opening clips need an Animation only when the kind declares an Opening; a kind
             // without one passes whatever the prefab holds.
@@ -176,7 +176,7 @@ internal static class FrameAssets
     }
 
     /// <summary>Spawns a model by name from a registered pack, or returns null.</summary>
-    internal static GameObject? SpawnProp(string prefab, Vector3 position, Quaternion rotation, Transform? parent)
+    internal static GameObject? SpawnProp(string prefab, Vector3 position, Quaternion rotation, Transform? parent = null)
     {
         // Returns null before LevelBuilt or Prepare has set Bundle, even when the named pack is
         // registered.

@@ -92,11 +92,32 @@ internal static class FrameBodyRig
         return hinged;
     }
 
-    /// <summary>A named body bone back to ForgeVisual's bone — the enum's own member names all spell one.</summary>
-    /// <remarks>
-    /// Parse rather than a long switch, so this stays correct when the bone enum grows a member.
-    /// </remarks>
-    internal static ForgeVisual.BodyBone Body(FrameBodyBone bone) => System.Enum.Parse<ForgeVisual.BodyBone>(bone.ToString());
+    /// <summary>A named body bone as ForgeVisual's bone: the spec names humanoid bones, ForgeVisual the GTFO rig's;
+    /// an upper chest and a head, which the rig lacks, take the bone they hang from, as PoseLinks does.</summary>
+    internal static ForgeVisual.BodyBone Body(FrameBodyBone bone) => bone switch
+    {
+        FrameBodyBone.Hips => ForgeVisual.BodyBone.Pelvis,
+        FrameBodyBone.Spine => ForgeVisual.BodyBone.Spine1,
+        FrameBodyBone.Chest or FrameBodyBone.UpperChest => ForgeVisual.BodyBone.Chest,
+        FrameBodyBone.Neck or FrameBodyBone.Head => ForgeVisual.BodyBone.Neck,
+        FrameBodyBone.LeftShoulder => ForgeVisual.BodyBone.ClavicleLeft,
+        FrameBodyBone.LeftUpperArm => ForgeVisual.BodyBone.UpperArm_L,
+        FrameBodyBone.LeftLowerArm => ForgeVisual.BodyBone.Fore_L,
+        FrameBodyBone.LeftHand => ForgeVisual.BodyBone.Hand_L,
+        FrameBodyBone.RightShoulder => ForgeVisual.BodyBone.ClavicleRight,
+        FrameBodyBone.RightUpperArm => ForgeVisual.BodyBone.UpperArm_R,
+        FrameBodyBone.RightLowerArm => ForgeVisual.BodyBone.Fore_R,
+        FrameBodyBone.RightHand => ForgeVisual.BodyBone.Hand_R,
+        FrameBodyBone.LeftUpperLeg => ForgeVisual.BodyBone.Thigh_L,
+        FrameBodyBone.LeftLowerLeg => ForgeVisual.BodyBone.Shin_L,
+        FrameBodyBone.LeftFoot => ForgeVisual.BodyBone.Foot_L,
+        FrameBodyBone.LeftToes => ForgeVisual.BodyBone.Toe_L,
+        FrameBodyBone.RightUpperLeg => ForgeVisual.BodyBone.Thigh_R,
+        FrameBodyBone.RightLowerLeg => ForgeVisual.BodyBone.Shin_R,
+        FrameBodyBone.RightFoot => ForgeVisual.BodyBone.Foot_R,
+        FrameBodyBone.RightToes => ForgeVisual.BodyBone.Toe_R,
+        _ => throw new System.ArgumentOutOfRangeException(nameof(bone), bone, "not a body bone"),
+    };
 
     /// <summary>
     /// The clavicles, neck and legs are not arms, so armor on them widens.

@@ -1,6 +1,7 @@
 using System;
 using ForgeCore;
 using Il2CppInterop.Runtime.InteropTypes;
+using Gear;
 using Player;
 using UnityEngine;
 using static ForgeCore.Vec;
@@ -28,6 +29,47 @@ internal sealed class FrameCarry
     private Vector3 _hungAt;
     /// <summary>How it turns relative to the same chest.</summary>
     private Quaternion _hungTurn;
+
+    /// <summary>
+    /// Hangs the pilot's item on the suit: a wielded one in the suit's hands, a stowed one (when
+    /// stows) across its back at backZ. With nothing to hang, the last item is given back.
+    /// </summary>
+    internal void Show(PlayerAgent pilot, Transform suit, float backZ, Transform? chest, Vector3 hands, bool stows)
+    {
+        var inventory = pilot.Inventory;
+        var item = Carried(pilot, inventory, stows);
+        var inHands = item != null && inventory!.WieldedSlot == InventorySlot.ConsumableHeavy;
+        // A back not yet measured has nowhere to hang a stowed item.
+        if (item != null && !inHands && float.IsNaN(backZ)) item = null;
+        if (_item != null && (item == null || item.Pointer != _item.Pointer)) Release();
+        if (item == null || item.WasCollected) return;
+        if (_item == null) Take(item);
+        Place(suit, backZ, chest, inHands ? hands : null);
+    }
+
+    /// <summary>
+    /// Gives the item back: its local pose under the parent it was taken from, if it is still there,
+    /// and asleep again if it was woken.
+    /// </summary>
+    internal void Release()
+    {
+        var item = _item;
+        if (item == null) return;
+        _item = null;
+        _renderers = System.Array.Empty<Renderer>();
+        _hung = false;
+        if (!item.WasCollected)
+        {
+            var transform = item.transform;
+            if (_displaced && (transform.parent?.Pointer ?? IntPtr.Zero) == _parent)
+            {
+                transform.localPosition = _localPosition;
+                transform.localRotation = _localRotation;
+            }
+            if (_woken) item.gameObject.SetActive(false);
+        }
+        _displaced = _woken = false;
+    }
 
     /// <summary>The item in the bearer's backpack slot that hangs from the suit, or null.</summary>
     private ItemEquippable? Carried(PlayerAgent pilot, PlayerInventoryBase? inventory, bool stows)

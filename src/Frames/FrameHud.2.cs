@@ -435,9 +435,9 @@ internal sealed class FrameHud
                 Parts(false);
             if (!_scope.Visor)
                 _visor?.Hide();
-            // Off and Entering clear the on-screen record, so the next power-on checks and logs
+            // Off and Boarding clear the on-screen record, so the next power-on checks and logs
             // its parts afresh.
-            if (phase == CockpitPhase.Off || phase == CockpitPhase.Entering)
+            if (phase == CockpitPhase.Off || phase == CockpitPhase.Boarding)
             {
                 _onScreen = false;
                 _missingSince = -1f;
@@ -619,7 +619,7 @@ internal sealed class FrameHud
             return;
         }
         // Only the first check that finds parts missing logs, so one boarding writes at most one
-        // list; _missingSince is cleared only on boarding or on entering Off or Entering.
+        // list; _missingSince is cleared only on boarding or on entering Off or Boarding.
         if (_missingSince >= 0f)
             return;
         _missingSince = now;

@@ -1,3 +1,5 @@
+using System;
+
 namespace ForgeOrdnance.Frames;
 
 /// <summary>The localised lines the suit's HUD, board and boot sequence show.</summary>

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace ForgeOrdnance.Frames;
 
 /// <summary>A sound, or a burst of steam, at a moment of the plate animation.</summary>

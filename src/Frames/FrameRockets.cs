@@ -50,7 +50,7 @@ namespace ForgeOrdnance.Frames
             Vector3 spawn = Origin(unit, 0);
             // The last argument is true only for the suit's own pilot; a pilot of 0 counts as
             // none, so it never matches an unset local lookup.
-            FrameAudio.PlayAt(FrameSound.RocketFire, FrameAudio.Identity(unit), spawn, AudioKit.DimensionAt(spawn), unit.Record.Pilot != 0UL && unit.Record.Pilot == SNetwork.SNet.LocalPlayer?.Lookup);
+            FrameAudio.PlayAt(FrameSound.Rocket, FrameAudio.Identity(unit), spawn, AudioKit.DimensionAt(spawn), unit.Record.Pilot != 0UL && unit.Record.Pilot == SNetwork.SNet.LocalPlayer?.Lookup);
             for (int i = 0; i < spec.Salvo; i++)
             {
                 // Seed and index alone fix each shell's offset and delay, which is what lets every

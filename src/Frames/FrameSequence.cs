@@ -55,6 +55,15 @@ internal static class FrameSequence
 
     public const float ExitSeconds = 2.0466666f;
 
+    /// <summary>When the pilot steps out during the exit: the opening clip has played through and his body takes over.</summary>
+    public const float EjectStepAt = ExitClipStart;
+
+    /// <summary>The pilot's way out seen from outside, from the step out until his feet touch the ground.</summary>
+    public static class Cloud
+    {
+        public const float Total = EjectStepAt + PilotMotion.Land;
+    }
+
     /// <summary>How long after landing the plates start to close.</summary>
     public const float CloseAfterLand = 0.2f;
 

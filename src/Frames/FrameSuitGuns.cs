@@ -1,3 +1,5 @@
+using System;
+
 namespace ForgeOrdnance.Frames;
 
 /// <summary>The frame's own side of the combat suit's gun: which of the two guns stands in

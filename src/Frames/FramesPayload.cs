@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using ForgeOrdnance.Arrival;
-using ForgeOrdnance.Launch;
 
 namespace ForgeOrdnance.Frames
 {

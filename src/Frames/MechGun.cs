@@ -286,7 +286,7 @@ internal static partial class MechGun
         var slot = storage.SpecialAmmo;
         // Reserve in the pack is counted in ammo units, so suit rounds are multiplied by the cost
         // of one bullet.
-        if (gun == LoanGun.Player)
+        if (gun == LoanGun.Own)
         {
             if (Loan.Own is not { } own)
                 return;

@@ -1,3 +1,5 @@
+using System;
+
 namespace ForgeOrdnance.Frames;
 
 internal static class PilotDamage

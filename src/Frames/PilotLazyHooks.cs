@@ -1,5 +1,6 @@
 using HarmonyLib;
 using ForgeCore;
+using Patches = ForgeCore.Patches;
 
 namespace ForgeOrdnance.Frames;
 

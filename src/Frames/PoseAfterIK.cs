@@ -1,3 +1,4 @@
+using System;
 using Player;
 
 namespace ForgeOrdnance.Frames;

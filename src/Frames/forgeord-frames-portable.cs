@@ -101,6 +101,7 @@ namespace ForgeOrdnance.Frames {
         internal static ForgeUI.KeyAction Exit;
         internal static ForgeUI.KeyAction Special;
         internal static ForgeUI.KeyAction Rockets;
+        internal static ForgeUI.KeyAction Lamp;
 
         // Exosuit-only holds, so they can't collide with anything.
         private const string Piloting = "exosuit";
@@ -112,6 +113,8 @@ namespace ForgeOrdnance.Frames {
             // The imprinted special: charge or siege by frame.
             Special = OrdnanceKeys.Add("Special", "keys.special", Group, "V", Piloting, ForgeUI.KeyModes.DriveExosuit | ForgeUI.KeyModes.Exosuit | ForgeUI.KeyModes.CarryExosuit | ForgeUI.KeyModes.CarryDrive | ForgeUI.KeyModes.CarryExosan);
             Rockets = OrdnanceKeys.Add("Rockets", "keys.rockets", Group, "B", Piloting, ForgeUI.KeyModes.DriveExosuit | ForgeUI.KeyModes.Exosuit | ForgeUI.KeyModes.CarryExosuit | ForgeUI.KeyModes.CarryDrive | ForgeUI.KeyModes.CarryExosan);
+            // The lamp is the game's flashlight (F); this key names it on the cockpit's hint.
+            Lamp = OrdnanceKeys.Add("Lamp", "keys.lamp", Group, "F", Piloting, ForgeUI.KeyModes.DriveExosuit | ForgeUI.KeyModes.Exosuit);
         }
     }
 

@@ -1,0 +1,82 @@
+// Stand-in for BepInEx (loader): the plug-in attributes, Paths (set by the host) and the IL2CPP BasePlugin.
+using System;
+using System.IO;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public string GUID { get; }
+        public string Name { get; }
+        public string Version { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class BepInDependency : Attribute
+    {
+        public BepInDependency(string DependencyGUID, string VersionRange) { this.DependencyGUID = DependencyGUID; this.VersionRange = VersionRange; }
+        public BepInDependency(string DependencyGUID) : this(DependencyGUID, "") { }
+        public string DependencyGUID { get; }
+        public string VersionRange { get; }
+    }
+
+    public static class Paths
+    {
+        /// <summary>The loader's root folder (the host sets it).</summary>
+        public static string BepInExRootPath { get; set; } = Path.GetFullPath("BepInEx");
+        /// <summary>The plug-ins folder (the host may set it; by default under the root).</summary>
+        public static string PluginPath { get => _pluginPath ?? Path.Combine(BepInExRootPath, "plugins"); set => _pluginPath = value; }
+        /// <summary>The config folder (the host may set it; by default under the root).</summary>
+        public static string ConfigPath { get => _configPath ?? Path.Combine(BepInExRootPath, "config"); set => _configPath = value; }
+        static string? _pluginPath, _configPath;
+    }
+}
+
+namespace BepInEx.Unity.IL2CPP
+{
+    using BepInEx.Configuration;
+
+    public abstract class BasePlugin
+    {
+        ConfigFile? _config;
+        /// <summary>The plug-in's config file, &lt;ConfigPath&gt;/&lt;GUID&gt;.cfg.</summary>
+        public ConfigFile Config => _config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Guid() + ".cfg"), true);
+
+        string Guid()
+        {
+            foreach (var a in GetType().GetCustomAttributes(typeof(BepInPlugin), false)) return ((BepInPlugin)a).GUID;
+            return GetType().Name;
+        }
+
+        public abstract void Load();
+        public virtual bool Unload() => false;
+    }
+}
+
+namespace BepInEx.Unity.IL2CPP.Utils
+{
+    /// <summary>src only imports this namespace.</summary>
+    public static class Il2CppUtils { }
+}
+
+namespace BepInEx.Unity.IL2CPP.Hook
+{
+    /// <summary>src only imports this namespace: a native detour, declared.</summary>
+    public interface INativeDetour : IDisposable
+    {
+        IntPtr OriginalTrampoline { get; }
+        void Apply();
+        void Undo();
+    }
+}
+
+namespace HarmonyLib
+{
+    public static class HarmonyUnpatchExtensions
+    {
+        /// <summary>Removes the patches made by this harmony's Id only.</summary>
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}

@@ -1,0 +1,220 @@
+// Stand-in for UnityEngine (engine): plain components (renderers, light, camera, rigidbody, colliders, mesh filter).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Collider : Component
+    {
+        static readonly List<Collider> _all = new();
+        public Collider() { _all.Add(this); }
+        internal static List<Collider> Live() { _all.RemoveAll(c => c.IsDestroyed); return new List<Collider>(_all); }
+
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        /// <summary>World box around the collider (a plain collider is a unit box at its transform).</summary>
+        public virtual Bounds bounds => new(transform.position, Vector3.Scale(transform.lossyScale, Vector3.one));
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        public override Bounds bounds => new(transform.TransformPoint(center), Abs(Vector3.Scale(transform.lossyScale, size)));
+        internal static Vector3 Abs(Vector3 v) => new(MathF.Abs(v.x), MathF.Abs(v.y), MathF.Abs(v.z));
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public override Bounds bounds
+        {
+            get { var s = transform.lossyScale; float r = radius * MathF.Max(MathF.Abs(s.x), MathF.Max(MathF.Abs(s.y), MathF.Abs(s.z))); return new(transform.TransformPoint(center), Vector3.one * (2f * r)); }
+        }
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        /// <summary>0 = x, 1 = y, 2 = z.</summary>
+        public int direction { get; set; } = 1;
+        public override Bounds bounds
+        {
+            get
+            {
+                var size = Vector3.one * (2f * radius);
+                size[direction] = MathF.Max(height, 2f * radius);
+                return new(transform.TransformPoint(center), BoxCollider.Abs(Vector3.Scale(transform.lossyScale, size)));
+            }
+        }
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+    }
+
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public float drag { get; set; }
+        public float angularDrag { get; set; } = 0.05f;
+        public bool useGravity { get; set; } = true;
+        public bool isKinematic { get; set; }
+        public bool detectCollisions { get; set; } = true;
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public RigidbodyConstraints constraints { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void MovePosition(Vector3 p) => transform.position = p;
+        public void MoveRotation(Quaternion r) => transform.rotation = r;
+        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            velocity += mode switch
+            {
+                ForceMode.Impulse => force / mass,
+                ForceMode.VelocityChange => force,
+                ForceMode.Acceleration => force * Time.fixedDeltaTime,
+                _ => force / mass * Time.fixedDeltaTime,
+            };
+        }
+        public void AddTorque(Vector3 torque) => angularVelocity += torque / mass * Time.fixedDeltaTime;
+        public void AddTorque(Vector3 torque, ForceMode mode) => angularVelocity += mode == ForceMode.VelocityChange ? torque : torque / mass;
+        bool _sleeping;
+        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; _sleeping = true; }
+        public bool IsSleeping() => _sleeping && velocity.sqrMagnitude == 0f && angularVelocity.sqrMagnitude == 0f;
+        public void WakeUp() => _sleeping = false;
+    }
+
+    public class Renderer : Component
+    {
+        Material[] _materials = Array.Empty<Material>();
+        Bounds? _localBounds;
+        public bool enabled { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
+        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null!; set => _materials = value == null ? Array.Empty<Material>() : new[] { value }; }
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone(); }
+        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+        protected virtual Mesh? DrawnMesh { get { var filter = GetComponent<MeshFilter>(); return filter != null ? filter.sharedMesh : null; } }
+        /// <summary>Box in the renderer's own space: the mesh's box unless set, else a unit box.</summary>
+        public Bounds localBounds
+        {
+            get => _localBounds ?? (DrawnMesh is { } mesh ? mesh.bounds : new Bounds(Vector3.zero, Vector3.one));
+            set => _localBounds = value;
+        }
+        /// <summary>World box around the local box.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var local = localBounds;
+                var lo = local.min; var hi = local.max;
+                var b = new Bounds(transform.TransformPoint(lo), Vector3.zero);
+                for (int i = 1; i < 8; i++)
+                    b.Encapsulate(transform.TransformPoint(new Vector3((i & 1) != 0 ? hi.x : lo.x, (i & 2) != 0 ? hi.y : lo.y, (i & 4) != 0 ? hi.z : lo.z)));
+                return b;
+            }
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Transform rootBone { get; set; }
+        public Transform[] bones { get; set; } = Array.Empty<Transform>();
+        public bool updateWhenOffscreen { get; set; }
+        protected override Mesh? DrawnMesh => sharedMesh;
+
+        /// <summary>The mesh as posed now by its bones, in the renderer's space.</summary>
+        public void BakeMesh(Mesh mesh)
+        {
+            var source = sharedMesh;
+            if (source == null) { mesh.vertices = Array.Empty<Vector3>(); return; }
+            var vertices = source.vertices;
+            var weights = source.boneWeights;
+            var binds = source.bindposes;
+            if (weights.Length == vertices.Length && binds.Length == bones.Length && bones.Length > 0)
+            {
+                var toLocal = transform.worldToLocalMatrix;
+                var skin = new Matrix4x4[bones.Length];
+                for (int b = 0; b < bones.Length; b++)
+                    skin[b] = bones[b] != null ? toLocal * bones[b].localToWorldMatrix * binds[b] : Matrix4x4.identity;
+                for (int i = 0; i < vertices.Length; i++)
+                {
+                    var w = weights[i]; var v = vertices[i];
+                    var p = Vector3.zero; float total = 0f;
+                    void Add(int index, float weight)
+                    {
+                        if (weight <= 0f || index < 0 || index >= skin.Length) return;
+                        p += skin[index].MultiplyPoint3x4(v) * weight; total += weight;
+                    }
+                    Add(w.boneIndex0, w.weight0); Add(w.boneIndex1, w.weight1); Add(w.boneIndex2, w.weight2); Add(w.boneIndex3, w.weight3);
+                    vertices[i] = total > 0f ? p / total : v;
+                }
+            }
+            mesh.vertices = vertices;
+            mesh.triangles = source.triangles;
+        }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public LightShadows shadows { get; set; }
+    }
+
+    public class Camera : Behaviour
+    {
+        public static Camera main { get; set; }
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public int cullingMask { get; set; } = -1;
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            var local = transform.InverseTransformPoint(p);
+            float half = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            if (MathF.Abs(local.z) < 1E-6f) return new Vector3(0.5f, 0.5f, local.z);
+            return new Vector3(0.5f + local.x / (local.z * half) * 0.5f, 0.5f + local.y / (local.z * half) * 0.5f, local.z);
+        }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+}
