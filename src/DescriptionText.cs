@@ -26,7 +26,7 @@ internal static class DescriptionText
     internal static bool TryFill(string text, IReadOnlyList<double> values, out string filled)
     {
         // Each number is preformatted to a string, so "{0:F2}" gets the "0.#" text instead of a
-        // numeric format; 2.25 fills as "2.2".
+        // numeric format; 2.25 fills as "2.3".
         object[] numbers = new object[values.Count];
         for (int i = 0; i < numbers.Length; i++)
             numbers[i] = Number(values[i]);

@@ -43,5 +43,5 @@ internal static class HostRun
 
     /// <summary>The example call-in that the README's start uses.</summary>
     internal static (string, string) Example =>
-        ("example.forge", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Example", "ForgeOrdnance", "example.forge")));
+        ("example.forge", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Example", "example.forge")));
 }

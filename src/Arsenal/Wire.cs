@@ -334,7 +334,8 @@ internal static class Wire
         float dir = r.DirX * r.DirX + r.DirZ * r.DirZ;
         return float.IsFinite(r.X + r.Y + r.Z + fp.Radius + fp.Back + fp.Front + fp.HalfWidth + fp.Seconds)
             && dir > 0.9f && dir < 1.1f
-            && fp.Seconds > 0f && fp.Seconds <= 120f
+            // A danger lasts up to a 120 s call-in delay plus a 120 s barrage and its lead.
+            && fp.Seconds > 0f && fp.Seconds <= 250f
             && fp.Radius >= 0f && fp.HalfWidth >= 0f
             && (fp.Radius > 0f || fp.Front > fp.Back && fp.HalfWidth > 0f);
     }

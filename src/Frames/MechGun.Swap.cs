@@ -26,13 +26,17 @@ internal static partial class MechGun
         _swapStarted = now;
         _sent = false;
         // Without the slot the request is made again by Tick.
-        if (ForgeCore.LoanedGun.TryLocalSpecial(out var backpack, out _)) Go(want, backpack);
+        if (ForgeCore.LoanedGun.TryLocalSpecial(out var backpack, out _)) Go(want, backpack, now);
     }
 
-    private static void Go(LoanGun want, PlayerBackpack backpack)
+    private static void Go(LoanGun want, PlayerBackpack backpack, float now)
     {
-        // The suit gun leaving keeps its rounds with the loan.
-        if (SuitInSlot) Loan.KeepSuit(_clip, Reserve);
+        // The suit gun leaving keeps its rounds with the loan, and the host hears them.
+        if (SuitInSlot)
+        {
+            Loan.KeepSuit(_clip, Reserve);
+            LocalPilot.ReportAmmo(_clip, Reserve, now);
+        }
         Forget();
         PrepareReserve(want, backpack);
         if (want == LoanGun.Own) { _sent = ForgeCore.LoanedGun.EquipOwn(); return; }
@@ -65,7 +69,7 @@ internal static partial class MechGun
                 Send(Loan.TimedOut(), now);
                 return;
             }
-            if (!_sent) Go(pending, backpack);
+            if (!_sent) Go(pending, backpack, now);
             // A swap while leaving is assembled a few parts a frame; one in the fight, at once.
             ForgeCore.LoanedGun.FinishParts(item, _paced ? PartsPerFrame : int.MaxValue);
             if (!ForgeCore.LoanedGun.Settled(item, out var arrived)) return;

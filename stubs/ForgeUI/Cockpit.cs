@@ -1001,7 +1001,10 @@ namespace ForgeUI
         {
             if (_points.Count >= Capacity) return default;
             _points[++_next] = point;
-            HudOut.Line("waypoint " + Id + ": " + point.Label.Resolve(_mod) + " at " + point.Position);
+            var line = "waypoint " + Id + ": " + point.Label.Resolve(_mod) + " at " + point.Position;
+            _lines[_next] = line;
+            // Cleared and added again just as it was, it stays on screen unchanged.
+            if (!_cleared.Contains(line)) HudOut.Line(line);
             return new WaypointId(_next);
         }
 
@@ -1015,10 +1018,19 @@ namespace ForgeUI
 
         public void Remove(WaypointId id)
         {
+            _lines.Remove(id.Value);
             if (_points.Remove(id.Value)) HudOut.Line("waypoint " + Id + " removed");
         }
 
-        public void Clear() => _points.Clear();
+        public void Clear()
+        {
+            _cleared = new HashSet<string>(_lines.Values);
+            _lines.Clear();
+            _points.Clear();
+        }
+
+        private readonly Dictionary<int, string> _lines = new();
+        private HashSet<string> _cleared = new();
     }
 
     // ------------------------------------------------------------------ the mod's Add* for these pieces

@@ -118,7 +118,8 @@ namespace ForgeUI
         public int Equipped { get; set; }
 
         public override string ToString()
-            => "[" + Title + (Subtitle.Length > 0 ? " / " + Subtitle : "") + (Equipped > 0 ? " in " + Equipped : "") + "]";
+            => "[" + (Icon != null ? "icon " + Icon.name + " " : "") + Title + (Subtitle.Length > 0 ? " / " + Subtitle : "")
+               + (Equipped > 0 ? " in " + Equipped : "") + "]";
     }
 
     public readonly struct PickerStat

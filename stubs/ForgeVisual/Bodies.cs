@@ -9,17 +9,11 @@ namespace ForgeVisual
     public enum BodyBone
     {
         None = 0,
-        Pelvis, Spine1, Chest, UpperChest, Neck, Head,
+        Pelvis, Spine1, Chest, Neck,
         ClavicleLeft, UpperArm_L, Fore_L, Hand_L,
         ClavicleRight, UpperArm_R, Fore_R, Hand_R,
         Thigh_L, Shin_L, Foot_L, Toe_L,
         Thigh_R, Shin_R, Foot_R, Toe_R,
-
-        Hips = Pelvis, Spine = Spine1,
-        LeftShoulder = ClavicleLeft, LeftUpperArm = UpperArm_L, LeftLowerArm = Fore_L, LeftHand = Hand_L,
-        RightShoulder = ClavicleRight, RightUpperArm = UpperArm_R, RightLowerArm = Fore_R, RightHand = Hand_R,
-        LeftUpperLeg = Thigh_L, LeftLowerLeg = Shin_L, LeftFoot = Foot_L, LeftToes = Toe_L,
-        RightUpperLeg = Thigh_R, RightLowerLeg = Shin_R, RightFoot = Foot_R, RightToes = Toe_R,
     }
 
     /// <summary>What an armour piece on a bone is grown by: nothing, or the distance to the shoulders or the hips.</summary>

@@ -406,8 +406,13 @@ namespace Player
             return false;
         }
 
-        /// <summary>Puts an item of that block into its slot with that many ammo points (what it held is dropped).</summary>
-        public static void AddDebugItem(uint itemID, float ammo) => StandIn.World.GiveItem(itemID, ammo);
+        /// <summary>Puts an item of that block into its slot with that many ammo points (what it held is dropped), in hand.</summary>
+        public static void AddDebugItem(uint itemID, float ammo)
+        {
+            StandIn.World.GiveItem(itemID, ammo);
+            var block = GameData.ItemDataBlock.GetBlock(itemID);
+            if (block != null) StandIn.World.Local?.Inventory?.DoWield(block.inventorySlot);
+        }
 
         /// <summary>Empties a local slot (dropping the item on the floor if asked).</summary>
         public static void ClearLocalSlot(InventorySlot slot, bool drop, bool safeMode) => StandIn.World.ClearSlot(slot, drop);

@@ -246,8 +246,10 @@ public class GlowstickInstance : LevelGeneration.ItemInLevel
 /// <summary>The sphere a fog repeller clears: its range and how long it lasts.</summary>
 public class FogRepeller_Sphere : MonoBehaviour
 {
-    public float Range = 5f;
-    public float LifeDuration = 60f;
+    float _range = 5f, _life = 60f;
+    /// <summary>Metres of fog it clears; a change is what the players see.</summary>
+    public float Range { get => _range; set { _range = value; System.Console.WriteLine($"[world] fog repeller clears fog within {value:0.#} m"); } }
+    public float LifeDuration { get => _life; set { _life = value; System.Console.WriteLine($"[world] fog repeller lasts {value:0.#} s"); } }
 }
 
 public class FogRepellerInstance : LevelGeneration.ItemInLevel

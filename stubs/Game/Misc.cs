@@ -46,10 +46,11 @@ public static class InputMapper
     public static Func<InputAction, eFocusState, bool> GetButtonUp = (a, f) => Readable(a, f) && GetButtonUpRaw(a);
     public static Func<InputAction, eFocusState, float> GetAxis = (a, f) =>
     {
-        if (FocusStateManager.CurrentState != f || Blocked.Contains(a)) return 0f;
+        if (FocusStateManager.CurrentState != f) return 0f;
+        // A steer replaces the walk axes even where a lease blocks the player's own stick.
         if (Steer is { } s && a == InputAction.MoveHorizontal) return s.x;
         if (Steer is { } t && a == InputAction.MoveVertical) return t.y;
-        return GetAxisRaw(a);
+        return Blocked.Contains(a) ? 0f : GetAxisRaw(a);
     };
 
     /// <summary>The key bound to an action; for the move axes the key of the positive (or negative) direction.</summary>

@@ -12,7 +12,7 @@ namespace StandIn
     /// </summary>
     public static class Rundown
     {
-        public const uint GlowStick = 114, AmmoPack = 102, MediPack = 101, ToolRefill = 127, FogRepeller = 117;
+        public const uint GlowStick = 114, AmmoPack = 102, MediPack = 101, ToolRefill = 127, FogRepeller = 117, PowerCell = 131;
         public const uint SentryBase = 97, RifleBase = 20, HeavyRifleBase = 30, ShotgunBase = 31, MachineGunBase = 32;
         public const uint SentryGear = 1, RifleGear = 2, HeavyRifleGear = 3, ShotgunGear = 4, MachineGunGear = 5;
 
@@ -30,6 +30,8 @@ namespace StandIn
                 ConsumableAmmoMax = 100, ConsumableAmmoMin = 20, InstanceKind = "ResourcePack", ModelSize = 0.4f });
             Add(new ItemDataBlock { persistentID = FogRepeller, name = "CONSUMABLE_FogRepeller", publicName = "Fog Repeller", inventorySlot = InventorySlot.Consumable,
                 ConsumableAmmoMax = 1, ConsumableAmmoMin = 1, InstanceKind = "FogRepeller", FogRepellerRange = 8f, FogRepellerLife = 120f, ModelSize = 0.3f });
+            Add(new ItemDataBlock { persistentID = PowerCell, name = "Carry_Item_PowerCell", publicName = "Power Cell", inventorySlot = InventorySlot.InLevelCarry,
+                ConsumableAmmoMax = 1, ConsumableAmmoMin = 1, InstanceKind = "Carry", ModelSize = 0.8f });
             Add(new ItemDataBlock { persistentID = SentryBase, name = "GEAR_SentryGun", publicName = "Sentry Gun", inventorySlot = InventorySlot.GearClass, Modes = held, ModelSize = 0.8f });
             Add(new ItemDataBlock { persistentID = RifleBase, name = "GEAR_Rifle", publicName = "Rifle", inventorySlot = InventorySlot.GearStandard, Modes = held, ModelSize = 0.7f });
             Add(new ItemDataBlock { persistentID = HeavyRifleBase, name = "GEAR_HeavyRifle", publicName = "Heavy Rifle", inventorySlot = InventorySlot.GearSpecial, Modes = held, ModelSize = 0.9f });

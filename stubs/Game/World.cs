@@ -534,8 +534,8 @@ namespace StandIn
             Console.WriteLine($"[world] {item.PublicName} {(thrown ? "thrown" : "spawned")} at {Fmt(position)} ({mode})");
             var spawn = new pItemSpawnData { itemData = data, mode = mode, Position = position, Rotation = rotation, nodeId = item.CourseNode?.NodeID ?? -1, isThrown = thrown };
             spawn.owner.SetPlayer(player?.Owner);
-            ItemSpawned?.Invoke(spawn, replicator);
             callback?.Invoke(item, player);
+            ItemSpawned?.Invoke(spawn, replicator); // after the builder's callback, as its postfix
             return replicator;
         }
 
@@ -654,6 +654,8 @@ namespace StandIn
             var agent = Local;
             var bag = PlayerBackpackManager.LocalBackpack;
             if (agent == null || bag == null || gear == null) return null!;
+            // A gear put in the slot the player holds is held in its place.
+            var held = agent.Inventory.WieldedSlot == slot && agent.Inventory.WieldedItem != null;
             if (bag.TryGetBackpackItem(slot, out _)) ClearSlot(slot, false);
             var go = new GameObject(gear.PublicGearName);
             go.transform.SetParent(agent.FPSCamera.transform, false);
@@ -687,6 +689,7 @@ namespace StandIn
             var entry = new BackpackItem { ItemID = gear.GetCompID(eGearComponent.BaseItem), Instance = item, GearIDRange = gear };
             bag.Slots[slot] = entry;
             Console.WriteLine($"[hud] {gear.PublicGearName} in {slot}");
+            if (held) agent.Inventory.DoWield(slot);
             return entry;
         }
 
