@@ -61,7 +61,7 @@ public sealed class ApiHost : IDisposable
     public readonly Dictionary<string, bool> AtLoad = new();
     public readonly List<string> Deployed = new();
     private readonly StringWriter _log = new();
-    private readonly TextWriter _console = Console.Out;
+    private readonly TextWriter _out, _console = Console.Out;
 
     public ApiHost()
     {
@@ -80,7 +80,7 @@ public sealed class ApiHost : IDisposable
         File.WriteAllText(Path.Combine(folder, "BepInEx", "save", "EvtaNix.ForgeOrdnance.json"), """{ "Slots": ["t.probe"] }""");
         File.WriteAllText(Path.Combine(folder, "testpack.bundle"),
             """{ "models": { "turret": { "base": [], "yaw": [], "head": [], "muzzle": [], "barrel": [] } } }""");
-        Console.SetOut(TextWriter.Synchronized(_log));
+        Console.SetOut(_out = TextWriter.Synchronized(_log));
         Host = new GameHost(HostSettings.From(new[] { "--root", Path.Combine(folder, "BepInEx"), "--content", Path.Combine(folder, "content") }));
         Host.Start(() => Load(folder));
         foreach (string name in new[] { "payload", "category", "look", "level" })
@@ -119,8 +119,9 @@ public sealed class ApiHost : IDisposable
         return model;
     }
 
-    public int Mark => _log.GetStringBuilder().Length;
-    public string Since(int mark) { lock (_log) return _log.ToString()[mark..]; }
+    // The synchronized writer locks itself while it writes.
+    public int Mark { get { lock (_out) return _log.GetStringBuilder().Length; } }
+    public string Since(int mark) { lock (_out) return _log.ToString()[mark..]; }
 
     public void Dispose() => Console.SetOut(_console);
 }
@@ -305,8 +306,7 @@ public class ApiTests : IClassFixture<ApiHost>
         Assert.StartsWith("placed t.probe at 0,0,6", OrdnanceControl.PlaceAhead("t.probe", 6f, "drop", "Power=2"));
         _game.Host.Wait(2.5f);
         Assert.Contains("t.probe call", OrdnanceControl.Arrivals());
-        Assert.Equal(("no suits", "no idle suit", "not in a suit"),
-            (OrdnanceControl.Suits(), OrdnanceControl.BoardSuit(), OrdnanceControl.ExitSuit()));
-        Assert.NotNull(OrdnanceControl.Racks());
+        Assert.Equal(("no suits", "no idle suit", "not in a suit", "no racks"),
+            (OrdnanceControl.Suits(), OrdnanceControl.BoardSuit(), OrdnanceControl.ExitSuit(), OrdnanceControl.Racks()));
     }
 }

@@ -473,6 +473,10 @@ internal sealed partial class FrameVisual
 
     internal void LateTick(float now)
     {
+        // A state that changed after this frame's Tick (a host deciding its own pilot's request)
+        // is taken before it is shown, so the show never times the new state from the old start.
+        FrameRecord record = _unit.Record;
+        if (record.State != _shown || record.Pilot != _shownPilot) Transition(record, now);
         Present(now);
     }
 
