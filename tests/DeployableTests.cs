@@ -9,12 +9,6 @@ namespace ForgeOrdnance.Tests;
 
 public class DeployableTests
 {
-    private static string Deployable(string id, string payload) =>
-        $"{{\"Id\":\"dep.{id}\",\"Name\":\"{id}\",\"Category\":\"Defensive\",\"Code\":[\"Up\"],\"Uses\":1,\"Cooldown\":0," +
-        $"\"CallInDelay\":1,\"Payload\":{{\"Type\":\"arsenal.Deployable\",{payload}}}}}";
-
-    private static int Count(string text, string part) => text.Split(part).Length - 1;
-
     [Fact]
     public void ScannerTagsWhatIsAwakeFloodlightClearsFogAndDispensersLayMinesAndGlue()
     {
@@ -25,13 +19,13 @@ public class DeployableTests
             string.Join(",", Enumerable.Range(1, 3).Select(i => $"\"column/plate{i}\":[0,0.4,0],\"column/mount{i}\":[0,0.5,0]")) +
             "},\"mine\":{}}}");
         string content = "[" + string.Join(",",
-            Deployable("scan", "\"Kind\":\"Scanner\",\"Head\":\"Arsenal:stasis-emitter\",\"Range\":20"),
-            Deployable("light", "\"Kind\":\"Floodlight\",\"Head\":\"Arsenal:gas-canister\",\"FogRadius\":12,\"Lifetime\":15"),
-            Deployable("mines", "\"Kind\":\"Dispenser\",\"Head\":\"Kit:dispenser\",\"Munition\":\"Kit:mine\",\"Count\":3,\"Rounds\":2," +
+            HostRun.CallIn("dep", "Defensive", "arsenal.Deployable", "scan", "\"Kind\":\"Scanner\",\"Head\":\"Arsenal:stasis-emitter\",\"Range\":20"),
+            HostRun.CallIn("dep", "Defensive", "arsenal.Deployable", "light", "\"Kind\":\"Floodlight\",\"Head\":\"Arsenal:gas-canister\",\"FogRadius\":12,\"Lifetime\":15"),
+            HostRun.CallIn("dep", "Defensive", "arsenal.Deployable", "mines", "\"Kind\":\"Dispenser\",\"Head\":\"Kit:dispenser\",\"Munition\":\"Kit:mine\",\"Count\":3,\"Rounds\":2," +
                 "\"Damage\":30,\"TriggerRadius\":10,\"MinRange\":3,\"MaxRange\":6"),
-            Deployable("glue", "\"Kind\":\"Dispenser\",\"Head\":\"Kit:dispenser\",\"Count\":1,\"Rounds\":1,\"Spray\":12," +
+            HostRun.CallIn("dep", "Defensive", "arsenal.Deployable", "glue", "\"Kind\":\"Dispenser\",\"Head\":\"Kit:dispenser\",\"Count\":1,\"Rounds\":1,\"Spray\":12," +
                 "\"SpraySpeed\":2,\"TriggerRadius\":3,\"MinRange\":0,\"MaxRange\":1"),
-            Deployable("flat", "\"Kind\":\"Dispenser\",\"Head\":\"Kit:mine\",\"Damage\":5")) + "]";
+            HostRun.CallIn("dep", "Defensive", "arsenal.Deployable", "flat", "\"Kind\":\"Dispenser\",\"Head\":\"Kit:mine\",\"Damage\":5")) + "]";
         // Walking wakes the enemy near by; one area of the level per device.
         string output = HostRun.Play("""
             level A1 6
@@ -71,8 +65,8 @@ public class DeployableTests
         Assert.Contains("[world] fog repeller clears fog within 12 m", output);
         Assert.Contains("[world] Fog Repeller despawned", output);
         // Six mines land around the dispenser and burst near the enemy; a glue pod sprays it fast.
-        Assert.Equal(6, Count(output, "[sound] mine.land"));
-        Assert.Equal(6, Count(output, "Mined takes"));
+        Assert.Equal(6, HostRun.Count(output, "[sound] mine.land"));
+        Assert.Equal(6, HostRun.Count(output, "Mined takes"));
         Assert.Contains("[fx] foam.spray", output);
         Assert.Contains("[world] Glued is glued", output);
         Assert.DoesNotContain("device failed", output);

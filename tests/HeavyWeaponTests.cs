@@ -9,12 +9,6 @@ namespace ForgeOrdnance.Tests;
 
 public class HeavyWeaponTests
 {
-    private static string Heavy(string id, string payload) =>
-        $"{{\"Id\":\"heavy.{id}\",\"Name\":\"{id}\",\"Category\":\"Weapon\",\"Code\":[\"Up\"],\"Uses\":1,\"Cooldown\":0," +
-        $"\"CallInDelay\":1,\"Payload\":{{\"Type\":\"arsenal.HeavyWeapon\",{payload}}}}}";
-
-    private static int Count(string text, string part) => text.Split(part).Length - 1;
-
     // The player's own special weapon is the shotgun (gear 4); racks stand 2 m ahead, claimed from 1.5 m looking down.
     private const string Claim = "aim 0 40\nwait 1\ntap E\nwait 2\n";
 
@@ -22,11 +16,11 @@ public class HeavyWeaponTests
     public void ARackLendsItsWeaponWhichSwapsDropsReturnsEmptyAndRestocks()
     {
         string content = "[" + string.Join(",",
-            Heavy("mg", "\"Model\":\"Arsenal:rocket\",\"Gear\":5,\"Count\":2,\"AmmoRatio\":0.5"),
-            Heavy("amr", "\"Model\":\"Arsenal:shell\",\"Gear\":\"Heavy Rifle\",\"AmmoRatio\":0,\"Magazine\":3,\"Damage\":50"),
-            Heavy("rifle", "\"Model\":\"Arsenal:rocket\",\"Gear\":2"),
-            Heavy("nogear", "\"Model\":\"Arsenal:rocket\",\"Gear\":\"Laser\""),
-            Heavy("nomodel", "\"Model\":\"Nope:gun\",\"Gear\":3")) + "]";
+            HostRun.CallIn("heavy", "Weapon", "arsenal.HeavyWeapon", "mg", "\"Model\":\"Arsenal:rocket\",\"Gear\":5,\"Count\":2,\"AmmoRatio\":0.5"),
+            HostRun.CallIn("heavy", "Weapon", "arsenal.HeavyWeapon", "amr", "\"Model\":\"Arsenal:shell\",\"Gear\":\"Heavy Rifle\",\"AmmoRatio\":0,\"Magazine\":3,\"Damage\":50"),
+            HostRun.CallIn("heavy", "Weapon", "arsenal.HeavyWeapon", "rifle", "\"Model\":\"Arsenal:rocket\",\"Gear\":2"),
+            HostRun.CallIn("heavy", "Weapon", "arsenal.HeavyWeapon", "nogear", "\"Model\":\"Arsenal:rocket\",\"Gear\":\"Laser\""),
+            HostRun.CallIn("heavy", "Weapon", "arsenal.HeavyWeapon", "nomodel", "\"Model\":\"Nope:gun\",\"Gear\":3")) + "]";
         string output = HostRun.Play("level A1 3\ngear GearSpecial 4\ncontrol PlaceAhead heavy.mg 2 direct\nwait 3\n" +
             "control Racks\nmove -0.45 0 0.5\n" + Claim + "tap LeftShift\nwait 2\ntap LeftShift\nwait 2\ntap G\nwait 1\n" +
             "move 0 0 20\naim 0 0\ncontrol PlaceAhead heavy.amr 2 direct Supply=2;Restock=2\nwait 3\nmove 0 0 20.5\n" + Claim +
@@ -52,12 +46,12 @@ public class HeavyWeaponTests
         Assert.True(swapped > 0 && output.IndexOf("[hud] GearSpecial ammo 33 (50/100)", swapped) > 0);
         Assert.Contains("[hud] GearSpecial ammo 20 (100/100)", output);
         // The tuned rifle hits for 50, runs dry after its 3 rounds and goes back by itself.
-        Assert.Equal(2, Count(output, "Striker takes 50 bullet damage"));
+        Assert.Equal(2, HostRun.Count(output, "Striker takes 50 bullet damage"));
         Assert.Contains("[sound] amr dry fire", output);
-        Assert.Equal(3, Count(output, "[sound] weapon.return"));
-        Assert.Equal(3, Count(output, "[world] EvtaNix.ForgeOrdnance.Arsenal gives the special slot back"));
+        Assert.Equal(3, HostRun.Count(output, "[sound] weapon.return"));
+        Assert.Equal(3, HostRun.Count(output, "[world] EvtaNix.ForgeOrdnance.Arsenal gives the special slot back"));
         // The supply point restocks its bay once (Supply 2), then is spent; the machine gun's other bay still stands.
-        Assert.Equal(2, Count(output, "[hud] prompt Claim: rack.pickUp amr - [E]"));
+        Assert.Equal(2, HostRun.Count(output, "[hud] prompt Claim: rack.pickUp amr - [E]"));
         string last = output[output.LastIndexOf("> control Racks")..];
         Assert.Contains("rack heavy.mg throw", last);
         Assert.Contains("bay 1", last);
@@ -68,8 +62,8 @@ public class HeavyWeaponTests
     public void TheLauncherShotIsJudgedByTheHostAndTheHomingRifleFindsItsTarget()
     {
         string content = "[" + string.Join(",",
-            Heavy("gl", "\"Model\":\"Arsenal:grenade-40\",\"Gear\":4,\"Grenade\":{\"Damage\":100,\"Radius\":5}"),
-            Heavy("homing", "\"Model\":\"Arsenal:bomblet\",\"Gear\":3,\"Homing\":{\"Angle\":20,\"Range\":40}")) + "]";
+            HostRun.CallIn("heavy", "Weapon", "arsenal.HeavyWeapon", "gl", "\"Model\":\"Arsenal:grenade-40\",\"Gear\":4,\"Grenade\":{\"Damage\":100,\"Radius\":5}"),
+            HostRun.CallIn("heavy", "Weapon", "arsenal.HeavyWeapon", "homing", "\"Model\":\"Arsenal:bomblet\",\"Gear\":3,\"Homing\":{\"Angle\":20,\"Range\":40}")) + "]";
         string output = HostRun.Play("level A1 3\ngear GearSpecial 4\ncontrol PlaceAhead heavy.gl 2 direct\nwait 3\n" +
             "move 0 0 0.5\n" + Claim + "enemy Target 0 0 12 90\naim 0 2\ntap Mouse0\nwait 2\ntap G\nwait 1\n" +
             "control PlaceAhead heavy.homing 2 direct\nwait 3\n" + Claim + "enemy Aside 3 0 14 100\naim 0 2\ntap Mouse0\nwait 1\n",

@@ -41,6 +41,13 @@ internal static class HostRun
         return folder;
     }
 
+    /// <summary>One call-in definition of a payload type, entered by the single code Up.</summary>
+    internal static string CallIn(string prefix, string category, string type, string id, string payload) =>
+        $"{{\"Id\":\"{prefix}.{id}\",\"Name\":\"{id}\",\"Category\":\"{category}\",\"Code\":[\"Up\"],\"Uses\":1," +
+        $"\"Cooldown\":0,\"CallInDelay\":1,\"Payload\":{{\"Type\":\"{type}\",{payload}}}}}";
+
+    internal static int Count(string text, string part) => text.Split(part).Length - 1;
+
     /// <summary>The example call-in that the README's start uses.</summary>
     internal static (string, string) Example =>
         ("example.forge", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Example", "example.forge")));

@@ -9,22 +9,16 @@ namespace ForgeOrdnance.Tests;
 
 public class StrikeTests
 {
-    private static string Strike(string id, string payload) =>
-        $"{{\"Id\":\"s.{id}\",\"Name\":\"{id}\",\"Category\":\"Offensive\",\"Code\":[\"Up\"],\"Uses\":1,\"Cooldown\":0," +
-        $"\"CallInDelay\":1,\"Payload\":{{\"Type\":\"arsenal.Strike\",{payload}}}}}";
-
-    private static int Count(string text, string part) => text.Split(part).Length - 1;
-
     [Fact]
     public void EachStrikeKindMarksItsDangerAndHurtsWhoIsInside()
     {
         string content = "[" + string.Join(",",
-            Strike("beam", "\"Kind\":\"Beam\",\"Duration\":3,\"Tick\":0.5,\"TickDamage\":10"),
-            Strike("hunter", "\"Kind\":\"Hunter\""),
-            Strike("area", "\"Kind\":\"Area\",\"Shells\":3,\"Spread\":0,\"Duration\":1,\"Damage\":100"),
-            Strike("fire", "\"Kind\":\"Incendiary\",\"Damage\":250,\"Duration\":1"),
-            Strike("stasis", "\"Kind\":\"Stasis\",\"Duration\":1,\"ZoneRadius\":3"),
-            Strike("strafe", "\"Kind\":\"Strafe\",\"Length\":5")) + "]";
+            HostRun.CallIn("s", "Offensive", "arsenal.Strike", "beam", "\"Kind\":\"Beam\",\"Duration\":3,\"Tick\":0.5,\"TickDamage\":10"),
+            HostRun.CallIn("s", "Offensive", "arsenal.Strike", "hunter", "\"Kind\":\"Hunter\""),
+            HostRun.CallIn("s", "Offensive", "arsenal.Strike", "area", "\"Kind\":\"Area\",\"Shells\":3,\"Spread\":0,\"Duration\":1,\"Damage\":100"),
+            HostRun.CallIn("s", "Offensive", "arsenal.Strike", "fire", "\"Kind\":\"Incendiary\",\"Damage\":250,\"Duration\":1"),
+            HostRun.CallIn("s", "Offensive", "arsenal.Strike", "stasis", "\"Kind\":\"Stasis\",\"Duration\":1,\"ZoneRadius\":3"),
+            HostRun.CallIn("s", "Offensive", "arsenal.Strike", "strafe", "\"Kind\":\"Strafe\",\"Length\":5")) + "]";
         // One area of the level per strike, so each hurts only its own enemy.
         string output = HostRun.Play("""
             level A1 6
@@ -51,14 +45,14 @@ public class StrikeTests
 
         Assert.DoesNotContain("[error]", output);
         // The beam cuts for its Duration: 3 s of 0.5 s ticks, then ends.
-        Assert.Equal(6, Count(output, "beamed takes 10 bullet damage"));
+        Assert.Equal(6, HostRun.Count(output, "beamed takes 10 bullet damage"));
         Assert.Contains("[fx] beam off at (0, 0, 10)", output);
         // The hunter marks the largest enemy and hits it with its Damage.
         Assert.Contains("[fx] Focus marker at (0, 0.06, 18)", output);
         Assert.Contains("hunted takes 1050 explosion damage", output);
         // A barrage's danger disc shows before its shells land on whoever is inside it, not beside it.
         Assert.True(output.IndexOf("[fx] Marking marker at (0, 0, 30) radius 4.5") < output.IndexOf("shelled takes"));
-        Assert.Equal(3, Count(output, "shelled takes 100 explosion damage"));
+        Assert.Equal(3, HostRun.Count(output, "shelled takes 100 explosion damage"));
         Assert.DoesNotContain("spared takes", output);
         // An incendiary shell bursts with its Damage, then burns.
         Assert.Contains("[fx] Marking marker at (0, 0, 50) radius 6", output);
