@@ -434,7 +434,7 @@ namespace ForgeOrdnance
                 {
                     // Timeouts and a missing host mark the loadout changed, so it is submitted
                     // again later. An explicit refusal is not retried.
-                    if (answer.Status == NetAnswerStatus.Refused)
+                    if (answer.Status == NetAnswerStatus.Answered)
                         Refuse(ReasonOf(answer));
                     else if (answer.Status != NetAnswerStatus.Accepted)
                         _submission.Changed();
@@ -623,7 +623,7 @@ namespace ForgeOrdnance
             uint throwId = message.ThrowId;
             OrdnanceNetwork.Landing.AskHost(NetBody.Of(ref message), answer =>
             {
-                if (answer.Status == NetAnswerStatus.Refused)
+                if (answer.Status == NetAnswerStatus.Answered)
                     Refuse(ReasonOf(answer), throwId);
                 else if (answer.Status is NetAnswerStatus.NoHost or NetAnswerStatus.TimedOut)
                     Refuse(Rejection.NoAnswer, throwId);

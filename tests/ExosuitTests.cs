@@ -123,6 +123,11 @@ public class ExosuitTests
     }
 
     [Fact]
+    public void TheSuitGunsReloadAtThePlainPaceShowsItsProgress() =>
+        Assert.Contains("refilling", After(HostRun.Play("level A1 3\ngear GearSpecial 4 100\ntap Q\ncontrol PlaceAhead x.walker 4 direct\n"
+            + Board + "hold Mouse0 0.3\ntap R\n", Suits), "tap R"));
+
+    [Fact]
     public void SiegePlantsTheSuitAndCarryHeavySwapsTheHeavyItem()
     {
         string output = HostRun.Play("level A1 3\nenemy Far 8 0 30 30\ngive 131\ngear GearSpecial 4 100\ntap Q\naim 90 0\n"

@@ -66,7 +66,7 @@ public class HeavyWeaponTests
             HostRun.CallIn("heavy", "Weapon", "arsenal.HeavyWeapon", "homing", "\"Model\":\"Arsenal:bomblet\",\"Gear\":3,\"Homing\":{\"Angle\":20,\"Range\":40}")) + "]";
         string output = HostRun.Play("level A1 3\ngear GearSpecial 4\ncontrol PlaceAhead heavy.gl 2 direct\nwait 3\n" +
             "move 0 0 0.5\n" + Claim + "enemy Target 0 0 12 90\naim 0 2\ntap Mouse0\nwait 2\ntap G\nwait 1\n" +
-            "control PlaceAhead heavy.homing 2 direct\nwait 3\n" + Claim + "enemy Aside 3 0 14 100\naim 0 2\ntap Mouse0\nwait 1\n",
+            "control PlaceAhead heavy.homing 2 direct\nwait 3\n" + Claim + "enemy Aside 3 0 14 100\naim 0 2\ntap Mouse0\nwait 0.1\nevent CheckpointReloaded\nwait 1\n",
             ("heavy.forge", content));
 
         Assert.DoesNotContain("[error]", output);
@@ -78,6 +78,8 @@ public class HeavyWeaponTests
         // Aimed straight ahead, the homing rifle's round finds the enemy 12 degrees aside.
         Assert.Contains("[world] Aside takes 9 bullet damage", output);
         Assert.Contains("[sound] weapon.homing_fire", output);
+        // A reload while its tracer is still in the air ends the tracer too.
+        Assert.Equal(HostRun.Count(output, "[fx] trail starts"), HostRun.Count(output, "[fx] trail ends"));
     }
 
     [Theory]

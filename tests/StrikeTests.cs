@@ -58,8 +58,10 @@ public class StrikeTests
         Assert.Contains("[fx] Marking marker at (0, 0, 50) radius 6", output);
         Assert.Contains("burned takes 250 explosion damage", output);
         Assert.Contains("burned takes 3 fire damage", output);
+        Assert.Contains("[fx] strike.fire field at (0, 0, 50) radius 6", output);
         Assert.Contains("[fx] Ring marker at (0, 0, 64) radius 3", output);
         Assert.Contains("frozen is slowed to 0.2x", output);
+        Assert.Contains("[fx] strike.stasis.field field at (0, 0, 64) radius 3", output);
         Assert.Contains("[fx] Marking strip at (0, 0, 77.5) 4 wide, 5 long", output);
         Assert.Contains("strafed takes 150 bullet damage", output);
     }

@@ -66,7 +66,8 @@ internal static class ArcTrails
     // A reset — or the arsenal being turned off — forgets every arc still in the air.
     internal static void Clear()
     {
-        // Forgets the arcs without ending their trails.
+        // The trails are ended, so none stays frozen in the scene or out of its pool.
+        foreach (var f in Arcs) f.Trail.End();
         Arcs.Clear();
     }
 }

@@ -365,6 +365,8 @@ internal static class StrikeVisuals
             Cloud = StrikeEffects.CreateCloud(r.Kind, centre, r.Radius, StrikeFx.WarnColour(r.Kind), now, now + r.Seconds),
         };
         Areas[call] = area;
+        // The area's own effect: the gas cloud, the fire or the stasis field over the ground.
+        ArsenalFxSlots.FieldOf(r.Kind, centre, r.Radius);
         var loop = r.Kind switch
         {
             StrikeKind.Gas => ArsenalAudio.Cue.GasLoop,

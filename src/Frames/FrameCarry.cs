@@ -38,7 +38,7 @@ internal sealed class FrameCarry
     {
         var inventory = pilot.Inventory;
         var item = Carried(pilot, inventory, stows);
-        var inHands = item != null && inventory!.WieldedSlot == InventorySlot.ConsumableHeavy;
+        var inHands = item != null && inventory!.WieldedSlot == InventorySlot.InLevelCarry;
         // A back not yet measured has nowhere to hang a stowed item.
         if (item != null && !inHands && float.IsNaN(backZ)) item = null;
         if (_item != null && (item == null || item.Pointer != _item.Pointer)) Release();
@@ -76,13 +76,13 @@ internal sealed class FrameCarry
     {
         if (inventory == null) return null;
         // A wielded item in that slot is the one carried.
-        if (inventory.WieldedSlot == InventorySlot.ConsumableHeavy) return inventory.WieldedItem;
+        if (inventory.WieldedSlot == InventorySlot.InLevelCarry) return inventory.WieldedItem;
         // A stowed one only counts when asked for.
         if (!stows) return null;
         var backpack = pilot.Owner;
         if (backpack == null || !PlayerBackpackManager.TryGetBackpack(backpack, out var bag)
             || bag == null
-            || !bag.TryGetBackpackItem(InventorySlot.ConsumableHeavy, out var slot)
+            || !bag.TryGetBackpackItem(InventorySlot.InLevelCarry, out var slot)
             || slot == null || !slot.IsLoaded) return null;
         var instance = slot.Instance;
         if (instance == null) return null;

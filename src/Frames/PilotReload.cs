@@ -17,9 +17,8 @@ internal static class PilotReload
 		try
 		{
 			var factor = MechGun.Reload(weapon);
-			// The reload is only reported when it differs from the plain one.
-			if (factor != 1f)
-				MechGun.ReloadAsked(weapon, duration, factor);
+			// Every reload is reported, so the shown progress times it from its own duration.
+			MechGun.ReloadAsked(weapon, duration, factor);
 			return factor;
 		}
 		catch (Exception e)

@@ -42,7 +42,7 @@ namespace BepInEx.Unity.IL2CPP
     {
         ConfigFile? _config;
         /// <summary>The plug-in's config file, &lt;ConfigPath&gt;/&lt;GUID&gt;.cfg.</summary>
-        public ConfigFile Config => _config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Guid() + ".cfg"), true);
+        public ConfigFile Config => _config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Guid() + ".cfg"));
 
         string Guid()
         {
@@ -57,8 +57,8 @@ namespace BepInEx.Unity.IL2CPP
 
 namespace BepInEx.Unity.IL2CPP.Utils
 {
-    /// <summary>src only imports this namespace.</summary>
-    public static class Il2CppUtils { }
+    // src only imports this namespace; an empty namespace is not kept in the assembly, so it holds a marker type.
+    internal static class NamespaceMarker { }
 }
 
 namespace BepInEx.Unity.IL2CPP.Hook

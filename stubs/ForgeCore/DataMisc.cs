@@ -85,8 +85,6 @@ namespace ForgeCore
         }
 
         public int Capacity { get; }
-        /// <summary>Objects made and not discarded (spare or out).</summary>
-        public int Made => _made;
         public int Spare => _spare.Count;
 
         public bool TryTake(out T item)

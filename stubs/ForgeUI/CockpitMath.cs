@@ -103,17 +103,13 @@ namespace ForgeUI
     /// </summary>
     public sealed class PowerOnTimeline
     {
-        private readonly int[] _groupOfPanel;
-
         public PowerOnTimeline(int[] groupOfPanel, PowerOnRhythm rhythm)
         {
-            _groupOfPanel = groupOfPanel;
             Rhythm = rhythm;
         }
 
         public PowerOnRhythm Rhythm { get; }
         public int Groups => Rhythm.Starts.Length;
-        public int GroupOf(int panel) => _groupOfPanel[panel];
 
         public float GroupStart(int group) => Rhythm.Starts[group];
 

@@ -40,7 +40,7 @@ namespace ForgeUI
     public sealed class UITexts
     {
         /// <summary>Counts language changes, so callers can rebuild what they cached.</summary>
-        public static int Version { get; internal set; }
+        public static int Version { get; }
 
         public const string FallbackLanguage = "English";
 

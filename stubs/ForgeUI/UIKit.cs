@@ -41,16 +41,6 @@ namespace ForgeUI
 
         public static event Action? LanguageChanged;
 
-        /// <summary>Host-facing: the player picks another language.</summary>
-        public static void SetLanguage(string language)
-        {
-            if (string.Equals(language, Language, StringComparison.Ordinal)) return;
-            Language = language;
-            UITexts.Version++;
-            HudOut.Line("language: " + language);
-            LanguageChanged?.Invoke();
-        }
-
         /// <summary>The language texts in a folder (one file per language).</summary>
         public static UITexts Texts(string folder) => UITexts.Load(folder);
 
@@ -77,14 +67,8 @@ namespace ForgeUI
         /// <summary>The weapon list leaves out this item id.</summary>
         public static void HideInWeaponList(uint itemId) => HiddenInWeaponList.Add(itemId);
 
-        /// <summary>Host-facing: whether the weapon list leaves out this item id.</summary>
-        public static bool IsHiddenInWeaponList(uint itemId) => HiddenInWeaponList.Contains(itemId);
-
         /// <summary>The name the game shows for gear carrying this marker, asked each time it is shown.</summary>
         public static void GearName(string marker, Func<string> name) => GearNames[marker] = name;
-
-        /// <summary>Host-facing: the gear name shown for a marker; null when none was given.</summary>
-        public static string? GearNameOf(string marker) => GearNames.TryGetValue(marker, out var name) ? name() : null;
 
         /// <summary>A line in the game's chat.</summary>
         public static void PostChatNotice(string text)
@@ -140,9 +124,6 @@ namespace ForgeUI
             _keys[name] = action;
             return action;
         }
-
-        /// <summary>Host-facing: the mod's key actions.</summary>
-        public IReadOnlyCollection<KeyAction> KeyActions => _keys.Values;
 
         /// <summary>Host-facing: a key action by its name; null when there is none.</summary>
         public KeyAction? KeyActionOf(string name) => _keys.TryGetValue(name, out var action) ? action : null;

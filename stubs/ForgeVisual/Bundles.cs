@@ -34,7 +34,9 @@ namespace ForgeVisual
 
         /// <summary>
         /// Reads a bundle file: <c>{"models": {"name": {"node/path": [x, y, z] or {"at": [x, y, z],
-        /// "renderer": "mesh"|"skinned", "animation": {"clip": seconds}}, ...}}, "textures": ["name", ...]}</c>.
+        /// "renderer": "mesh"|"skinned", "material": "name", "skin": {"bone/path": [[x, y, z], ...], ...},
+        /// "animation": {"clip": seconds}}, ...}}, "textures": ["name", ...]}</c>. A skin lists the renderer's bones
+        /// (paths from the model's root), each with the vertices (in the renderer's space) it alone carries.
         /// </summary>
         internal static BundleHandle Read(string owner, string pack, string file)
         {
@@ -114,6 +116,8 @@ namespace ForgeVisual
         internal string Path = "";
         internal Vector3 At;
         internal string? Renderer;
+        internal string? Material;
+        internal readonly List<(string Bone, Vector3[] Vertices)> Skin = new();
         internal readonly Dictionary<string, float> Clips = new(StringComparer.Ordinal);
 
         internal static ModelNode Read(string path, JsonElement value)
@@ -124,6 +128,15 @@ namespace ForgeVisual
             {
                 value.TryGetProperty("at", out at);
                 if (value.TryGetProperty("renderer", out var renderer)) node.Renderer = renderer.GetString();
+                if (value.TryGetProperty("material", out var material)) node.Material = material.GetString();
+                if (value.TryGetProperty("skin", out var skin))
+                    foreach (var bone in skin.EnumerateObject())
+                    {
+                        var vertices = new List<Vector3>();
+                        foreach (var v in bone.Value.EnumerateArray())
+                            vertices.Add(new Vector3(v[0].GetSingle(), v[1].GetSingle(), v[2].GetSingle()));
+                        node.Skin.Add((bone.Name, vertices.ToArray()));
+                    }
                 if (value.TryGetProperty("animation", out var animation))
                     foreach (var clip in animation.EnumerateObject()) node.Clips[clip.Name] = clip.Value.GetSingle();
             }

@@ -99,6 +99,7 @@ namespace ForgeVisual
         private GameObject Build()
         {
             var root = new GameObject(Item);
+            var skinned = new List<(SkinnedMeshRenderer, ModelNode)>();
             foreach (var node in _nodes)
             {
                 var at = root.transform;
@@ -120,13 +121,37 @@ namespace ForgeVisual
                     go.AddComponent<MeshRenderer>();
                 }
                 else if (node.Renderer == "skinned")
-                    go.AddComponent<SkinnedMeshRenderer>();
+                    skinned.Add((go.AddComponent<SkinnedMeshRenderer>(), node));
+                if (node.Material != null && go.GetComponent<Renderer>() is { } drawn)
+                    drawn.sharedMaterial = new Material(Shader.Find(node.Material));
                 if (node.Clips.Count > 0)
                 {
                     var animation = go.AddComponent<Animation>();
                     foreach (var (name, length) in node.Clips)
                         animation.AddClip(new AnimationClip { name = name, length = length, legacy = true }, name);
                 }
+            }
+            // Skins are bound once the whole tree stands: each bone's bind pose is its rest pose seen from the renderer.
+            foreach (var (renderer, node) in skinned)
+            {
+                if (node.Skin.Count == 0) continue;
+                var bones = new Transform[node.Skin.Count];
+                var binds = new Matrix4x4[bones.Length];
+                var vertices = new List<Vector3>();
+                var weights = new List<BoneWeight>();
+                for (var b = 0; b < bones.Length; b++)
+                {
+                    bones[b] = root.transform.Find(node.Skin[b].Bone);
+                    if (bones[b] == null) throw new InvalidDataException($"model {Name}: the skin bone {node.Skin[b].Bone} is not a node.");
+                    binds[b] = bones[b].worldToLocalMatrix * renderer.transform.localToWorldMatrix;
+                    foreach (var v in node.Skin[b].Vertices)
+                    {
+                        vertices.Add(v);
+                        weights.Add(new BoneWeight { boneIndex0 = b, weight0 = 1f });
+                    }
+                }
+                renderer.bones = bones;
+                renderer.sharedMesh = new Mesh { name = node.Path, vertices = vertices.ToArray(), boneWeights = weights.ToArray(), bindposes = binds };
             }
             return root;
         }

@@ -142,9 +142,6 @@ namespace ForgeVisual
         private static readonly System.Random Rng = new(7);
         private static int _lastId;
 
-        /// <summary>The attached sprites alive now (the host may read them).</summary>
-        public static int AttachedCount => Live.Count;
-
         public static void Emit(ref SpriteSpawn spawn)
         {
             if (spawn.Sheet == null || !(spawn.Life > 0f)) return;

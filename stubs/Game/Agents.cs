@@ -49,7 +49,6 @@ namespace Enemies
         /// <summary>Slowing effects scale the enemy's move speed by this.</summary>
         public float MoveSpeedMultiplier = 1f;
         public override bool Alive => Damage != null && Damage.Health > 0f;
-        public string EnemyName => name;
     }
 
     /// <summary>An enemy's health and the ways it is hurt.</summary>
@@ -117,13 +116,6 @@ public class Dam_PlayerDamageBase : MonoBehaviour
             Owner.Locomotion.m_currentStateEnum = Player.PlayerLocomotion.PLOC_State.Downed;
             Console.WriteLine($"[world] {Owner.Owner?.NickName} is down");
         }
-    }
-
-    public void ModifyInfection(pInfection data)
-    {
-        if (!StandIn.World.Infection.Ask((this, data), true)) return;
-        Infection = Math.Clamp(Infection + data.amount, 0f, 1f);
-        Console.WriteLine($"[hud] infection {Infection * 100f:0}%");
     }
 }
 
@@ -243,8 +235,6 @@ namespace Player
     public struct pItemData_Custom
     {
         public float ammo;
-        public byte byteId;
-        public byte byteState;
     }
 
     /// <summary>One player in the level.</summary>
@@ -312,12 +302,6 @@ namespace Player
     public static class PlayerManager
     {
         public static Il2CppSystem.Collections.Generic.List<PlayerAgent> PlayerAgentsInLevel { get; } = new();
-        public static bool TryGetLocalPlayerAgent(out PlayerAgent agent)
-        {
-            foreach (var a in PlayerAgentsInLevel) if (a.IsLocallyOwned) { agent = a; return true; }
-            agent = null!;
-            return false;
-        }
     }
 
     /// <summary>One slot's content in a backpack.</summary>
@@ -338,7 +322,6 @@ namespace Player
         public float CostOfBullet = 1f;
         public int BulletsInPack => CostOfBullet > 0f ? (int)Math.Floor(AmmoInPack / CostOfBullet + 1e-4f) : 0;
         public int BulletsMaxCap => CostOfBullet > 0f ? (int)Math.Floor(AmmoMaxCap / CostOfBullet + 1e-4f) : 0;
-        public float RelInPack => AmmoMaxCap > 0f ? AmmoInPack / AmmoMaxCap : 0f;
     }
 
     public class PlayerAmmoStorage : Il2CppObjectBase
@@ -389,7 +372,6 @@ namespace Player
             item = null!;
             return false;
         }
-        public bool HasBackpackItem(InventorySlot slot) => Slots.ContainsKey(slot);
     }
 
     public static class PlayerBackpackManager
@@ -425,7 +407,6 @@ namespace Player
         }
 
         internal static PlayerBackpack Create(SNetwork.SNet_Player owner) => Backpacks[owner.Lookup] = new PlayerBackpack { Owner = owner };
-        internal static void Remove(SNetwork.SNet_Player owner) => Backpacks.Remove(owner.Lookup);
         internal static void Reset() => Backpacks.Clear();
     }
 }

@@ -35,9 +35,6 @@ namespace GameData
         /// <summary>Adds a block at a place in the table order (-1: at the end); the order is not kept here.</summary>
         public static void AddBlock(T block, int index) => AddBlock(block);
 
-        /// <summary>Host: empties the table.</summary>
-        public static void ClearBlocks() { ById.Clear(); ByName.Clear(); }
-
         /// <summary>A new block (its own native object) with every field of this one; not put in the table.</summary>
         public T Copy()
         {

@@ -33,7 +33,6 @@ namespace Gear
 
         public string PublicGearName { get; set; } = "";
         public uint GetCompID(eGearComponent comp) => _comps.TryGetValue(comp, out var v) ? v : 0u;
-        public void SetCompID(eGearComponent comp, uint id) => _comps[comp] = id;
 
         public string ToJSON()
         {

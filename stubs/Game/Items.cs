@@ -33,7 +33,6 @@ public class Item : MonoBehaviour, ISyncedItem
         get => _publicName ?? (ItemDataBlock != null && ItemDataBlock.publicName.Length > 0 ? ItemDataBlock.publicName : name);
         set => _publicName = value;
     }
-    public Player.pItemData Get_pItemData() => pItemData;
 }
 
 /// <summary>The replicator of one item in the level (its key names it on every peer).</summary>

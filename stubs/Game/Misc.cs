@@ -43,7 +43,6 @@ public static class InputMapper
 
     public static Func<InputAction, eFocusState, bool> GetButtonDown = (a, f) => Readable(a, f) && GetButtonDownRaw(a);
     public static Func<InputAction, eFocusState, bool> GetButton = (a, f) => Readable(a, f) && GetButtonRaw(a);
-    public static Func<InputAction, eFocusState, bool> GetButtonUp = (a, f) => Readable(a, f) && GetButtonUpRaw(a);
     public static Func<InputAction, eFocusState, float> GetAxis = (a, f) =>
     {
         if (FocusStateManager.CurrentState != f) return 0f;
@@ -67,7 +66,6 @@ public static class InputMapper
 
     public static bool GetButtonDownRaw(InputAction a) => Key(a, Input.GetKeyDown);
     public static bool GetButtonRaw(InputAction a) => Key(a, Input.GetKey);
-    public static bool GetButtonUpRaw(InputAction a) => Key(a, Input.GetKeyUp);
     public static float GetAxisRaw(InputAction a) => a switch
     {
         InputAction.MoveHorizontal or InputAction.MoveVertical or InputAction.SwitchWeapon =>
@@ -89,9 +87,7 @@ public static class LayerManager
     public static int LAYER_INTERACTION = 14;
     public static int MASK_WORLD = (1 << 0) | (1 << 13);
     public static int MASK_ENEMY_DAMAGABLE = 1 << 12;
-    public static int MASK_PLAYER = (1 << 8) | (1 << 10);
     public static int MASK_ENEMY_PROJECTILE_COLLIDERS = (1 << 0) | (1 << 13) | (1 << 10);
-    public static int MASK_BULLETWEAPON_RAY = (1 << 0) | (1 << 13) | (1 << 12);
 
     /// <summary>World side: the player's mover never collides with the synced body.</summary>
     internal static void Setup() => Physics.IgnoreLayerCollision(LAYER_PLAYER_MOVER, LAYER_PLAYER_SYNCED, true);
@@ -145,7 +141,6 @@ public class ProjectileManager : MonoBehaviour
 /// <summary>An interaction that needs the key held for a while (picking up, placing).</summary>
 public class Interact_Timed : MonoBehaviour
 {
-    public float InteractDuration = 0.6f;
     public string InteractionMessage = "";
 }
 

@@ -17,7 +17,6 @@ namespace SNetwork
         public int PlayerSlotIndex() => SlotIndex;
         /// <summary>The player's body in the level, if it has one.</summary>
         public Agents.Agent PlayerAgent { get; internal set; }
-        public bool HasPlayerAgent => PlayerAgent != null;
         public override string ToString() => NickName + " (" + Lookup + ")";
     }
 
@@ -51,14 +50,6 @@ namespace SNetwork
             if (local) LocalPlayer = player;
             if (Master == null) Master = player;
             return player;
-        }
-
-        internal static void Leave(SNet_Player player)
-        {
-            LobbyPlayers.Remove(player);
-            SessionHub.PlayersInSession.Remove(player);
-            if (Master == player) Master = LobbyPlayers.Count > 0 ? LobbyPlayers[0] : null!;
-            if (LocalPlayer == player) LocalPlayer = null!;
         }
 
         internal static void SetMaster(SNet_Player player) => Master = player;

@@ -199,11 +199,6 @@ namespace StandIn
             return zone;
         }
 
-        /// <summary>Host: the ride down into the level starts or ends.</summary>
-        public static void SetElevatorRide(bool riding) => ElevatorRide.ElevatorRideInProgress = riding;
-        /// <summary>Host: the game state changes (lobby, in level, ...).</summary>
-        public static void SetGameState(eGameStateName state) => GameStateManager.CurrentStateName = state;
-
         /// <summary>The area whose floor is under a point (null outside every area).</summary>
         public static LG_Area AreaAt(Vector3 position)
         {
@@ -285,20 +280,6 @@ namespace StandIn
             if (local) Local = agent;
             Console.WriteLine($"[world] {nickName} enters at {Fmt(position)}");
             return agent;
-        }
-
-        /// <summary>Host: a player leaves the session.</summary>
-        public static void RemovePlayer(PlayerAgent agent)
-        {
-            if (agent == null) return;
-            Players.Remove(agent);
-            PlayerManager.PlayerAgentsInLevel.Remove(agent);
-            PlayerBackpackManager.Remove(agent.Owner);
-            CellMenu.CM_PlayerLobbyBar.Bars.RemoveAll(b => b.m_player == agent.Owner);
-            SNet.Leave(agent.Owner);
-            UnityEngine.Object.Destroy(agent.gameObject);
-            agent.Collect();
-            if (Local == agent) Local = null!;
         }
 
         /// <summary>Host: another peer becomes master (this one is then a client, or the master again).</summary>
@@ -835,13 +816,6 @@ namespace StandIn
             var blob = new GameObject("GlueBlob");
             blob.transform.position = position;
             Glue.Add((blob, velocity, owner));
-        }
-
-        /// <summary>Host: another player's gun fires one shot (shown only: the game shows it through SyncedFire).</summary>
-        public static void RemoteShot(PlayerAgent agent)
-        {
-            if (agent == null || agent.Inventory?.WieldedItem is not { } item) return;
-            SyncedFire.Run(item, i => Console.WriteLine($"[sound] {agent.PlayerName}'s {i.PublicName} fires"));
         }
 
         /// <summary>Host: a warden event is triggered (the game checks its trigger, then runs it after its delay).</summary>

@@ -6,73 +6,47 @@ namespace UnityEngine
 {
     public class Shader : Object
     {
-        static readonly Dictionary<string, int> _ids = new();
         public static Shader Find(string name) => new() { name = name };
-        public static int PropertyToID(string name)
-        {
-            if (!_ids.TryGetValue(name, out var id)) _ids[name] = id = _ids.Count + 1;
-            return id;
-        }
     }
 
     public class Material : Object
     {
         readonly Dictionary<string, object> _props = new();
-        readonly HashSet<string> _keywords = new();
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
         public Material(Material source)
         {
             shader = source.shader; name = source.name;
             foreach (var kv in source._props) _props[kv.Key] = kv.Value;
-            foreach (var k in source._keywords) _keywords.Add(k);
         }
         public Shader shader { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public int renderQueue { get; set; } = -1;
 
-        public bool HasProperty(string name) => _props.ContainsKey(name);
         public void SetColor(string name, Color value) => _props[name] = value;
         public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string name, float value) => _props[name] = value;
         public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => _props[name] = value;
-        public int GetInt(string name) => _props.TryGetValue(name, out var v) && v is int i ? i : 0;
-        public void SetVector(string name, Vector4 value) => _props[name] = value;
-        public Vector4 GetVector(string name) => _props.TryGetValue(name, out var v) && v is Vector4 x ? x : Vector4.zero;
         public void SetTexture(string name, Texture value) => _props[name] = value;
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null!;
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
 
     public class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
     }
 
     public class Texture2D : Texture
     {
-        Color[] _pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             base.width = width; base.height = height; format = textureFormat;
-            _pixels = new Color[width * height];
         }
         public TextureFormat format { get; }
-        public Color GetPixel(int x, int y) => _pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color; }
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
-        public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
     }
@@ -103,11 +77,8 @@ namespace UnityEngine
         Vector3[] _vertices = Array.Empty<Vector3>();
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public int[] triangles { get; set; } = Array.Empty<int>();
-        public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
-        public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public Matrix4x4[] bindposes { get; set; } = Array.Empty<Matrix4x4>();
         public BoneWeight[] boneWeights { get; set; } = Array.Empty<BoneWeight>();
-        public int vertexCount => _vertices.Length;
         public Bounds bounds { get; set; }
         public void RecalculateBounds()
         {
@@ -116,7 +87,6 @@ namespace UnityEngine
             foreach (var v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() { }
     }
 
     public struct BoneWeight
@@ -146,13 +116,6 @@ namespace UnityEngine
         public float frameRate { get; set; } = 30f;
         public WrapMode wrapMode { get; set; }
         public bool legacy { get; set; }
-
-        /// <summary>Host/art: at this time the node at path (relative to the animated object, "" for itself) has this local pose.</summary>
-        public void SetKey(string path, float time, Vector3 localPosition, Quaternion localRotation)
-        {
-            if (!_keys.TryGetValue(path, out var keys)) _keys[path] = keys = new();
-            keys[time] = (localPosition, localRotation);
-        }
 
         /// <summary>Poses the object's nodes as the clip has them at this time (between keys: blended).</summary>
         public void SampleAnimation(GameObject go, float time)
@@ -199,7 +162,6 @@ namespace UnityEngine
         public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
-        public bool isPlaying { get { foreach (var s in _states) if (s.enabled) return true; return false; } }
 
         public AnimationState this[string name] { get { foreach (var s in _states) if (s.name == name) return s; return null!; } }
         public void AddClip(AnimationClip clip, string newName)
@@ -208,7 +170,6 @@ namespace UnityEngine
             if (old != null) _states.Remove(old);
             _states.Add(new AnimationState { clip = clip, name = newName, wrapMode = clip.wrapMode });
         }
-        public int GetClipCount() => _states.Count;
         public AnimationClip GetClip(string name) => this[name]?.clip!;
         public bool Play() => clip != null && Play(clip.name);
         public bool Play(string animation)
@@ -221,26 +182,15 @@ namespace UnityEngine
         }
         public void Stop() { foreach (var s in _states) s.enabled = false; }
         public void Stop(string name) { var s = this[name]; if (s != null) s.enabled = false; }
-        public bool IsPlaying(string name) => this[name]?.enabled ?? false;
-        public void Sample() { }
         public System.Collections.IEnumerator GetEnumerator() => _states.GetEnumerator();
     }
-
-    public class RuntimeAnimatorController : Object { }
 
     public class Animator : Behaviour
     {
         readonly Dictionary<string, object> _params = new();
         public float speed { get; set; } = 1f;
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public void SetBool(string name, bool value) => _params[name] = value;
-        public bool GetBool(string name) => _params.TryGetValue(name, out var v) && v is bool b && b;
         public void SetFloat(string name, float value) => _params[name] = value;
         public float GetFloat(string name) => _params.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => _params[name] = value;
-        public int GetInteger(string name) => _params.TryGetValue(name, out var v) && v is int i ? i : 0;
-        public void SetTrigger(string name) => _params[name] = true;
-        public void ResetTrigger(string name) => _params.Remove(name);
         public void Play(string stateName) => _params["$state"] = stateName;
         public void Play(string stateName, int layer, float normalizedTime) => _params["$state"] = stateName;
     }

@@ -15,11 +15,7 @@ namespace UnityEngine
         public static Color red => new(1f, 0f, 0f, 1f);
         public static Color green => new(0f, 1f, 0f, 1f);
         public static Color blue => new(0f, 0f, 1f, 1f);
-        public static Color yellow => new(1f, 0.921568632f, 0.0156862754f, 1f);
         public static Color cyan => new(0f, 1f, 1f, 1f);
-        public static Color magenta => new(1f, 0f, 1f, 1f);
-        public static Color gray => new(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
         public static Color clear => new(0f, 0f, 0f, 0f);
 
         public float this[int i]
@@ -27,9 +23,6 @@ namespace UnityEngine
             get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color index!") };
             set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException("Invalid Color index!"); } }
         }
-
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => MathF.Max(MathF.Max(r, g), b);
 
         public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color x, Color y, float t) => new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
@@ -49,18 +42,6 @@ namespace UnityEngine
             };
             if (!hdr) { c.r = Mathf.Clamp01(c.r); c.g = Mathf.Clamp01(c.g); c.b = Mathf.Clamp01(c.b); }
             return c;
-        }
-        public static void RGBToHSV(Color c, out float H, out float S, out float V)
-        {
-            float max = MathF.Max(c.r, MathF.Max(c.g, c.b)), min = MathF.Min(c.r, MathF.Min(c.g, c.b));
-            V = max;
-            float d = max - min;
-            S = max > 0f ? d / max : 0f;
-            if (d <= 0f) { H = 0f; return; }
-            float h = max == c.r ? (c.g - c.b) / d : max == c.g ? 2f + (c.b - c.r) / d : 4f + (c.r - c.g) / d;
-            h /= 6f;
-            if (h < 0f) h += 1f;
-            H = h;
         }
 
         public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);

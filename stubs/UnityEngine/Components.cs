@@ -57,13 +57,9 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
     }
 
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-    [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
     public class Rigidbody : Component
     {
@@ -71,17 +67,8 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
-        public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -98,7 +85,6 @@ namespace UnityEngine
         bool _sleeping;
         public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; _sleeping = true; }
         public bool IsSleeping() => _sleeping && velocity.sqrMagnitude == 0f && angularVelocity.sqrMagnitude == 0f;
-        public void WakeUp() => _sleeping = false;
     }
 
     public class Renderer : Component
@@ -107,9 +93,7 @@ namespace UnityEngine
         Bounds? _localBounds;
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null!; set => _materials = value == null ? Array.Empty<Material>() : new[] { value }; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone(); }
@@ -141,7 +125,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
         public bool updateWhenOffscreen { get; set; }
         protected override Mesh? DrawnMesh => sharedMesh;
@@ -200,17 +183,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public static Camera main { get; set; }
-        public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public int cullingMask { get; set; } = -1;
-        public Vector3 WorldToViewportPoint(Vector3 p)
-        {
-            var local = transform.InverseTransformPoint(p);
-            float half = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            if (MathF.Abs(local.z) < 1E-6f) return new Vector3(0.5f, 0.5f, local.z);
-            return new Vector3(0.5f + local.x / (local.z * half) * 0.5f, 0.5f + local.y / (local.z * half) * 0.5f, local.z);
-        }
     }
 }
 

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
         static int _nextId;
@@ -14,7 +12,6 @@ namespace UnityEngine
 
         string _name = "";
         public virtual string name { get => _name; set => _name = value; }
-        public HideFlags hideFlags { get; set; }
         /// <summary>True once Destroy ran on it (the host may read it).</summary>
         public bool IsDestroyed => _destroyed;
         /// <summary>Objects kept across scene loads (host may read).</summary>
@@ -32,7 +29,6 @@ namespace UnityEngine
             obj.OnDestroyed();
         }
         public static void Destroy(Object obj, float t) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
         public static void DontDestroyOnLoad(Object target) { if (target is not null) Kept.Add(target); }
 
         static bool Alive(Object? o) => o is not null && !o._destroyed;
@@ -165,7 +161,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (engine): Bounds, Ray, RaycastHit, LayerMask, and Physics queries over the live colliders' boxes.
+// Stand-in for UnityEngine (engine): Bounds, Ray, RaycastHit, and Physics queries over the live colliders' boxes.
 using System;
 using System.Collections.Generic;
 
@@ -26,11 +26,6 @@ namespace UnityEngine
         {
             var lo = min; var hi = max;
             return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-        }
-        public bool Intersects(Bounds b)
-        {
-            var a0 = min; var a1 = max; var b0 = b.min; var b1 = b.max;
-            return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
         }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
@@ -85,31 +80,10 @@ namespace UnityEngine
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null!;
     }
 
-    public struct LayerMask
-    {
-        int _mask;
-        public int value { get => _mask; set => _mask = value; }
-        public static implicit operator int(LayerMask m) => m._mask;
-        public static implicit operator LayerMask(int i) => new() { _mask = i };
-
-        static readonly Dictionary<int, string> _names = new();
-        /// <summary>Host: name a layer.</summary>
-        public static void SetLayerName(int layer, string name) => _names[layer] = name;
-        public static string LayerToName(int layer) => _names.TryGetValue(layer, out var n) ? n : "";
-        public static int NameToLayer(string layerName) { foreach (var kv in _names) if (kv.Value == layerName) return kv.Key; return -1; }
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
-    }
-
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
         public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
 
         static readonly HashSet<long> _ignored = new();

@@ -13,9 +13,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time;
-        public static float fixedTime => time;
 
         /// <summary>Host: one frame of dt real seconds passes.</summary>
         public static void Advance(float dt)
@@ -43,39 +40,6 @@ namespace UnityEngine
         public static float value => (float)_rng.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)_rng.NextDouble() * (maxInclusive - minInclusive);
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _rng.Next(minInclusive, maxExclusive);
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = insideUnitSphere;
-                    if (v.sqrMagnitude > 1E-6f) return v.normalized;
-                }
-            }
-        }
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 
@@ -88,8 +52,6 @@ namespace UnityEngine
         public static bool GetKey(string name) => _held.Contains(name);
         public static bool GetKeyDown(string name) => _down.Contains(name);
         public static bool GetKeyUp(string name) => _up.Contains(name);
-        public static bool anyKey => _held.Count > 0;
-        public static bool anyKeyDown => _down.Count > 0;
 
         /// <summary>Host: the key goes down this frame.</summary>
         public static void Press(string name) { if (_held.Add(name)) _down.Add(name); }
@@ -104,9 +66,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine($"[log] {message}");
-        public static void LogWarning(object message) => Console.WriteLine($"[warn] {message}");
-        public static void LogError(object message) => Console.WriteLine($"[error] {message}");
-        public static void LogException(Exception e) => Console.WriteLine($"[error] {e}");
         public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
         public static void DrawRay(Vector3 start, Vector3 dir) { }
