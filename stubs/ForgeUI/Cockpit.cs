@@ -471,7 +471,7 @@ namespace ForgeUI
         public override string Reading()
         {
             float v = Value;
-            int lit = float.IsNaN(v) ? 0 : (int)Math.Ceiling(Math.Clamp(v, 0f, 1f) * Segments);
+            int lit = (int)Math.Ceiling(Ease.Clamp01(v) * Segments);
             string s = lit + "/" + Segments;
             if (ReadoutMax != 1f) s += " (" + Math.Round(Math.Clamp(v, 0f, 1f) * ReadoutMax) + ")";
             if (v <= FailAt) s += " failing";
@@ -511,7 +511,7 @@ namespace ForgeUI
         {
             float v = Value;
             string s = Cells > 0
-                ? (float.IsNaN(v) ? 0 : (int)Math.Round(Math.Clamp(v, 0f, 1f) * Cells)) + "/" + Cells
+                ? (int)Math.Round(Ease.Clamp01(v) * Cells) + "/" + Cells
                 : Percent(v);
             float refill = Refilling?.Invoke() ?? -1f;
             if (refill >= 0f && refill < 1f) s += " refilling";

@@ -79,7 +79,7 @@ namespace ForgeUI
     {
         /// <summary>How cracked the visor shows for an armour fraction: none above half, full at zero.</summary>
         public static float CracksFor(float armorFraction)
-            => float.IsNaN(armorFraction) ? 0f : Math.Clamp((0.5f - armorFraction) / 0.5f, 0f, 1f);
+            => Ease.Clamp01((0.5f - armorFraction) / 0.5f);
     }
 
     /// <summary>The power-on fold's timings, in seconds.</summary>
