@@ -239,8 +239,9 @@ internal static class BeaconLook
 
         Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<MeshRenderer> renderers = o.GetComponentsInChildren<MeshRenderer>(true);
 
-        // The look starts with the anchor's visibility.
-        bool state = anchor.enabled;
+        // The look starts with the anchor's visibility; an anchor with children was disabled by
+        // Hide, so its look is shown.
+        bool state = anchor.enabled || anchorTransform.childCount > 0;
         foreach (MeshRenderer renderer in renderers)
         {
             if (renderer != null && renderer.enabled != state)
@@ -289,8 +290,9 @@ internal static class BeaconLook
                 continue;
             }
 
-            // The look follows the hidden anchor's visibility.
-            bool show = entry.Source.enabled;
+            // The look follows the hidden anchor's visibility; an anchor with children was disabled
+            // by Hide, so its look stays shown.
+            bool show = entry.Source.enabled || entry.Source.transform.childCount > 0;
             foreach (MeshRenderer renderer in entry.Ours)
             {
                 if (renderer != null
