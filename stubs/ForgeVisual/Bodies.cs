@@ -17,7 +17,7 @@ namespace ForgeVisual
     }
 
     /// <summary>What an armour piece on a bone is grown by: nothing, or the distance to the shoulders or the hips.</summary>
-    public enum BodyMeasure { None, ToShoulders, ToHips }
+    public enum BodyMeasure { None, ToHips }
 
     /// <summary>One link of a rig: the model node that moves, the body bone it copies, its child and follower
     /// links (-1 for none), and for the chest the clavicles and neck it carries.</summary>
