@@ -2,14 +2,14 @@ using ForgeUI;
 
 namespace ForgeOrdnance.Frames;
 
-/// <summary>The shell's ten exact faces, sixteen seams, five stagger groups, and the numbers every caller shares.</summary>
+/// <summary>The shell's ten exact faces, seventeen seams, five stagger groups, and the numbers every caller shares.</summary>
 internal static class FrameBootScreen
 {
     /// <summary>How many faces the shell has.</summary>
     public const int PanelCount = 10;
 
     /// <summary>How many cut edges the faces share among themselves.</summary>
-    public const int SeamCount = 16;
+    public const int SeamCount = 17;
 
     /// <summary>How many tones the faces stagger across.</summary>
     public const int Groups = 5;
@@ -87,7 +87,7 @@ internal static class FrameBootScreen
     };
 
     /// <summary>
-    /// The seams, one per row: 16 × 4, the two ends of a cut along a shared edge between two polygons. Together
+    /// The seams, one per row: 17 × 4, the two ends of a cut along a shared edge between two polygons. Together
     /// they are exactly the polygons' shared edges, which is what lets the power-on fold them tight first
     /// and what the fold's motion still moves along.
     /// </summary>
@@ -109,6 +109,7 @@ internal static class FrameBootScreen
         [0.645f, 0.380f, 1.000f, 0.120f],
         [0.355f, 0.140f, 0.340f, 0.000f],
         [0.645f, 0.140f, 0.660f, 0.000f],
+        [0.645f, 0.380f, 0.355f, 0.380f],
     };
 
     /// <summary>Which stagger group assembles each face, in <see cref="Poly"/>'s order.</summary>

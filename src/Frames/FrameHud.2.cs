@@ -1008,7 +1008,7 @@ internal sealed class FrameHud
             panels[p] = points;
         }
 
-        var seams = new float[16][];
+        var seams = new float[FrameBootScreen.SeamCount][];
         for (int s = 0; s < seams.Length; s++)
         {
             FrameBootScreen.Seam(s, out float x0, out float y0, out float x1, out float y1);
