@@ -581,7 +581,7 @@ internal sealed partial class OrdnanceController
         {
             // The ball is cleared first so adding the saved item lands in an empty consumable
             // slot.
-            if (BallInSlot(backpack)) PlayerBackpackManager.ClearLocalSlot(Player.InventorySlot.Consumable, drop: true, safeMode: false);
+            if (BallInSlot(backpack)) PlayerBackpackManager.ClearLocalSlot(Player.InventorySlot.Consumable, drop: false, safeMode: false);
             if (_savedItem != 0)
             {
                 PlayerBackpackManager.AddDebugItem(_savedItem, _savedAmmo);

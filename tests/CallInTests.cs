@@ -37,6 +37,11 @@ public class CallInTests
         Assert.Contains("[hud] CallIns notice: notice.refused reject.TooFar", output);
         Assert.Contains("[control] no arrivals", output);
         Assert.Contains("example.ammo(uses 2)", output); // the use is not spent
+
+        // A call put away takes the ball out of the hand and leaves no spare one on the floor.
+        string putAway = HostRun.Play(Picked + Code + "hold Mouse3 1.5\n", HostRun.Example);
+        Assert.Contains("[sound] ui.call_cancel (own)", putAway);
+        Assert.DoesNotContain("spawned", putAway);
     }
 
     [Fact]
