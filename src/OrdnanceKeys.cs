@@ -36,7 +36,8 @@ namespace ForgeOrdnance
         internal static KeyAction Add(string name, string nameKey, string group, string key,
                                       string context, KeyModes allowed = KeyModes.AllModes)
             => UIKit.Mod("EvtaNix.ForgeOrdnance").AddKeyAction(name, nameKey, group, key,
-                KeyMode.Press, context, allowed) ?? throw new System.InvalidOperationException(
+                (allowed & (KeyModes.Press | KeyModes.Hold)) == KeyModes.Hold ? KeyMode.Hold : KeyMode.Press, context, allowed)
+                ?? throw new System.InvalidOperationException(
                 "ForgeUI refused the key action " + name + "; see its error.");
     }
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace ForgeUI
 {
     /// <summary>How a key action acts when its key goes down.</summary>
-    public enum KeyMode { Press }
+    public enum KeyMode { Press, Hold }
 
     /// <summary>The modes and player states a key action may be used in.</summary>
     [Flags]
@@ -18,7 +18,8 @@ namespace ForgeUI
         CarryExosuit = 16,
         CarryDrive = 32,
         CarryExosan = 64,
-        AllModes = Hold | Toggle | Exosuit | DriveExosuit | CarryExosuit | CarryDrive | CarryExosan,
+        Press = 128,
+        AllModes = Press | Hold | Toggle | Exosuit | DriveExosuit | CarryExosuit | CarryDrive | CarryExosan,
         All = AllModes,
     }
 
