@@ -121,10 +121,10 @@ internal static class AuthoredLoadouts
                 {
                     // Each Id is checked together with those already accepted, so a limit breaks
                     // on the first that exceeds it and later ones can still fit.
-                    LoadoutResult lines = LoadoutValidator.Validate(
+                    LoadoutResult verdict = LoadoutValidator.Validate(
                         accepted.Select(d => d.Key).Append(definition.Key).ToList(), set, rules);
-                    if (!lines.Ok)
-                        errors.Add(entry + ": " + lines.Detail + " Left out.");
+                    if (!verdict.Ok)
+                        errors.Add(entry + ": " + verdict.Detail + " Left out.");
                     else
                         accepted.Add(definition);
                 }

@@ -69,8 +69,8 @@ internal static class BeaconItem
         if (data.itemID_gearCRC != BlockId) return;
         // The local throw callback is fetched now, at throw time; if nothing is bound, the
         // callback is left unwrapped and only an error is logged once.
-        var observed = ThrowCallback?.Invoke();
-        if (observed is null)
+        var localCallback = ThrowCallback?.Invoke();
+        if (localCallback is null)
         {
             Plugin.Logger.ErrorOnce("A summoning ball throw had no active local call to bind.");
             return;
@@ -83,7 +83,7 @@ internal static class BeaconItem
         {
             // A failure in the local callback is logged and swallowed so the caller's callback
             // still runs.
-            try { observed(item, owner); }
+            try { localCallback(item, owner); }
             catch (Exception ex) { Plugin.Logger.ErrorOnce("Identifying a thrown summoning ball failed: " + ex); }
             original?.Invoke(item, owner);
         });

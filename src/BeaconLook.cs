@@ -216,28 +216,28 @@ internal static class BeaconLook
             return Array.Empty<MeshRenderer>();
         }
 
-        GameObject o = dressed.Look;
-        Transform lb = o.transform;
-        lb.localRotation = Quaternion.FromToRotation(Vec.Up, along);
+        GameObject modelObject = dressed.Look;
+        Transform modelTransform = modelObject.transform;
+        modelTransform.localRotation = Quaternion.FromToRotation(Vec.Up, along);
 
         // The scale divides out the anchor's own along-axis scale.
-        float anchorScale_ = Math.Abs(Vec.Dot(t.lossyScale, along));
+        float alongScale = Math.Abs(Vec.Dot(t.lossyScale, along));
         // For a world beacon, 0.11 / 0.0817 is about 1.35, further divided by the anchor's scale
         // along that axis; a near-zero scale falls back to 1.
-        float mountLength = anchorScale_ > 0.0001f ? bodyHeight / ModelHeight / anchorScale_ : 1f;
-        lb.localScale = Vector3.one * mountLength;
+        float mountScale = alongScale > 0.0001f ? bodyHeight / ModelHeight / alongScale : 1f;
+        modelTransform.localScale = Vector3.one * mountScale;
 
         float structureLength = bodyHeight * HandHold;
 
         // A held beacon is pushed along its axis toward the far end of the
         // anchor's mesh.
-        float free = held && anchorScale_ > 0.0001f
-            ? Math.Max(0f, span * 0.5f - 0.5f * structureLength / anchorScale_)
+        float free = held && alongScale > 0.0001f
+            ? Math.Max(0f, span * 0.5f - 0.5f * structureLength / alongScale)
             : 0f;
-        lb.localPosition = bounds.center + along * free;
+        modelTransform.localPosition = bounds.center + along * free;
         ForgeVisual.Models.SetLayer(t, anchor.gameObject.layer);
 
-        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<MeshRenderer> renderers = o.GetComponentsInChildren<MeshRenderer>(true);
+        Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<MeshRenderer> renderers = modelObject.GetComponentsInChildren<MeshRenderer>(true);
 
         // The look starts with the anchor's visibility; an anchor with children was disabled by
         // Hide, so its look is shown.

@@ -36,13 +36,13 @@ internal static class BurrowTimeline
                 : Ease.Smoothstep(Fraction(t - burrow.RiseSeconds, burrow.TurnSeconds));
             return new BurrowPose(lift, level);
         }
-        float a = t - stowAt;
+        float sinceStow = t - stowAt;
         float levelStow = burrow.TurnSeconds <= 0f
             ? 1f
-            : 1f - Ease.Smoothstep(Fraction(a, burrow.TurnSeconds));
+            : 1f - Ease.Smoothstep(Fraction(sinceStow, burrow.TurnSeconds));
         // The sink waits out the turn back first, mirroring the arrival; Stowed matches this end
         // at stowAt plus HeadSeconds.
-        return new BurrowPose(1f - Ease.Smoothstep(Fraction(a - burrow.TurnSeconds, burrow.RiseSeconds)), levelStow);
+        return new BurrowPose(1f - Ease.Smoothstep(Fraction(sinceStow - burrow.TurnSeconds, burrow.RiseSeconds)), levelStow);
     }
 
     /// Whether it is back under by t.

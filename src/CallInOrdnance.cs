@@ -150,7 +150,7 @@ internal static class DeveloperDrops
 		// Anything other than "Event", including an absent or invalid When, is treated as
 		// LevelStart here. That lets the Delay and Where checks still run and report. A missing
 		// When returns null below; an invalid one has already added an error, so Parse drops it.
-		var placement = when == "Event" ? DropWhen.Event : DropWhen.LevelStart;
+		var dropWhen = when == "Event" ? DropWhen.Event : DropWhen.LevelStart;
 		if (when is not (null or "LevelStart" or "Event")) errors.Add(at + " When: must be \"LevelStart\" or \"Event\".");
 		OrdnanceArrivalMode arrival = OrdnanceArrivalMode.Drop;
 		if (entry.TryGetProperty("Arrival", out var arrivalValue) && (
@@ -161,19 +161,19 @@ internal static class DeveloperDrops
 		// 0. It keeps the delay of 0 that its event's own delay replaces.
 		if (entry.TryGetProperty("Delay", out _))
 		{
-			if (placement == DropWhen.Event)
+			if (dropWhen == DropWhen.Event)
 				errors.Add(at + " Delay: an event drop waits for its event's own Delay; remove this field.");
 			else delay = Read(entry, "Delay", 0, MaxDelay, at, errors);
 		}
 		double yaw = Read(entry, "Yaw", 0, 360, at, errors);
 		DropWhere where = null;
 		if (entry.TryGetProperty("Where", out var whereElement)) where = ParseWhere(whereElement, at + " Where", errors);
-		else if (placement == DropWhen.LevelStart) errors.Add(at + " Where: a level-start drop needs a place.");
+		else if (dropWhen == DropWhen.LevelStart) errors.Add(at + " Where: a level-start drop needs a place.");
 		var overrides = entry.TryGetProperty("Overrides", out var overridesElement)
 			? ParseOverrides(overridesElement, at + " Overrides", errors) : null;
 
 		if (name == null || ordnance == null || when == null) return null;
-		return new OrdnanceLevelDrop(name, ordnance, placement, arrival, delay, (float)yaw, where, overrides);
+		return new OrdnanceLevelDrop(name, ordnance, dropWhen, arrival, delay, (float)yaw, where, overrides);
 	}
 
 	/// <summary>A drop's overrides: an object of field names and finite numbers.</summary>

@@ -159,14 +159,14 @@ internal static class PodBayFit
             SafeInverse(parentScale.x), SafeInverse(parentScale.y), SafeInverse(parentScale.z));
         transform.localPosition = ForgeCore.Vec.Zero;
         // Points the model's forward up so the front faces skyward before any lean.
-        var base_ = UnityEngine.Quaternion.LookRotation(ForgeCore.Vec.Up, UnityEngine.Vector3.right) * frontToForward;
+        var faceUp = UnityEngine.Quaternion.LookRotation(ForgeCore.Vec.Up, UnityEngine.Vector3.right) * frontToForward;
         var best = (Scale: 0f, LeanDegrees: 0f);
         UnityEngine.Bounds rotated = default;
         UnityEngine.Bounds bounds = default;
         for (var lean = 0f; lean <= 50f; lean += 2f)
         {
             transform.localScale = inverse;
-            transform.localRotation = UnityEngine.Quaternion.AngleAxis(lean, ForgeCore.Vec.Forward) * base_;
+            transform.localRotation = UnityEngine.Quaternion.AngleAxis(lean, ForgeCore.Vec.Forward) * faceUp;
             // Bounds are measured with the model at full inverse scale, so the ratios below are
             // the scale it can take.
             if (!ForgeVisual.Models.NativeBounds(bay, null, ref bounds))
@@ -184,7 +184,7 @@ internal static class PodBayFit
             if (candidate >= 1f) break;
         }
         transform.localScale = inverse * best.Scale;
-        transform.localRotation = UnityEngine.Quaternion.AngleAxis(best.LeanDegrees, ForgeCore.Vec.Forward) * base_;
+        transform.localRotation = UnityEngine.Quaternion.AngleAxis(best.LeanDegrees, ForgeCore.Vec.Forward) * faceUp;
         if (ForgeVisual.Models.NativeBounds(bay, null, ref rotated))
             transform.localPosition = new UnityEngine.Vector3(
                 -rotated.center.x, -rotated.min.y + 0.01f, -rotated.center.z);

@@ -32,9 +32,9 @@ public readonly struct OrdnancePodSocket
             throw new System.ArgumentException("Bay size must be finite and positive.", nameof(size));
         // Squared length of the quaternion; anything more than 0.001 away from 1 is rejected
         // instead of being normalised.
-        var length = rotation.x * rotation.x + rotation.y * rotation.y + rotation.z * rotation.z +
-                     rotation.w * rotation.w;
-        if (!float.IsFinite(length) || System.Math.Abs(length - 1f) > 0.001f)
+        var lengthSquared = rotation.x * rotation.x + rotation.y * rotation.y + rotation.z * rotation.z +
+                            rotation.w * rotation.w;
+        if (!float.IsFinite(lengthSquared) || System.Math.Abs(lengthSquared - 1f) > 0.001f)
             throw new System.ArgumentException("Bay rotation must be a unit quaternion.", nameof(rotation));
         Path = path;
         Size = size;

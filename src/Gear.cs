@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using ForgeCore;
 using GameData;
-using FoDelivery = ForgeOrdnance.Deliveries;
 
 namespace ForgeOrdnance;
 
@@ -161,7 +160,7 @@ internal sealed class GearPayload : IOrdnancePayload, IOrdnancePayloadParser
 
         // The sentry spawns once the shell has finished opening. If the owner
         // has left by then, the host's own agent takes the sentry over.
-        FoDelivery.HostAfter(OrdnanceDelivery.ShellReadyDelay(execution.Arrival, BurrowOf(p.Look)), () =>
+        Deliveries.HostAfter(OrdnanceDelivery.ShellReadyDelay(execution.Arrival, BurrowOf(p.Look)), () =>
         {
             try
             {
@@ -180,7 +179,7 @@ internal sealed class GearPayload : IOrdnancePayload, IOrdnancePayloadParser
             catch
             {
                 // No sentry arrived: report the recall right away.
-                FoDelivery.ReportRecall(identity);
+                Deliveries.ReportRecall(identity);
                 // Rethrown after the recall so the delivery scheduler still sees the failure.
                 throw;
             }
@@ -195,7 +194,7 @@ internal sealed class GearPayload : IOrdnancePayload, IOrdnancePayloadParser
     {
         Strengths[SentryIdentity.For(presentation.SummonerLookup, presentation.ThrowId)] =
             ((GearParameters)presentation.Parameters).Strength;
-        FoDelivery.StartShell(presentation);
+        Deliveries.StartShell(presentation);
     }
 
     private static BurrowSpec BurrowOf(string look)
@@ -339,7 +338,7 @@ internal sealed class GearPayload : IOrdnancePayload, IOrdnancePayloadParser
                 if (replicatorId.TryGetID(out global::SNetwork.IReplicator replicator) && replicator is not null)
                 {
                     found = replicator.TryCast<GearReplicator>()?.Item?.TryCast<SentryGunInstance>();
-                    if (found != null && TryIdentity(found, out var marked)) observed = marked;
+                    if (found != null && TryIdentity(found, out var foundIdentity)) observed = foundIdentity;
                 }
 
                 // Wait keeps the timer while the instance is unresolved, Bind adopts the matching
@@ -377,7 +376,7 @@ internal sealed class GearPayload : IOrdnancePayload, IOrdnancePayloadParser
                 var look = OrdnanceTurrets.TryLook(sentry, out var placed) ? placed : "";
                 OrdnanceTurrets.RaiseExpiring(look, sentry, at.position);
                 OrdnanceFx.SentryExpired(at.position);
-                FoDelivery.RecallOf(expiry.Identity);
+                Deliveries.RecallOf(expiry.Identity);
             }
 
             // Only the host despawns; clients keep the entry until the row removal or the despawn
@@ -387,7 +386,7 @@ internal sealed class GearPayload : IOrdnancePayload, IOrdnancePayloadParser
                 try
                 {
                     // Report the recall before the sentry is despawned.
-                    FoDelivery.ReportRecall(expiry.Identity);
+                    Deliveries.ReportRecall(expiry.Identity);
                     Items.Despawn(sentry.Replicator);
                     EndTimer(id);
                 }
@@ -411,7 +410,7 @@ internal sealed class GearPayload : IOrdnancePayload, IOrdnancePayloadParser
         {
             var identity = Identities[pointer].Identity;
             Identities.Remove(pointer);
-            FoDelivery.RecallOf(identity);
+            Deliveries.RecallOf(identity);
         }
     }
 

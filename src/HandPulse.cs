@@ -19,7 +19,7 @@ internal static class HandPulse
     private static readonly Vector3 Hand = new(0.15f, -0.14f, 0.5f);
 
     private static ForgeVisual.GlowSpot? _spot;
-    private static Transform? _on;
+    private static Transform? _spotEye;
     private static Transform? Eye()
     {
         PlayerAgent local = Players.Local;
@@ -43,11 +43,11 @@ internal static class HandPulse
         }
 
         // The spot is rebuilt only when it is gone or the eye it follows changed.
-        if (_spot == null || !_spot.Alive || _on != eye)
+        if (_spot == null || !_spot.Alive || _spotEye != eye)
         {
             _spot?.Destroy();
             _spot = ForgeVisual.GlowSpot.Create(eye, Hand);
-            _on = eye;
+            _spotEye = eye;
         }
 
         ForgeVisual.FxHandle? pulse = OrdnanceFxSlots.HandPulse;

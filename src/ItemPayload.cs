@@ -174,8 +174,8 @@ internal sealed class ItemPayload : IOrdnancePayload, IOrdnancePayloadParser
             int bay = index + 1;
             // Copied into locals so each scheduled read-back sees its own bay and id, not the
             // loop's last values.
-            uint item_ = ids[index];
-            Deliveries.HostAfter(ReadBackSeconds, () => ReadBack(sync, throwId, item_, bay, custom.ammo, position));
+            uint itemId = ids[index];
+            Deliveries.HostAfter(ReadBackSeconds, () => ReadBack(sync, throwId, itemId, bay, custom.ammo, position));
         }
 
         // Counts slots where no item came back, whether refused or not castable.

@@ -217,8 +217,8 @@ internal static class LobbySync
 
         // Fixed-size slots with empty placeholders: the strip must not change
         // width as choices arrive.
-        var host = LobbyRules.TryCurrent(out var rules, out _) ? Math.Min(rules.LoadoutSize, OrdnanceId.MaxLoadout) : 0;
-        while (cached.Items.Count < host) cached.Items.Add(LobbyStripItem.Empty);
+        var slotCount = LobbyRules.TryCurrent(out var rules, out _) ? Math.Min(rules.LoadoutSize, OrdnanceId.MaxLoadout) : 0;
+        while (cached.Items.Count < slotCount) cached.Items.Add(LobbyStripItem.Empty);
         // The host's loadout size caps the padding at MaxLoadout; a player with more decoded items
         // than that size keeps them all.
         return cached.Items;

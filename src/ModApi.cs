@@ -188,7 +188,7 @@ public static class OrdnanceTurrets
         // The sustain keeps playing only while the sentry still resolves an identity through
         // TryLook.
         var started = show.Sounds()?.Sustain(show.Idle, sentry.gameObject, null,
-            () => TryLook(sentry, out var now));
+            () => TryLook(sentry, out _));
         // If no hum started, nothing is tracked and the map is not pruned.
         if (started == null || !started.IsActive) return;
         // Killed sentries leave the map with nothing to unhook the entry against.

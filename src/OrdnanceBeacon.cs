@@ -154,17 +154,17 @@ internal sealed class OrdnanceBeacon
             return;
         }
 
-        float level = Remaining(now);
+        float remaining = Remaining(now);
         // Ceiling makes 2.3 seconds left read as second 3, so ticks fall on 3, 2 and 1 and none at
         // zero.
-        int second = (int)Math.Ceiling(level);
+        int second = (int)Math.Ceiling(remaining);
         if (second >= 1 && second <= TickSeconds && second < _tickedSecond)
         {
             _tickedSecond = second;
             _mark?.Blink();
             OrdnanceCues.World(OrdnanceSound.BeaconTick, _object);
         }
-        if (level <= 0f)
+        if (remaining <= 0f)
         {
             // The waiting loop ends when the countdown does.
             _waitingSound?.Stop(0.15f);
