@@ -269,7 +269,7 @@ internal static class DeveloperDrops
 			else
 			{
 				var d = drop.Where;
-				if (d.Dimension is < 0 or > 255 || d.LocalIndex is < 0 or > 255 || (int)d.Layer is < 0 or > MaxLayer
+				if (d.Dimension is < 0 or > 255 || d.LocalIndex is < 0 or > 255 || d.Layer is < 0 or > MaxLayer
 					|| d.Point == null || !float.IsFinite(d.Point.X) || !float.IsFinite(d.Point.Y) || !float.IsFinite(d.Point.Z))
 					errors.Add(at + " Where: dimension 0..255, layer 0.." + MaxLayer + ", zone 0..255 and a finite point are required.");
 			}

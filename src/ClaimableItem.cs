@@ -42,7 +42,7 @@ public readonly struct ClaimVerdict
     /// <summary>
     /// Kind 0 waits, 1 refuses and 2 accepts; Wait is the default value.
     /// </summary>
-    public static ClaimVerdict Refuse(string reason) => new((byte)1, reason, default);
+    public static ClaimVerdict Refuse(string reason) => new(1, reason, default);
 
     public static ClaimVerdict Accept(Guid token) => new(2, "", token);
 }

@@ -264,11 +264,9 @@ internal static class Deliveries
 
     internal static void ReportFailure(ulong thrower, uint throwId)
     {
-        // This is the same list as Watched, not a copy.
-        var stale = Watched;
         // Contents watches for the failed throw are dropped so CheckContents cannot later report
         // it empty.
-        stale.RemoveAll(c => c.Thrower == thrower && c.ThrowId == throwId);
+        Watched.RemoveAll(c => c.Thrower == thrower && c.ThrowId == throwId);
         Plugin.Logger.ErrorOnce("Drop pod of throw " + throwId + " failed; telling every peer"
                                 + " to retire it. Any pickups already spawned remain available.");
         OrdnanceNetwork.Failed.Broadcast(new CallKey(thrower, throwId));

@@ -140,10 +140,9 @@ internal static class LobbyRules
         if (!_reread && version == _readVersion) return;
         _reread = false;
         _readVersion = version;
-        bool found = _rules.TryGet(master, out byte[] bytes);
         // A missing, malformed, other-level or unknown-key value clears the current rules instead
         // of keeping old ones.
-        if (!found) { SetCurrent(null, null, null); return; }
+        if (!_rules.TryGet(master, out byte[] bytes)) { SetCurrent(null, null, null); return; }
         if (!HostRulesWire.TryDecode(bytes, out HostRulesSnapshot decoded) ||
             decoded == null)
         { SetCurrent(null, null, null);

@@ -221,8 +221,7 @@ public static class OrdnanceApi
     public static void ClearState(string payloadType, ulong summonerLookup, uint throwId)
     {
         // Hashed directly without a registration check, so an unknown name simply matches no rows.
-        var type = Fnv.Hash32(payloadType);
-        ClearState(type, summonerLookup, throwId);
+        ClearState(Fnv.Hash32(payloadType), summonerLookup, throwId);
     }
 
     internal static void ClearState(RegisteredPayload type, ulong summonerLookup, uint throwId) =>
