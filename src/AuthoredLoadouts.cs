@@ -65,8 +65,8 @@ internal static class AuthoredLoadouts
             {
                 string?[] ids = property.Value.EnumerateArray().Select(e => e.GetString()).ToArray();
                 // Nine Ids drop the whole entry, not the ninth alone.
-                if (ids.Length > 8)
-                    errors.Add(entry + ": at most " + 8 + " call-ins.");
+                if (ids.Length > OrdnanceId.MaxLoadout)
+                    errors.Add(entry + ": at most " + OrdnanceId.MaxLoadout + " call-ins.");
                 else
                     loadouts[property.Name] = ids!; // ids: no nulls past the any-check above
             }
@@ -85,9 +85,9 @@ internal static class AuthoredLoadouts
             if (!IsKey(slot))
                 errors.Add(entry + ": unknown key; use \"All\" or a player slot \"0\"..\"" +
                            (PlayerSlots - 1).ToString(CultureInfo.InvariantCulture) + "\".");
-            else if (list is not { Count: <= 8 } ||
+            else if (list is not { Count: <= OrdnanceId.MaxLoadout } ||
                      list.Any(string.IsNullOrWhiteSpace))
-                errors.Add(entry + ": must be 0.." + 8 + " call-in Ids.");
+                errors.Add(entry + ": must be 0.." + OrdnanceId.MaxLoadout + " call-in Ids.");
         }
     }
 

@@ -19,7 +19,7 @@ internal static class BeaconLookHook
     private static void Spawned(ItemSpawn call)
     {
         // Only items spawned with this id are dressed.
-        if (call is { Id: 65114u, Item: { } item })
+        if (call is { Id: BeaconItem.BlockId, Item: { } item })
         {
             ItemMode mode = call.Mode;
             try

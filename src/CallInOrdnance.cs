@@ -203,7 +203,7 @@ internal static class DeveloperDrops
 
 		Unknown(element, WhereFields, at, errors);
 		int dimension = Whole(element, "DimensionIndex", 0, 255, at, errors);
-		int layer = Whole(element, "Layer", 0, 2, at, errors);
+		int layer = Whole(element, "Layer", 0, MaxLayer, at, errors);
 		int local = Whole(element, "LocalIndex", 0, 255, at, errors);
 
 		bool hasPosition = element.TryGetProperty("Position", out var positionElement);

@@ -69,10 +69,10 @@ public sealed class ClaimInstall
     public uint Attempt { get; }
 
     /// <summary>Reports the item as installed.</summary>
-    public void Installed() => OrdnanceClaims.Report(this, 1);
+    public void Installed() => OrdnanceClaims.Report(this, ClaimMessage.Installed);
 
     /// <summary>Reports the install as failed.</summary>
-    public void Failed() => OrdnanceClaims.Report(this, 2);
+    public void Failed() => OrdnanceClaims.Report(this, ClaimMessage.Failed);
 }
 
 /// <summary>The host's record of one resolved attempt.</summary>

@@ -56,7 +56,7 @@ internal static class Deliveries
     }
 
     private static DeliveryKey KeyOf(Delivery d)
-        => new(d.Thrower, d.ThrowId, d is DropPod ? (byte)1 : (byte)2);
+        => new(d.Thrower, d.ThrowId, d is DropPod ? DeliveryKey.Pod : DeliveryKey.Shell);
 
     private static void WriteRow(Delivery d, bool refresh = false)
     {
@@ -117,8 +117,8 @@ internal static class Deliveries
             return;
         }
         var landing = new UnityEngine.Vector3(row.Landing.X, row.Landing.Y, row.Landing.Z);
-        // Any kind other than 1 or 2 is ignored.
-        if (key.Kind == 1)
+        // Any kind other than Pod or Shell is ignored.
+        if (key.Kind == DeliveryKey.Pod)
         {
             var pod = new DropPod(key.Thrower, key.ThrowId,
                                   landing, row.Yaw, row.Elapsed, true, definition);
@@ -127,7 +127,7 @@ internal static class Deliveries
             if (row.SinceEmptied >= 0f) pod.Emptied(row.SinceEmptied);
             Add(pod, out _);
         }
-        else if (key.Kind == 2)
+        else if (key.Kind == DeliveryKey.Shell)
         {
             var shell = new TurretShell(key.Thrower, key.ThrowId,
                                         landing, row.Yaw, row.Elapsed, true, definition);

@@ -13,7 +13,7 @@ namespace ForgeOrdnance;
 internal static class DeveloperDropEvents
 {
     // Events of this type are handled only here.
-    private const int DeveloperDropType = 75000;
+    private const int DeveloperDropType = DeveloperDrops.EventType;
 
     [HarmonyPrefix]
     private static bool Prefix(WardenObjectiveEventData __0,

@@ -148,7 +148,7 @@ internal static class OrdnanceClaims
         }
         else
         {
-            pod.Opened += () => Opened(claimable, 1.6f);
+            pod.Opened += () => Opened(claimable, DeliveryTiming.ItemsAfterOpen);
         }
 
         // Leaving without opening must not strand the spec's resource.

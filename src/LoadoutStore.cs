@@ -11,7 +11,7 @@ namespace ForgeOrdnance;
 internal static class LoadoutStore
 {
     private const string StoreKey = "EvtaNix.ForgeOrdnance";
-    private const int MaximumSlots = 8;
+    private const int MaximumSlots = OrdnanceId.MaxLoadout;
 
     internal static event Action Changed;
 
