@@ -109,14 +109,14 @@ public static class OrdnanceControl
         Player.PlayerAgent local = Players.Local;
         // Zero when there is no local player, so no pilot compares equal to it unless a pilot id
         // is zero.
-        ulong localBit = SNet.LocalPlayer?.Lookup ?? 0;
+        ulong localLookup = SNet.LocalPlayer?.Lookup ?? 0;
         StringBuilder status = new();
         for (int i = 0; i < units.Count; i++)
         {
             FrameRecord record = units[i].Record;
             if (i > 0) status.Append('\n');
             status.Append("suit ").Append(record.ThrowId).Append(' ').Append(record.State)
-                .Append(record.HasPilot ? (record.Pilot == localBit ? " pilot=local" : " pilot=other") : "")
+                .Append(record.HasPilot ? (record.Pilot == localLookup ? " pilot=local" : " pilot=other") : "")
                 .Append(" armor=").Append(record.Armor.ToString("0.#"))
                 .Append(" magazine=").Append(record.Magazine).Append(" reserve=").Append(record.Reserve)
                 .Append(" at ").Append(record.X.ToString("0.0")).Append(',')

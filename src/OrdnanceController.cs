@@ -190,7 +190,7 @@ internal sealed partial class OrdnanceController
                 break;
 
             case Phase.Command:
-                if (LiveAgent() is not { } api)
+                if (LiveAgent() is not { } typing)
                 {
                     Cancel();
                     return;
@@ -207,7 +207,7 @@ internal sealed partial class OrdnanceController
                 }
                 // Before wielding, the ball must still be in the slot; a false result covers both
                 // a lost ball and a wield timeout.
-                if (!BallInHand(api, true, now))
+                if (!BallInHand(typing, true, now))
                 {
                     Cancel();
                     return;

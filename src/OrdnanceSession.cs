@@ -64,8 +64,8 @@ namespace ForgeOrdnance
                 return;
             // The throw origin is the owner's position when the beacon spawns, as seen by the
             // host. It is not a position any peer reports.
-            var o = owner.transform.position;
-            _hostBeacons.Add((spawn.Owner, new ThrownBeacon(0, 0, new Vec3(o.x, o.y, o.z), spawn.Item, spawn.Replicator)));
+            var origin = owner.transform.position;
+            _hostBeacons.Add((spawn.Owner, new ThrownBeacon(0, 0, new Vec3(origin.x, origin.y, origin.z), spawn.Item, spawn.Replicator)));
         }
 
         internal event Action<string> Notice;
@@ -317,12 +317,12 @@ namespace ForgeOrdnance
             _loadoutDefinitions = null;
             _scheduler.Clear();
             _hostBeacons.Clear();
-            // When the record does not split, library stays as the out default, and the book is
+            // When the record does not split, slotBytes stays as the out default, and the book is
             // restored from whatever that decodes to.
-            CheckpointCopy.TrySplit(OrdnanceNetwork.Checkpoint.Value, out var library, out _);
+            CheckpointCopy.TrySplit(OrdnanceNetwork.Checkpoint.Value, out var slotBytes, out _);
             // A record that cannot be decoded restores an empty book rather than keeping the
             // pre-reload counts.
-            _book.Restore(SlotSnapshot.Decode(library) ?? new SlotSnapshot(Array.Empty<SlotSnapshot.Entry>()), Now);
+            _book.Restore(SlotSnapshot.Decode(slotBytes) ?? new SlotSnapshot(Array.Empty<SlotSnapshot.Entry>()), Now);
             _presented.Clear();
             PresentationReset?.Invoke(false);
             if (!ForgeCore.Session.IsHost)
@@ -662,10 +662,10 @@ namespace ForgeOrdnance
             // the message stands in for the throw.
             var origin = ball?.Origin ?? new Vec3(float.NaN, float.NaN, float.NaN);
             var landing = ball?.Position ?? default;
-            var throwFrom = new Vec3(landing.x, landing.y, landing.z);
+            var landingAt = new Vec3(landing.x, landing.y, landing.z);
             var verdict = ThrowValidator.Evaluate(_book, rules.CallMenu, sender, message.Key,
-                origin, throwFrom, Now, rules.MaxThrowDistance,
-                () => TryResolve(throwFrom, out snapped, out _));
+                origin, landingAt, Now, rules.MaxThrowDistance,
+                () => TryResolve(landingAt, out snapped, out _));
             if (verdict != Rejection.None)
                 return verdict;
             // The matched beacon is removed, so one beacon can back only one accepted call.

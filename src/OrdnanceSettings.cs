@@ -84,15 +84,15 @@ internal sealed class OrdnanceSettings
             }
 
             var levels = new Dictionary<string, OrdnanceLevelRules>(StringComparer.Ordinal);
-            if (root.TryGetProperty("Levels", out var declared))
+            if (root.TryGetProperty("Levels", out var levelBlocks))
             {
-                if (declared.ValueKind != JsonValueKind.Object)
+                if (levelBlocks.ValueKind != JsonValueKind.Object)
                 {
                     errors.Add("Settings.forge Levels: must be an object keyed by level.");
                 }
                 else
                 {
-                    foreach (var level in declared.EnumerateObject())
+                    foreach (var level in levelBlocks.EnumerateObject())
                     {
                         if (level.Value.ValueKind != JsonValueKind.Object)
                         {
@@ -177,11 +177,11 @@ internal sealed class OrdnanceSettings
         // given here. For example, CallMenu false alone gives lobby false, while adding
         // LobbyPicker true gives lobby true.
         var lobby = callMenuSet ? callMenu : inherited.LobbyPicker;
-        if (owner.TryGetProperty("LobbyPicker", out var legacy))
+        if (owner.TryGetProperty("LobbyPicker", out var picker))
         {
-            if (legacy.ValueKind is JsonValueKind.True or JsonValueKind.False)
+            if (picker.ValueKind is JsonValueKind.True or JsonValueKind.False)
             {
-                lobby = legacy.GetBoolean();
+                lobby = picker.GetBoolean();
             }
             else
             {

@@ -58,7 +58,7 @@ internal static class PodImpactEffects
         {
             // Angles are spread evenly around a full circle, with a small jitter. For example, 48
             // dust particles sit about 7.5 degrees apart.
-            float angle = i * (MathfHalfPi / count) +
+            float angle = i * (FullTurn / count) +
                           UnityEngine.Random.Range(-0.06f, 0.06f);
             Vector3 direction = new Vector3(Mathf.Cos(angle), 0f,
                 Mathf.Sin(angle));
@@ -72,5 +72,5 @@ internal static class PodImpactEffects
         }
     }
 
-    private const float MathfHalfPi = Mathf.PI * 2f;
+    private const float FullTurn = Mathf.PI * 2f;
 }

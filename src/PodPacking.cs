@@ -27,10 +27,10 @@ internal static class PodPacking
         if (!PrefabBounds(itemId, out Bounds bounds))
             return (bay.Position, bay.Rotation);
         // An item deeper than it is wide is turned 90 degrees so its long side runs along the bay.
-        bool tall = bounds.size.z > bounds.size.x;
-        Quaternion rotation = bay.Rotation * (tall
+        bool deep = bounds.size.z > bounds.size.x;
+        Quaternion rotation = bay.Rotation * (deep
             ? Quaternion.Euler(0f, 90f, 0f) : Vec.Identity);
-        float length = tall ? bounds.size.x : bounds.size.z;
+        float length = deep ? bounds.size.x : bounds.size.z;
         // An item longer than the bay moves forward by half the overhang;
         // its base centre rests on the bay.
         float setback = Math.Max(0f, (length - bay.Size.z) / 2f);

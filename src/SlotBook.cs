@@ -31,12 +31,12 @@ internal sealed class SlotBook
         LoadoutVersion++;
         var state = State(player);
         var previously = state.Loadout.ToHashSet();
-        var now = definitions.Select(d => d.Key).ToHashSet();
+        var current = definitions.Select(d => d.Key).ToHashSet();
         foreach (var (key, slot) in state.Slots)
         {
             // The cooldown is cleared only when membership changes; a slot present both before and
             // after keeps its cooldown, and so does one absent from both.
-            if (previously.Contains(key) != now.Contains(key))
+            if (previously.Contains(key) != current.Contains(key))
             {
                 slot.CooldownEnd = 0;
             }

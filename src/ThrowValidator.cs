@@ -19,8 +19,8 @@ internal static class ThrowValidator {
 
         // Slot rejections such as cooldown win over geometry errors, so a player on cooldown is
         // told that even for a bad landing.
-        var occupation = book.Check(player, key, now);
-        if (occupation != Rejection.None) { return occupation; }
+        var availability = book.Check(player, key, now);
+        if (availability != Rejection.None) { return availability; }
 
         // Non-finite coordinates are refused before the distance, which would otherwise compare
         // NaN and pass the range check.

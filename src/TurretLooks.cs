@@ -89,10 +89,10 @@ internal static partial class TurretLooks
         // Renderers under the sentry's own transform that belong to our look, and the sentry's
         // effect renderers, are not counted as gun meshes.
         var effects = Models.KeepsSentryEffects(sentry);
-        nint ours = sentry.transform.Pointer;
+        nint root = sentry.transform.Pointer;
         int count = 0;
         foreach (var renderer in under.GetComponentsInChildren<Renderer>(true))
-            if (Models.IsMesh(renderer) && !Ours(renderer, ours) && !effects(renderer)) count++;
+            if (Models.IsMesh(renderer) && !Ours(renderer, root) && !effects(renderer)) count++;
         return count;
     }
 
@@ -119,14 +119,14 @@ internal static partial class TurretLooks
         if (!OrdnanceTurrets.TryGet(prefab, out var handle, out var spec)) return null;
         var sentryT = sentry.transform;
         var parent = rig.Yaw.parent;
-        var sentryRoot = rig.Yaw.rotation;
+        var yawRotation = rig.Yaw.rotation;
         Vector3 up = parent != null ? parent.up : sentryT.up;
         Vector3 sentryAim = Vector3.ProjectOnPlane(sentryT.forward, up).normalized;
         // The sentry's forward is turned by the yaw part's rotation relative to its parent at
         // rest, then flattened onto the floor plane, so the model starts facing where the rig
         // points.
         Vector3 aim = Vector3.ProjectOnPlane(
-            (parent != null ? sentryRoot * Quaternion.Inverse(parent.rotation * RestYaw) : Vec.Identity) * sentryAim,
+            (parent != null ? yawRotation * Quaternion.Inverse(parent.rotation * RestYaw) : Vec.Identity) * sentryAim,
             up).normalized;
         // A near-zero result falls back to the sentry's flattened forward, so LookRotation never
         // gets a zero vector.
@@ -163,10 +163,10 @@ internal static partial class TurretLooks
         yawPart.name = "ForgeOrdnance.TurretYaw";
         // The head hangs on a holder at its own pose, so elevation swings
         // around the head's pivot.
-        var yawHolder = new GameObject("ForgeOrdnance.TurretPitch").transform;
-        yawHolder.SetPositionAndRotation(head.position, head.rotation);
-        yawHolder.SetParent(look, true);
-        head.SetParent(yawHolder, true);
+        var pitchHolder = new GameObject("ForgeOrdnance.TurretPitch").transform;
+        pitchHolder.SetPositionAndRotation(head.position, head.rotation);
+        pitchHolder.SetParent(look, true);
+        head.SetParent(pitchHolder, true);
         head.name = "ForgeOrdnance.TurretHead";
         var barrel = head.Find(spec.Barrel);
         // The native muzzle starts at the model's barrel tip.
@@ -178,11 +178,11 @@ internal static partial class TurretLooks
                 "sentry look " + prefab + ": the sentry has no detection component, so the host's gun cannot lay on its target.");
         // Rest poses and offsets below are captured after the holder is built and before any
         // animation, so Draw can apply each frame as a delta from them.
-        var elevationRest = yawHolder.rotation;
+        var elevationRest = pitchHolder.rotation;
         var started = new Look
         {
             Sentry = sentry, Prefab = prefab, Yaw = rig.Yaw, Turn = yawPart,
-            Holder = yawHolder, Head = head, Root = presentation, RootFrame = look,
+            Holder = pitchHolder, Head = head, Root = presentation, RootFrame = look,
             Barrel = barrel, Motion = spec.Motion, Show = OrdnanceTurrets.ShowOf(prefab),
             Firing = rig.Firing, ShellEject = rig.Firing.ShellEjectAlign,
             RescanUntil = now + LateMeshSeconds,
@@ -192,8 +192,8 @@ internal static partial class TurretLooks
             Detection = detection,
             Sync = sentry.m_sync?.TryCast<SentryGunInstance_Sync>(),
             Up = up, Facing = aim, Heading = aim,
-            YawForward = Quaternion.Inverse(sentryRoot) * aim,
-            HolderOffset = yawHolder.position - yawPart.position,
+            YawForward = Quaternion.Inverse(yawRotation) * aim,
+            HolderOffset = pitchHolder.position - yawPart.position,
             TurnRest = yawPart.rotation,
             HolderRest = elevationRest,
             HeadRest = head.localPosition,
@@ -220,20 +220,20 @@ internal static partial class TurretLooks
             if (pending.Sentry == null || pending.Sentry.WasCollected) { Waiting.RemoveAt(i); continue; }
             if (now < pending.NextPoll) continue;
             pending.NextPoll = now + PollSeconds;
-            // A sentry with a zero throw id is dropped without a look; one without an identity
+            // A sentry with a zero look key is dropped without a look; one without an identity
             // waits until it gives up, without a log.
-            bool legacy = GearPayload.TryIdentity(pending.Sentry, out ulong placedBy, out uint throwId);
-            // A sentry with a zero throw id carries no turret id and is dropped at once.
-            if (legacy && throwId == 0) { Waiting.RemoveAt(i); continue; }
+            bool marked = GearPayload.TryIdentity(pending.Sentry, out ulong identity, out uint lookKey);
+            // A sentry with a zero look key carries no turret id and is dropped at once.
+            if (marked && lookKey == 0) { Waiting.RemoveAt(i); continue; }
             string missing = "Ordnance marker";
-            var rig = legacy ? Resolve(pending.Sentry, out missing) : null;
+            var rig = marked ? Resolve(pending.Sentry, out missing) : null;
             if (rig == null)
             {
                 if (now - pending.Since >= GiveUpSeconds)
                 {
                     // The sentry keeps its native gun.
                     Waiting.RemoveAt(i);
-                    if (legacy)
+                    if (marked)
                         Plugin.Logger.ErrorOnce("Ordnance sentry look not mounted after " + GiveUpSeconds +
                             " s: the sentry rig still has no " + missing + "; it keeps the game's look.");
                 }
@@ -242,7 +242,7 @@ internal static partial class TurretLooks
             Waiting.RemoveAt(i);
             // Attempt counts how many times this sentry has been mounted, including rebuilds after
             // a part was lost.
-            var started = Mount(pending.Sentry, rig, OrdnanceTurrets.IdOf(throwId),
+            var started = Mount(pending.Sentry, rig, OrdnanceTurrets.IdOf(lookKey),
                 pending.Attempt + 1, now);
             if (started != null) Looks.Add(started);
         }
@@ -285,11 +285,11 @@ internal static partial class TurretLooks
     private static void Draw(Look look, float dt)
     {
         var motion = look.Motion;
-        bool lock_ = TryAim(look, out Vector3 wanted);
+        bool locked = TryAim(look, out Vector3 wanted);
         // The scan sweep fades in while no target is held and out on lock.
         look.ScanWeight = Mathf.MoveTowards(look.ScanWeight,
-            !lock_ && motion.ScanDegrees > 0f ? 1f : 0f,
-            dt / (lock_ ? ScanFadeOut : ScanFadeIn));
+            !locked && motion.ScanDegrees > 0f ? 1f : 0f,
+            dt / (locked ? ScanFadeOut : ScanFadeIn));
         look.ScanClock += dt * look.ScanWeight;
         // A sine sweep of ScanDegrees each side with period ScanSeconds; ScanClock only advances
         // by the weight, so the sweep resumes smoothly after a lock.
@@ -301,7 +301,7 @@ internal static partial class TurretLooks
                           * (Vec.SqrLength(spinForward) > 0.0001f
                               ? spinForward.normalized : look.Heading);
         look.Heading = Vector3.RotateTowards(look.Heading, desired,
-            (lock_ ? TurnDegrees : ScanTurnDegrees) * Mathf.Deg2Rad * dt, 0f);
+            (locked ? TurnDegrees : ScanTurnDegrees) * Mathf.Deg2Rad * dt, 0f);
         Quaternion spin = Quaternion.AngleAxis(
             Vector3.SignedAngle(look.Facing, look.Heading, look.Up), look.Up);
         look.Turn.rotation = spin * look.TurnRest;
@@ -311,20 +311,19 @@ internal static partial class TurretLooks
         Vector3 liftAxis = Vector3.Cross(look.Up, look.Heading).normalized;
         // Pitch is the angle between heading and target around the lift axis, limited to 40
         // degrees up and 65 down.
-        float wantedPitch = lock_
+        float wantedPitch = locked
             ? Mathf.Clamp(Vector3.SignedAngle(look.Heading,
                 Vector3.ProjectOnPlane(wanted, liftAxis), liftAxis), MaxUp, MaxDown)
             : 0f;
         look.Elevation = Mathf.MoveTowards(look.Elevation, wantedPitch,
-            (lock_ ? PitchDegrees : RestPitchDegrees) * dt);
+            (locked ? PitchDegrees : RestPitchDegrees) * dt);
         // Recoil offsets decay back to rest.
-        float kick = Mathf.Exp(-motion.RecoilReturn * dt);
-        look.Recoil *= kick;
-        look.BarrelSlide *= kick;
-        look.Tip *= kick;
-        Vector3 plane = liftAxis;
-        Quaternion aimed = Quaternion.AngleAxis(look.Elevation, plane);
-        look.Holder.rotation = Quaternion.AngleAxis(-look.Tip, plane)
+        float decay = Mathf.Exp(-motion.RecoilReturn * dt);
+        look.Recoil *= decay;
+        look.BarrelSlide *= decay;
+        look.Tip *= decay;
+        Quaternion aimed = Quaternion.AngleAxis(look.Elevation, liftAxis);
+        look.Holder.rotation = Quaternion.AngleAxis(-look.Tip, liftAxis)
                                * aimed * spin * look.HolderRest;
         look.Head.localPosition = look.HeadRest + look.HeadBack * look.Recoil;
         if (look.Barrel != null && !Gone(look.Barrel))
@@ -343,11 +342,11 @@ internal static partial class TurretLooks
         Vector3 forward = aimed * look.Heading;
         // Shots go straight at the target only within 8 degrees of the barrel; outside that they
         // leave along the barrel as drawn.
-        Vector3 fireDir = lock_ && Vector3.Angle(forward, wanted) <= LockDegrees
+        Vector3 fireDir = locked && Vector3.Angle(forward, wanted) <= LockDegrees
             ? wanted : forward;
         look.NativeMuzzle.rotation = Quaternion.LookRotation(fireDir, look.Up);
         if (!Gone(look.ShellEject))
-            look.ShellEject!.position = look.Holder.position + plane * (0.08f * look.RootFrame.lossyScale.x);
+            look.ShellEject!.position = look.Holder.position + liftAxis * (0.08f * look.RootFrame.lossyScale.x);
     }
 
     private static bool TryAim(Look look, out Vector3 wanted)

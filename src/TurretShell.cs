@@ -226,12 +226,12 @@ internal sealed class TurretShell : Delivery
         var elapsed = now - Start;
         var fell = Fall(elapsed, ref _impacted, Impact, _rest, _depth, _burrow.BurrowSeconds);
         // Seconds relative to the start of the rise; negative until then.
-        var head = elapsed - _riseAt;
+        var sinceRise = elapsed - _riseAt;
 
         // The burrow timeline gives the head's lift and gun level before and after the stow.
         var stowAt = _stowAt - _riseAt;
         // Before touchdown the pose is default, so Rise stays 0.
-        var pose = fell ? BurrowTimeline.Pose(_burrow, head, stowAt) : default;
+        var pose = fell ? BurrowTimeline.Pose(_burrow, sinceRise, stowAt) : default;
         Rise = pose.Lift;
 
         if (fell)
@@ -239,21 +239,21 @@ internal sealed class TurretShell : Delivery
             if (elapsed >= _lidAt)
                 FlyLids(elapsed - _lidAt);
 
-            if (head >= 0f && !_opened)
+            if (sinceRise >= 0f && !_opened)
             {
                 _opened = true;
                 if (!Quiet)
                 {
-                    var unfold = OrdnanceFxSlots.TurretRise;
-                    if (unfold != null)
-                        Fx.Play(unfold, Landing, Vec.Up, OrdnanceFx.ScaleOf(FxSize), Color.white);
+                    var rise = OrdnanceFxSlots.TurretRise;
+                    if (rise != null)
+                        Fx.Play(rise, Landing, Vec.Up, OrdnanceFx.ScaleOf(FxSize), Color.white);
                     OrdnanceTurrets.RaiseDeployed(_look.LookId, Root.transform);
                 }
                 Raise(Handle.OnOpened, "shell opened");
             }
 
             // Online once the head is fully up.
-            if (!_online && head >= _burrow.HeadSeconds)
+            if (!_online && sinceRise >= _burrow.HeadSeconds)
             {
                 _online = true;
                 if (!Quiet) OrdnanceFx.SentryOnline(Landing + Vec.Up * 0.3f);
@@ -261,7 +261,7 @@ internal sealed class TurretShell : Delivery
         }
 
         // After the stow the shell sinks away and is done.
-        var leave = head - stowAt - _burrow.HeadSeconds;
+        var leave = sinceRise - stowAt - _burrow.HeadSeconds;
         if (fell && leave >= 0f)
         {
             // Returning false ends the shell once the sink has finished.
@@ -270,12 +270,12 @@ internal sealed class TurretShell : Delivery
         }
 
         // An optional dip of the head, only once it is fully up and before the stow.
-        var dive = _look.Dive != null && fell && head >= _burrow.HeadSeconds && head < stowAt
-            ? Mathf.Clamp01(_look.Dive(head - _burrow.HeadSeconds))
+        var dive = _look.Dive != null && fell && sinceRise >= _burrow.HeadSeconds && sinceRise < stowAt
+            ? Mathf.Clamp01(_look.Dive(sinceRise - _burrow.HeadSeconds))
             : 0f;
 
         if (_head != null)
-            PoseHead(fell && elapsed >= _lidAt && leave < 0f, head, stowAt, pose, dive);
+            PoseHead(fell && elapsed >= _lidAt && leave < 0f, sinceRise, stowAt, pose, dive);
 
         return true;
     }
@@ -342,17 +342,17 @@ internal sealed class TurretShell : Delivery
 
     /// <summary>Places the head above the hull by the timeline's lift and dip, and tilts the gun
     /// by its level; starts the stow once its time has come.</summary>
-    private void PoseHead(bool open, float head, float stowAt, BurrowPose pose, float dive)
+    private void PoseHead(bool open, float sinceRise, float stowAt, BurrowPose pose, float dive)
     {
-        if (open && head >= stowAt)
+        if (open && sinceRise >= stowAt)
             BeginStow();
 
         // Shown while it rises, then only until the turret's own look takes over, and after the
         // stow only when the stow keeps it.
         var show = open && (_gun == null ||
-            head < _burrow.HeadSeconds ||
-            (head < stowAt
-                ? head < _burrow.HeadSeconds + HandoverGrace &&
+            sinceRise < _burrow.HeadSeconds ||
+            (sinceRise < stowAt
+                ? sinceRise < _burrow.HeadSeconds + HandoverGrace &&
                   !TurretLooks.HasLookOf(Thrower, ThrowId)
                 : _stowShown));
         if (_head!.activeSelf != show) _head.SetActive(show);
@@ -361,7 +361,7 @@ internal sealed class TurretShell : Delivery
         _head.transform.position = Root!.transform.position
                                    + Vec.Up * (_toTop -
                                                _burrow.RiseHeight * Mathf.Clamp01(1f - pose.Lift + dive));
-        var level = head < stowAt
+        var level = sinceRise < stowAt
             ? pose.Level + GunSettle * Mathf.Sin(Mathf.PI * pose.Level) * pose.Level * pose.Level
             : pose.Level;
         if (_gun != null)
@@ -378,17 +378,17 @@ internal sealed class TurretShell : Delivery
 
         // The head stays visible while stowing when the look was retired here, when quiet, or
         // when recalled.
-        var retired = TurretLooks.Retire(Thrower, ThrowId, out var facing, out var turn);
+        var retired = TurretLooks.Retire(Thrower, ThrowId, out var facing, out var pitch);
 
         _stowShown = retired || Quiet || _recalledAt >= 0f;
         if (!retired) return;
 
         // Faced where the turret last pointed, with the gun already turned by its last pitch.
         Face(facing);
-        _gunLevel = Quaternion.AngleAxis(turn, _right) * _gunLevel;
-        // The gun already stands `turn` degrees along its pitch, so that much less is left to turn
+        _gunLevel = Quaternion.AngleAxis(pitch, _right) * _gunLevel;
+        // The gun already stands `pitch` degrees along its pitch, so that much less is left to turn
         // up.
-        _gunUp -= turn;
+        _gunUp -= pitch;
     }
 
     /// <summary>Turns the head to face <paramref name="facing"/> and snapshots the gun's level
