@@ -144,10 +144,9 @@ internal static class OrdnanceContent
         // The owner's own table comes from the custom folder; pack Settings.forge files only
         // lend their level blocks. Damage in either is logged and ignored.
         string settingsPath = custom is null ? null : Path.Combine(custom, SettingsFile);
-        OrdnanceSettings baseTable = settingsPath is not null && File.Exists(settingsPath)
+        OrdnanceSettings settings = settingsPath is not null && File.Exists(settingsPath)
             ? ReadSettings(settingsPath, false, errors) ?? OrdnanceSettings.Default
             : OrdnanceSettings.Default;
-        OrdnanceSettings settings = baseTable;
         // Pack files are applied one after another onto the base table, in the sorted folder order
         // gathered above.
         foreach (string path in packSettings)

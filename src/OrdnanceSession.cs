@@ -1035,10 +1035,9 @@ namespace ForgeOrdnance
         private static bool TryResolve(Vec3 landing, out Vector3 snapped, out AIG_CourseNode node)
         {
             node = null;
-            var source = ToVector(landing);
             // Snapping allows 2 units. The node is then looked up within 1 unit of the snapped
             // point, in any dimension.
-            if (!ForgeCore.Level.TrySnap(source, 2f, out snapped))
+            if (!ForgeCore.Level.TrySnap(ToVector(landing), 2f, out snapped))
                 return false;
             node = CourseNodeAt(snapped);
             return node != null;
