@@ -25,7 +25,7 @@ internal sealed partial class OrdnanceController
     /// it by force.
     /// </summary>
     private const float ClearSeconds = 3.0f;
-    private const uint BallItemId = 65114;
+    private const uint BallItemId = BeaconItem.BlockId;
 
     private static readonly ForgeVisual.ShakeSpec LandingShake = new(0.25f, 40f, 0.7f, 18f, 0f);
     /// <summary>

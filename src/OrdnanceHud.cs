@@ -49,7 +49,7 @@ namespace ForgeOrdnance
         {
             _list = UIKit.Mod("EvtaNix.ForgeOrdnance").AddCommandList(
                 "CallIns", UIText.Key("hud.title"), UIText.Key("hud.ready"), UIText.Key("hud.throw"), 8, 8);
-            UIKit.HideInWeaponList(65114u);
+            UIKit.HideInWeaponList(BeaconItem.BlockId);
             UIKit.LanguageChanged += LanguageChanged;
             controller.NoticePosted += text => _list?.Notify(text, NoticeSeconds);
         }

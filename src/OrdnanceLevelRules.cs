@@ -10,11 +10,11 @@ namespace ForgeOrdnance;
 /// </summary>
 public sealed record OrdnanceLevelRules
 {
-    public int LoadoutSize { get; init; } = 4;
+    public int LoadoutSize { get; init; } = OrdnanceSettings.DefaultLoadoutSize;
     public IReadOnlyList<string>? Allowed { get; init; }
     public double CooldownMultiplier { get; init; } = 1;
     public double UsesMultiplier { get; init; } = 1;
-    public double MaxThrowDistance { get; init; } = 80;
+    public double MaxThrowDistance { get; init; } = OrdnanceSettings.DefaultMaxThrowDistance;
     public bool LobbyPicker { get; init; } = true;
     public bool CallMenu { get; init; } = true;
     public IReadOnlyDictionary<string, IReadOnlyList<string>> Loadouts { get; init; } = AuthoredLoadouts.None;

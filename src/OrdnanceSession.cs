@@ -465,7 +465,7 @@ namespace ForgeOrdnance
             }
             if (!NetBody.TryRead<LoadoutRow>(body, out var row) || row.ToKeys() == null)
             {
-                Plugin.Logger.ErrorOnce("Loadout from " + sender + " is malformed (the limit is " + 8 + " entries). Refused.");
+                Plugin.Logger.ErrorOnce("Loadout from " + sender + " is malformed (the limit is " + OrdnanceId.MaxLoadout + " entries). Refused.");
                 return Rejection.LoadoutInvalid;
             }
             return HostAcceptLoadout(sender, row.ToKeys());
@@ -831,7 +831,7 @@ namespace ForgeOrdnance
                 if (drop.When == DropWhen.Event && drop.Name == name) { authored = drop; break; }
             if (authored == null)
             {
-                Plugin.Logger.ErrorOnce("Ordnance drop event (type " + 75000 + ") names drop '" + name + "' in WorldEventObjectFilter, but level '" + (ForgeCore.Level.ActiveKey ?? "?") + "' has no event drop of that name (neither in Settings.forge nor from DeclareLevel); nothing is dropped.");
+                Plugin.Logger.ErrorOnce("Ordnance drop event (type " + DeveloperDrops.EventType + ") names drop '" + name + "' in WorldEventObjectFilter, but level '" + (ForgeCore.Level.ActiveKey ?? "?") + "' has no event drop of that name (neither in Settings.forge nor from DeclareLevel); nothing is dropped.");
                 return;
             }
             // The drop's own place wins over the event's place.

@@ -136,7 +136,7 @@ internal sealed class OrdnanceSettings
 
         // On a bad or out-of-range value, Collect records the fault and falls back to the
         // inherited size rather than failing the scope.
-        var loadoutSize = StrictRead.Collect(() => (int)StrictJson.Integer(owner, "", "LoadoutSize", inherited.LoadoutSize, 1, 8), where, errors, inherited.LoadoutSize);
+        var loadoutSize = StrictRead.Collect(() => (int)StrictJson.Integer(owner, "", "LoadoutSize", inherited.LoadoutSize, 1, OrdnanceId.MaxLoadout), where, errors, inherited.LoadoutSize);
 
         IReadOnlyList<string> allowed = inherited.Allowed;
         if (owner.TryGetProperty("Allowed", out var list))
@@ -250,9 +250,9 @@ internal sealed class OrdnanceSettings
     {
         // Unlike the JSON reader, this sees scopes composed by any layer, so the same ranges are
         // enforced a second time.
-        if (rules.LoadoutSize is < 1 or > 8)
+        if (rules.LoadoutSize is < 1 or > OrdnanceId.MaxLoadout)
         {
-            errors.Add(where + " LoadoutSize: must be a whole number 1.." + 8 + ".");
+            errors.Add(where + " LoadoutSize: must be a whole number 1.." + OrdnanceId.MaxLoadout + ".");
         }
         if (rules.Allowed != null && rules.Allowed.Any(string.IsNullOrWhiteSpace))
         {

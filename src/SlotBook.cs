@@ -50,7 +50,7 @@ internal sealed class SlotBook
             if (!state.Slots.ContainsKey(definition.Key))
             {
                 // -1 is unlimited: Consume never decrements it.
-                var initialUses = definition.Unlimited ? -1 : (int)Math.Floor((definition.Uses * usesMultiplier) + 1e-9);
+                var initialUses = definition.Unlimited ? OrdnanceDefinition.UnlimitedUses : (int)Math.Floor((definition.Uses * usesMultiplier) + 1e-9);
                 state.Slots[definition.Key] = new Slot { Uses = initialUses, InitialUses = initialUses };
             }
         }

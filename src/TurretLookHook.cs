@@ -61,7 +61,7 @@ internal static class SupplyPickupSound
 
 internal static class ThrowWatch
 {
-    private const uint BallPid = 65114u;
+    private const uint BallPid = BeaconItem.BlockId;
 
     private static bool _active;
 
