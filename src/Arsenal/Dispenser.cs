@@ -53,7 +53,7 @@ internal static class Dispenser
         int count = spec.Count * spec.Rounds;
         var field = new HostField { Positions = new float[count * 3] };
         float forward = u.Rotation.eulerAngles.y;
-        var himself = u.Position + ForgeCore.Vec.Up * (1.2f * spec.Scale);
+        var launchPoint = u.Position + ForgeCore.Vec.Up * (1.2f * spec.Scale);
         int mask = LayerManager.MASK_WORLD;
         float minimum = spec.MinRange * spec.MinRange, maximum = spec.MaxRange * spec.MaxRange;
         RaycastHit hit = default;
@@ -74,7 +74,7 @@ internal static class Dispenser
                 float range = Mathf.Sqrt(minimum + (maximum - minimum) * (float)u.Rng.NextDouble());
                 var probe = u.Position + Quaternion.Euler(0f, bearing, 0f) * ForgeCore.Vec.Forward * range + ForgeCore.Vec.Up * 1.5f;
                 if (!ForgeCore.Level.FloorBelow(probe, 4f, ref hit) || hit.normal.y < 0.6f) continue;
-                if (Physics.Linecast(himself, hit.point + ForgeCore.Vec.Up * 0.4f, mask, QueryTriggerInteraction.Ignore)) continue;
+                if (Physics.Linecast(launchPoint, hit.point + ForgeCore.Vec.Up * 0.4f, mask, QueryTriggerInteraction.Ignore)) continue;
 
                 var candidate = hit.point + ForgeCore.Vec.Up * 0.03f;
                 float nearest = float.MaxValue;

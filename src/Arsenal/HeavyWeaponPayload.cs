@@ -60,9 +60,9 @@ internal sealed class HeavyWeaponPayload : IOrdnancePayload, IOrdnancePayloadPar
                 $" is not a special slot weapon (base item {baseItemId}).");
         // Registration runs last, after all gear checks pass, and returns an error message or
         // null.
-        var modelProbe = HeavyModels.Register(spec.Model, spec.Muzzle);
-        if (modelProbe != null)
-            throw new PayloadParameterException("Model", modelProbe);
+        var hashCollision = HeavyModels.Register(spec.Model, spec.Muzzle);
+        if (hashCollision != null)
+            throw new PayloadParameterException("Model", hashCollision);
         // Stores the gear's persistentID so later steps use the resolved block whether it was
         // named or numbered.
         return new HeavyParameters(spec, gear.persistentID);

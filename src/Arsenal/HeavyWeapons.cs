@@ -114,7 +114,7 @@ internal static class HeavyWeapons
     {
         internal ulong Summoner;
         internal uint ThrowId;
-        internal HeavyParameters P;
+        internal HeavyParameters Parameters;
         internal string Id = "";
         /// <summary>The call's definition; racks rebuilt from state have none.</summary>
         internal OrdnanceDefinition Definition;
@@ -243,7 +243,7 @@ internal static class HeavyWeapons
             {
                 Summoner = p.SummonerLookup,
                 ThrowId = p.ThrowId,
-                P = parameters,
+                Parameters = parameters,
                 Id = p.Definition.Id,
                 Definition = p.Definition,
                 Fallback = p.Position + p.Rotation * UnityEngine.Vector3.right * Spread(bay, bays),
@@ -270,9 +270,9 @@ internal static class HeavyWeapons
     {
         if (Racks.Count == 0) return "no racks";
         return string.Join("\n", Racks.Select(r =>
-            $"rack {r.Id} throw {r.ThrowId} bay {r.Bay} ammoRatio={r.P.Spec.AmmoRatio:0.##} " +
-            $"magazine={(float.IsNaN(r.P.Spec.Tuning.Magazine) ? "default" : r.P.Spec.Tuning.Magazine.ToString("0"))} " +
-            $"ammoCost={(float.IsNaN(r.P.Spec.Tuning.AmmoCost) ? "default" : r.P.Spec.Tuning.AmmoCost.ToString("0.##"))}" +
+            $"rack {r.Id} throw {r.ThrowId} bay {r.Bay} ammoRatio={r.Parameters.Spec.AmmoRatio:0.##} " +
+            $"magazine={(float.IsNaN(r.Parameters.Spec.Tuning.Magazine) ? "default" : r.Parameters.Spec.Tuning.Magazine.ToString("0"))} " +
+            $"ammoCost={(float.IsNaN(r.Parameters.Spec.Tuning.AmmoCost) ? "default" : r.Parameters.Spec.Tuning.AmmoCost.ToString("0.##"))}" +
             $"{(r.Taken ? " taken" : "")}"));
     }
 
@@ -311,7 +311,7 @@ internal static class HeavyWeapons
         // A taken rack or one already shown is never given a second look. A missing model leaves
         // the rack invisible but still claimable.
         if (rack.Taken || rack.Look) return;
-        var model = ArsenalArt.Weapon(rack.P.Spec.Model);
+        var model = ArsenalArt.Weapon(rack.Parameters.Spec.Model);
         if (model == null) return;
         if (rack.Pod?.WeaponBayAt(rack.Bay) is { } bay)
         {
@@ -458,7 +458,7 @@ internal static class HeavyWeapons
             return "the requester is already borrowing a heavy weapon";
         // Require throwing means the host lacks the weapon's effects; the message is returned as
         // the refusal reason.
-        try { LoanedGun.Require(BorrowedRange(rack.P)); }
+        try { LoanedGun.Require(BorrowedRange(rack.Parameters)); }
         catch (Exception e)
         {
             Plugin.Logger.ErrorOnce($"Host refused unloaded heavy weapon effects: {e}");
@@ -489,7 +489,7 @@ internal static class HeavyWeapons
         }
         _claim = claim;
         _lentName = rack.Definition != null ? OrdnanceContent.Name(rack.Definition) : ArsenalText.CallIn(rack.Id);
-        try { BeginLoan(rack.P); }
+        try { BeginLoan(rack.Parameters); }
         catch (Exception e)
         {
             Plugin.Logger.ErrorOnce($"Heavy weapon installation refused: {e}");
@@ -503,26 +503,26 @@ internal static class HeavyWeapons
     {
         if (!PlayerBackpackManager.TryGetBackpack(agent.Owner, out var backpack) || backpack == null ||
             !backpack.TryGetBackpackItem(InventorySlot.GearSpecial, out var item) || item == null || !item.IsLoaded ||
-            !item.Instance || item.Instance.WasCollected || item.GearIDRange?.PublicGearName != Marker(rack.P.Spec))
+            !item.Instance || item.Instance.WasCollected || item.GearIDRange?.PublicGearName != Marker(rack.Parameters.Spec))
             return ClaimVerdict.Wait;
-        var gear = BorrowedRange(rack.P);
+        var gear = BorrowedRange(rack.Parameters);
         // The checksum ties the read-back to this call's own gear block and marker name. Any other
         // gear under the same marker keeps the claim waiting.
         if (item.GearIDRange.GetChecksum() != gear.GetChecksum()) return ClaimVerdict.Wait;
         LauncherLoan launcher = null;
-        if (rack.P.Spec.Grenade != null)
+        if (rack.Parameters.Spec.Grenade != null)
         {
             var ammo = backpack.AmmoStorage.SpecialAmmo;
-            var numbers = EffectiveNumbers(rack.P, gear);
+            var numbers = EffectiveNumbers(rack.Parameters, gear);
             // The loan's round budget comes from the same EffectiveNumbers the borrower tunes
             // with. If the two sides derived the numbers differently, the host would book a
             // different count than the weapon carries.
-            var rounds = numbers == null ? 0d : numbers.Rounds(rack.P.Spec.AmmoRatio, ammo.AmmoMaxCap);
+            var rounds = numbers == null ? 0d : numbers.Rounds(rack.Parameters.Spec.AmmoRatio, ammo.AmmoMaxCap);
             // The negated comparisons also reject NaN. Counts of zero or beyond int range refuse
             // the claim outright instead of waiting.
             if (numbers == null || !(rounds > 0d) || !(rounds <= int.MaxValue))
                 return ClaimVerdict.Refuse("host gear has invalid ammunition or cadence");
-            launcher = new LauncherLoan(rack.P.Spec, gear.GetChecksum(), (int)rounds,
+            launcher = new LauncherLoan(rack.Parameters.Spec, gear.GetChecksum(), (int)rounds,
                 numbers.ShotDelay, Time.time, null);
         }
         rack.PendingLauncher = launcher;
@@ -569,13 +569,13 @@ internal static class HeavyWeapons
             // The rounds this loan may still fire, read back from the backpack: the whole shots
             // the reserve pays for, plus one magazine. A pack of 100 at a cost of 7.5 gives
             // floor(13.3) = 13, and with a magazine of 5 that makes 18.
-            var addressable = Math.Floor((double)(backpack.AmmoStorage.SpecialAmmo.AmmoInPack /
+            var rounds = Math.Floor((double)(backpack.AmmoStorage.SpecialAmmo.AmmoInPack /
                 numbers.AmmoCost)) + numbers.Magazine;
             // Zero, negative, NaN or out-of-int counts stop the search entirely rather than trying
             // the next definition.
-            if (!(addressable > 0d) || !(addressable <= int.MaxValue)) return false;
+            if (!(rounds > 0d) || !(rounds <= int.MaxValue)) return false;
             loan = Launchers[sender] = new LauncherLoan(parameters.Spec, gear.GetChecksum(),
-                (int)addressable, numbers.ShotDelay, Time.time, identity);
+                (int)rounds, numbers.ShotDelay, Time.time, identity);
             AdoptedLaunchers.Add(sender);
             return true;
         }
@@ -663,7 +663,7 @@ internal static class HeavyWeapons
         }
 
         var bay = BayOf(d.Tag);
-        // Only bays 0 and 1 are accepted, the same two bays that AdoptSupplies tracks in its spent
+        // Only bays 0 and 1 are accepted, the same two bays that AdoptSupplies tracks in its lying
         // array. Any other tag, including tag 10's neighbours, is ignored.
         if (bay is < 0 or >= 2)
             return;
@@ -684,7 +684,7 @@ internal static class HeavyWeapons
         // Only the parameters change; the rack's position, claim and look stay as they were.
         if (edited != null)
         {
-            edited.P = new HeavyParameters(record.Spec, record.GearId);
+            edited.Parameters = new HeavyParameters(record.Spec, record.GearId);
             return;
         }
         RackFromState(d, record, bayNow);
@@ -705,7 +705,7 @@ internal static class HeavyWeapons
         {
             Summoner = d.SummonerLookup,
             ThrowId = d.ThrowId,
-            P = new HeavyParameters(record.Spec, record.GearId),
+            Parameters = new HeavyParameters(record.Spec, record.GearId),
             Id = record.Id,
             Fallback = fallback,
             Landing = landing,
@@ -1477,11 +1477,11 @@ internal static class HeavyWeapons
     /// judges it. A player who is gone is not present; a backpack that cannot be read counts as present.</summary>
     private static bool HostLoanStillPresent(ulong player)
     {
-        var haver = Level.PlayerByLookup(player);
+        var borrower = Level.PlayerByLookup(player);
         // A player who is gone counts as not present, so the watchdog can release the loan.
         // Unreadable state counts as present so it is not released too early.
-        if (haver == null) return false;
-        if (!PlayerBackpackManager.TryGetBackpack(haver.Owner, out var backpack) || backpack == null)
+        if (borrower == null) return false;
+        if (!PlayerBackpackManager.TryGetBackpack(borrower.Owner, out var backpack) || backpack == null)
             return true;
         if (!backpack.TryGetBackpackItem(InventorySlot.GearSpecial, out var item))
             return true;
@@ -1532,7 +1532,7 @@ internal static class HeavyWeapons
         {
             var key = (rack.Summoner, rack.ThrowId);
             if (!HostRacks.TryGetValue(key, out var remaining)) HostRacks[key] = remaining = new Dictionary<int, byte[]>();
-            var record = Wire.Rack(new RackRecord(rack.P.Spec, rack.P.GearId, rack.Landing.x, rack.Landing.y, rack.Landing.z,
+            var record = Wire.Rack(new RackRecord(rack.Parameters.Spec, rack.Parameters.GearId, rack.Landing.x, rack.Landing.y, rack.Landing.z,
                 rack.Yaw, rack.Id));
             // A resent rack is only queued for opening once its state went out.
             if (OrdnanceApi.SendState(HeavyWeaponPayload.Type, rack.Summoner, rack.ThrowId, Tag(rack.Bay), record))
@@ -1559,16 +1559,16 @@ internal static class HeavyWeapons
                 !Laid.TryGetValue(call, out var laid) ||
                 Wire.TryRack(laid.Item2, out var record) is false) continue;
             // Marks the bays that still have a rack standing.
-            var spent = new bool[2];
+            var lying = new bool[2];
             foreach (var rack in Racks)
             {
                 // Bays with a rack still standing are marked for the point. The array has two
                 // entries, matching the two bays OnData accepts.
-                if (rack.Summoner == 0ul && rack.ThrowId == call.Item2) spent[rack.Bay] = true;
+                if (rack.Summoner == 0ul && rack.ThrowId == call.Item2) lying[rack.Bay] = true;
             }
 
             var point = new SupplyPoint(rule, record.Spec.Count);
-            point.Adopt(spent, laid.Item1, now);
+            point.Adopt(lying, laid.Item1, now);
             Supplies[call] = (point, laid.Item2);
         }
     }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using ForgeCore;
-using BulletSweep = ForgeCore.SweepQuery;
 
 namespace ForgeOrdnance.Arsenal;
 
@@ -72,13 +71,13 @@ internal static class Grenades
             return;
         }
 
-        var atHost = shot;
-        var gloves = spec.Spec.Grenade;
-        float speed = gloves.Speed;
-        atHost.VX *= speed;
-        atHost.VY = atHost.VY * speed + PredictionWindow;
-        atHost.VZ *= speed;
-        atHost.TrueEdge = gloves.TrueDamage ? gloves.EdgeShare : -1f;
+        var predicted = shot;
+        var grenade = spec.Spec.Grenade;
+        float speed = grenade.Speed;
+        predicted.VX *= speed;
+        predicted.VY = predicted.VY * speed + PredictionWindow;
+        predicted.VZ *= speed;
+        predicted.TrueEdge = grenade.TrueDamage ? grenade.EdgeShare : -1f;
         if (!ArsenalNetwork.Shot.ToHost(shot))
         {
             Plugin.Logger.ErrorOnce("arsenal-launcher-not-sent",
@@ -88,7 +87,7 @@ internal static class Grenades
 
         // The round is presented as fired so the trigger does not wait on a host. The host's
         // copy of the shot decides the burst.
-        Launch(atHost, Time.time + PredictionWindow);
+        Launch(predicted, Time.time + PredictionWindow);
     }
 
     /// Where the shell is loosed: the shown muzzle, where the weapon has one within reach,
@@ -183,8 +182,8 @@ internal static class Grenades
     /// Predicted rounds removed before the host answered, with the time they were removed.
     private static readonly System.Collections.Generic.Dictionary<(ulong Shooter, System.Guid Loan, uint Sequence), float> Unanswered = new();
     /// Scenery and enemy spaces, swept separately; the nearer hit wins.
-    private static readonly BulletSweep WorldSweep = new(4);
-    private static readonly BulletSweep EnemySweep = new(8);
+    private static readonly SweepQuery WorldSweep = new(4);
+    private static readonly SweepQuery EnemySweep = new(8);
 
     /// One round in flight. Every peer advances it; only the host sweeps it and bursts it.
     private sealed class Flight
@@ -426,15 +425,15 @@ internal static class Grenades
         // 0.15 m radius and include trigger colliders.
         bool world = WorldSweep.Cast(from, 0f, direction, distance,
             LayerManager.MASK_WORLD, QueryTriggerInteraction.Ignore) > 0;
-        bool person = EnemySweep.Cast(from, RoundRadius, direction, distance,
+        bool enemyHit = EnemySweep.Cast(from, RoundRadius, direction, distance,
             LayerManager.MASK_ENEMY_DAMAGABLE, QueryTriggerInteraction.Collide) > 0;
         // When both sweeps hit, the enemy counts only if it is strictly nearer. A tie goes to the
         // world hit.
-        bool person1 = person && (!world || EnemySweep[0].distance < WorldSweep[0].distance);
-        hit = person1 ? EnemySweep[0] : (world ? WorldSweep[0] : default);
-        if (person1) struck = hit.collider.GetComponentInParent<Enemies.EnemyAgent>();
+        bool enemyNearer = enemyHit && (!world || EnemySweep[0].distance < WorldSweep[0].distance);
+        hit = enemyNearer ? EnemySweep[0] : (world ? WorldSweep[0] : default);
+        if (enemyNearer) struck = hit.collider.GetComponentInParent<Enemies.EnemyAgent>();
         // The return is true when either sweep hit, even if the enemy hit lost to a nearer wall.
-        return world || person;
+        return world || enemyHit;
     }
 
     /// The damage and the marker, present here and announced: the same burst on every peer.

@@ -58,9 +58,9 @@ internal static class StasisSlow
             var aura = ArsenalFxSlots.SlowAura;
             if (aura != null)
                 Fx.Hold(aura, slowed.AuraKey, enemy.Position + Vec.Up, Vec.Up, float.NaN, Color.white);
-            var now = slowed.Mark;
+            var outline = slowed.Mark;
             // Outlines removed or expired elsewhere are added again on the next pass.
-            if (now == null || !now.Active) slowed.Mark = Outlines.Add("EvtaNix.ForgeOrdnance", enemy, Blue, order: 20);
+            if (outline == null || !outline.Active) slowed.Mark = Outlines.Add("EvtaNix.ForgeOrdnance", enemy, Blue, order: 20);
         }
 
         field.Left.Clear();

@@ -62,34 +62,34 @@ internal sealed class StrikeSpec : IOrdnanceDescribed
     /// <summary>
     /// Hunter raises the ceiling to 50000; every other kind keeps 20000.
     /// </summary>
-    private static Field Damage_(double d, double max = 20000)
+    private static Field DamageField(double d, double max = 20000)
         => new("Damage", d, 0, max, (s, v) => s.Damage = (float)v);
 
     private static Field Blast(double d)
         => new("BlastRadius", d, 0.5, 30, (s, v) => s.BlastRadius = (float)v);
 
-    private static Field Force_(double d)
+    private static Field ForceField(double d)
         => new("Force", d, 0, 5000, (s, v) => s.Force = (float)v);
 
-    private static Field Shells_(double d)
+    private static Field ShellsField(double d)
         => new("Shells", d, 1, MaximumShells, (s, v) => s.Shells = (int)v, integer: true);
 
-    private static Field Spread_(double d)
+    private static Field SpreadField(double d)
         => new("Spread", d, 0, 60, (s, v) => s.Spread = (float)v);
 
     /// <summary>
     /// Zone kinds pass a minimum of 1 so a zone never lasts zero seconds.
     /// </summary>
-    private static Field Duration_(double d, double min = 0)
+    private static Field DurationField(double d, double min = 0)
         => new("Duration", d, min, 120, (s, v) => s.Duration = (float)v);
 
-    private static Field Tick_(double d)
+    private static Field TickField(double d)
         => new("Tick", d, 0.1, 5, (s, v) => s.Tick = (float)v);
 
-    private static Field TickDamage_(double d)
+    private static Field TickDamageField(double d)
         => new("TickDamage", d, 0, 2000, (s, v) => s.TickDamage = (float)v);
 
-    private static Field Speed_(double d)
+    private static Field SpeedField(double d)
         => new("Speed", d, 0.5, 20, (s, v) => s.Speed = (float)v);
 
     private static Field Zone(double d)
@@ -98,18 +98,18 @@ internal sealed class StrikeSpec : IOrdnanceDescribed
     // The keys each kind may carry, with their defaults and ranges.
     private static readonly Dictionary<StrikeKind, Field[]> Fields = new()
     {
-        [StrikeKind.Precision] = [Damage_(600), Blast(5), Force_(800)],
+        [StrikeKind.Precision] = [DamageField(600), Blast(5), ForceField(800)],
 
         [StrikeKind.Area] =
         [
-            Damage_(180), Blast(4.5), Force_(500),
-            Shells_(7), Spread_(15), Duration_(3.5),
+            DamageField(180), Blast(4.5), ForceField(500),
+            ShellsField(7), SpreadField(15), DurationField(3.5),
         ],
 
         [StrikeKind.Creeping] =
         [
-            Damage_(160), Blast(4.5), Force_(500),
-            Shells_(3), new Field("Rows", 5, 1, MaximumRows, (s, v) => s.Rows = (int)v, integer: true),
+            DamageField(160), Blast(4.5), ForceField(500),
+            ShellsField(3), new Field("Rows", 5, 1, MaximumRows, (s, v) => s.Rows = (int)v, integer: true),
             new Field("Length", 5, 1, 20, (s, v) => s.Length = (float)v),
             new Field("Width", 10, 0, 30, (s, v) => s.Width = (float)v),
             new Field("RowInterval", 0.8, 0.2, 10, (s, v) => s.RowInterval = (float)v),
@@ -117,28 +117,28 @@ internal sealed class StrikeSpec : IOrdnanceDescribed
 
         [StrikeKind.Cluster] =
         [
-            Damage_(90), Blast(3.5), Force_(300), Shells_(10),
-            Duration_(1.5), new Field("Length", 20, 1, 60, (s, v) => s.Length = (float)v),
+            DamageField(90), Blast(3.5), ForceField(300), ShellsField(10),
+            DurationField(1.5), new Field("Length", 20, 1, 60, (s, v) => s.Length = (float)v),
         ],
 
-        [StrikeKind.Incendiary] = [Damage_(80), Blast(3.5), Force_(300), Duration_(10, 1),
-            Tick_(0.5), TickDamage_(3), Zone(6)],
+        [StrikeKind.Incendiary] = [DamageField(80), Blast(3.5), ForceField(300), DurationField(10, 1),
+            TickField(0.5), TickDamageField(3), Zone(6)],
 
-        [StrikeKind.Gas] = [Duration_(12, 1), Tick_(0.5), TickDamage_(2.5), Zone(7)],
+        [StrikeKind.Gas] = [DurationField(12, 1), TickField(0.5), TickDamageField(2.5), Zone(7)],
 
         [StrikeKind.Stasis] =
         [
-            Duration_(20, 1), Zone(8), new Field("Slow", 0.2, 0.05, 0.95, (s, v) => s.Slow = (float)v),
+            DurationField(20, 1), Zone(8), new Field("Slow", 0.2, 0.05, 0.95, (s, v) => s.Slow = (float)v),
         ],
 
         [StrikeKind.Beam] =
         [
-            Duration_(10, 1), Tick_(0.2), TickDamage_(6), Spread_(18), Speed_(4),
+            DurationField(10, 1), TickField(0.2), TickDamageField(6), SpreadField(18), SpeedField(4),
         ],
 
         [StrikeKind.Strafe] =
         [
-            Damage_(150), Tick_(0.1),
+            DamageField(150), TickField(0.1),
             new Field("Length", 30, 5, 100, (s, v) => s.Length = (float)v),
             new Field("Width", 4, 1, 20, (s, v) => s.Width = (float)v),
             new Field("Speed", 30, 5, 80, (s, v) => s.Speed = (float)v),
@@ -146,8 +146,8 @@ internal sealed class StrikeSpec : IOrdnanceDescribed
 
         [StrikeKind.Hunter] =
         [
-            Damage_(1050, 50000), Blast(3), Force_(800), Spread_(25),
-            TickDamage_(60),
+            DamageField(1050, 50000), Blast(3), ForceField(800), SpreadField(25),
+            TickDamageField(60),
         ],
     };
 

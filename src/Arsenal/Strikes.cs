@@ -389,13 +389,13 @@ internal static class Strikes
                     var top = Top(s.Impact).y;
                     // The fall time sent to clients is never negative, even if this tick is
                     // already past impact.
-                    var open = Math.Max(0f, s.ImpactAt - now);
+                    var fall = Math.Max(0f, s.ImpactAt - now);
                     // Shells that leave an area behind show the area's radius; the rest
                     // show their blast.
-                    var groundFires = kind is StrikeKind.Incendiary or StrikeKind.Gas or StrikeKind.Stasis;
+                    var leavesArea = kind is StrikeKind.Incendiary or StrikeKind.Gas or StrikeKind.Stasis;
                     Send(call, DataTag.Shell, Wire.Shell(new ShellRecord(look, kind,
-                        impact.x, impact.y, impact.z, top, open,
-                        groundFires ? s.Call.Spec.ZoneRadius : s.Call.Spec.BlastRadius)));
+                        impact.x, impact.y, impact.z, top, fall,
+                        leavesArea ? s.Call.Spec.ZoneRadius : s.Call.Spec.BlastRadius)));
                 }
 
                 if (now < s.ImpactAt)
@@ -412,10 +412,10 @@ internal static class Strikes
                 // A shell that never detonates leaves its clients waiting out a fall that is
                 // never announced again, so the visuals still need someone to finish them.
                 var kind = s.Call.Spec.Kind;
-                var groundFires = kind is StrikeKind.Incendiary or StrikeKind.Gas or StrikeKind.Stasis;
+                var leavesArea = kind is StrikeKind.Incendiary or StrikeKind.Gas or StrikeKind.Stasis;
                 // Only the area kinds can have a zone pending for clients, so only they send a
                 // zone end.
-                if (groundFires)
+                if (leavesArea)
                 {
                     End(s.Call, DataTag.ZoneEnd);
                 }
@@ -598,10 +598,10 @@ internal static class Strikes
     /// clients.
     private static void SendLaser(Hunt h, LaserPhase phase, Vector3 point, float floor, float left, float now)
     {
-        var tracking = now - h.LastSend;
+        var sinceLastSend = now - h.LastSend;
         // Velocity is the change since the last send. For example, 1 m in 0.1 s gives 10 m/s. Gaps
         // under 10 ms report zero so the division cannot blow up.
-        var velocity = tracking > 0.01f ? (point - h.LastPoint) * (1f / tracking) : default;
+        var velocity = sinceLastSend > 0.01f ? (point - h.LastPoint) * (1f / sinceLastSend) : default;
         h.LastPoint = point;
         h.LastSend = now;
         // Sends are spaced at least 0.1 s apart. Lock, fire and abort also go through here, so
@@ -883,12 +883,12 @@ internal static class Strikes
                 continue;
             }
 
-            var to1 = ForgeCore.Enemies.AimPoint(enemy);
+            var aimPoint = ForgeCore.Enemies.AimPoint(enemy);
             // Hit keeps each enemy to one hit per run, even when it stands on the line between two
             // slices.
-            if (Level.HasSight(run.Origin + (run.Direction * along), to1) && run.Hit.Add(enemy.GetInstanceID()))
+            if (Level.HasSight(run.Origin + (run.Direction * along), aimPoint) && run.Hit.Add(enemy.GetInstanceID()))
             {
-                Combat.BulletDamage(enemy.Damage, spec.Damage, source, to1, Vec.Down, Vec.Up);
+                Combat.BulletDamage(enemy.Damage, spec.Damage, source, aimPoint, Vec.Down, Vec.Up);
             }
         }
 

@@ -27,12 +27,12 @@ internal sealed record SupplyRule(int Supply, float Restock)
     /// </summary>
     internal static SupplyRule? From(IReadOnlyDictionary<string, double> overrides)
     {
-        var named = overrides.TryGetValue(SupplyField, out var supply);
-        var restock = overrides.TryGetValue(RestockField, out var interval);
+        var hasSupply = overrides.TryGetValue(SupplyField, out var supply);
+        var hasRestock = overrides.TryGetValue(RestockField, out var interval);
         // A named restock alone yields zero supply; a supply alone gets the 3-second default
         // restock.
-        return !named && !restock
+        return !hasSupply && !hasRestock
             ? null
-            : new SupplyRule(named ? (int)supply : 0, restock ? (float)interval : DefaultRestock);
+            : new SupplyRule(hasSupply ? (int)supply : 0, hasRestock ? (float)interval : DefaultRestock);
     }
 }

@@ -16,9 +16,9 @@ internal static class VanillaCombat
     {
         // Enemies need only be near and visible, and the sight test below applies to players
         // alone.
-        var sources = ForgeCore.Enemies.NearVisible(centre, radius);
-        for (var index = 0; index < sources.Length; index++)
-            Combat.Fire(sources[index].Damage, damage, source);
+        var enemies = ForgeCore.Enemies.NearVisible(centre, radius);
+        for (var index = 0; index < enemies.Length; index++)
+            Combat.Fire(enemies[index].Damage, damage, source);
 
         // The values go in as a state tuple so the lambda reads them from its argument, not from
         // captured locals.

@@ -220,8 +220,8 @@ namespace ForgeOrdnance.Arsenal
             {
                 // Sweeps repeat no faster than every half second, even when Scan is zero or small.
                 u.NextSweepFx = now + Math.Max(0.5f, spec.Scan);
-                var unit = u.Shell?.Head;
-                if (unit != null) ArsenalAudio.PlayOn("radar.sweep", unit, 0f);
+                var scannerHead = u.Shell?.Head;
+                if (scannerHead != null) ArsenalAudio.PlayOn("radar.sweep", scannerHead, 0f);
                 ArsenalFxSlots.Play(ArsenalFxSlots.ScannerSweep, u.Position + Vec.Up * (0.5f * spec.Scale), Vec.Up);
             }
 
@@ -234,9 +234,9 @@ namespace ForgeOrdnance.Arsenal
 
             if (spec.Kind == DeployableKind.Dispenser)
             {
-                var part = u.Shell?.Head;
-                if (part != null)
-                    Dispenser.Frame(u, part, now);
+                var dispenserHead = u.Shell?.Head;
+                if (dispenserHead != null)
+                    Dispenser.Frame(u, dispenserHead, now);
                 else
                     Dispenser.Settle(u, now);
             }
