@@ -667,7 +667,6 @@ internal static class HeavyWeapons
         // array. Any other tag, including tag 10's neighbours, is ignored.
         if (bay is < 0 or >= 2)
             return;
-        var bayNow = BayOf(d.Tag);
         // A record that cannot be decoded is dropped. It is only logged when the cause is a model
         // hash this install does not know.
         if (!Wire.TryRack(d.Data, out var record))
@@ -680,14 +679,14 @@ internal static class HeavyWeapons
         }
 
         // A resent bay updates its rack rather than adding another.
-        var edited = Racks.Find(r => r.Summoner == d.SummonerLookup && r.ThrowId == d.ThrowId && r.Bay == bayNow);
+        var edited = Racks.Find(r => r.Summoner == d.SummonerLookup && r.ThrowId == d.ThrowId && r.Bay == bay);
         // Only the parameters change; the rack's position, claim and look stay as they were.
         if (edited != null)
         {
             edited.Parameters = new HeavyParameters(record.Spec, record.GearId);
             return;
         }
-        RackFromState(d, record, bayNow);
+        RackFromState(d, record, bay);
         // Counts the racks laid per call and keeps the last record. AdoptSupplies later rebuilds
         // supply points from both.
         Laid[(d.SummonerLookup, d.ThrowId)] = (Laid.TryGetValue((d.SummonerLookup, d.ThrowId), out var prior) ? prior.Item1 + 1 : 1, d.Data);
@@ -782,8 +781,7 @@ internal static class HeavyWeapons
         if (block == null) throw new InvalidOperationException($"Offline gear block {p.GearId} is gone.");
         // The gear is the offline block's JSON renamed to the marker. The marker is what every
         // TryMarker check recognises as heavy gear.
-        var range = new Gear.GearIDRange(block.GearJSON) { PublicGearName = Marker(p.Spec) };
-        return range;
+        return new Gear.GearIDRange(block.GearJSON) { PublicGearName = Marker(p.Spec) };
     }
 
     private static ArchetypeTuning Readings(ArchetypeDataBlock b) => new(
