@@ -21,7 +21,7 @@ internal sealed class ArchetypeTuning
         ("ShotDelay",           0.02, 10,     false),
         ("Cooldown",            0,    30,     false),
         ("Chargeup",            0,    10,     false),
-        ("Magazine",            1,    1000,   true),
+        ("Magazine",            HeavyWeaponSpec.MagazineMin, HeavyWeaponSpec.MagazineMax, true),
         ("Reload",              0.1,  30,     false),
         ("PrecisionMultiplier", 0,    10,     false),
         ("StaggerMultiplier",   0,    20,     false),

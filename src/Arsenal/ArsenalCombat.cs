@@ -70,7 +70,7 @@ internal static class ArsenalCombat
         var tried = 0ul;
         // Degrees are converted to radians; a candidate is accepted only at a cosine of at least
         // this, that is, within the cone.
-        var minDot = Mathf.Cos(maxAngle * 0.017453292f);
+        var minDot = Mathf.Cos(maxAngle * Mathf.Deg2Rad);
         var hit = default(RaycastHit);
         for (var attempt = 0; attempt < 3; attempt++)
         {

@@ -40,7 +40,7 @@ internal static class Dispenser
     }
 
     static bool Send(Deployable u, HostField field) =>
-        OrdnanceApi.SendState(DeployablePayload.Type, u.Summoner, u.ThrowId, 20,
+        OrdnanceApi.SendState(DeployablePayload.Type, u.Summoner, u.ThrowId, (byte)DataTag.Mines,
             MineWire.Encode(field.Positions, field.Count, field.Lying, field.Burst, u.Position.x, u.Position.y, u.Position.z, u.DefinitionHash));
 
     // Host only: the one place the scatter is computed.
@@ -164,7 +164,7 @@ internal static class Dispenser
 
     internal static void OnData(OrdnancePayloadData data)
     {
-        if (data.Tag != 20) return;
+        if (data.Tag != (byte)DataTag.Mines) return;
 
         if (!MineWire.TryDecode(data.Data, out var at, out int count, out ulong lying, out ulong burst, out uint hash))
         {

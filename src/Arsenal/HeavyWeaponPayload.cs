@@ -27,11 +27,11 @@ internal sealed class HeavyWeaponPayload : IOrdnancePayload, IOrdnancePayloadPar
     private static readonly OrdnanceOverrideField[] Fields =
     {
         new("AmmoRatio", 0, 1, false),
-        new("Magazine", 1, 1000, true),
-        new("AmmoCost", 0.01, 1000, false),
-        new("Count", 1, 2, true),
-        new("Supply", 0, 10000, true),
-        new("Restock", 0, 3600, false),
+        new("Magazine", HeavyWeaponSpec.MagazineMin, HeavyWeaponSpec.MagazineMax, true),
+        new("AmmoCost", ArchetypeTuning.AmmoCostMin, ArchetypeTuning.AmmoCostMax, false),
+        new("Count", 1, HeavyWeaponSpec.MaxCount, true),
+        new("Supply", 0, SupplyRule.SupplyMax, true),
+        new("Restock", 0, SupplyRule.RestockMax, false),
     };
 
     public object Parse(JsonElement payload)

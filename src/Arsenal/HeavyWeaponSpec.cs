@@ -123,9 +123,9 @@ internal sealed class HeavyWeaponSpec : IOrdnanceDescribed
             // Unlisted grenade fields take these defaults: 140 damage, radius 4, speed 32, no true
             // damage, half damage at the edge.
             spec.Grenade = new GrenadeSpec(
-                (float)StrictJson.Number(nade, "Grenade.", "Damage", 140, 0, 20_000),
-                (float)StrictJson.Number(nade, "Grenade.", "Radius", 4, 0.5, 20),
-                (float)StrictJson.Number(nade, "Grenade.", "Speed", 32, 5, 150),
+                (float)StrictJson.Number(nade, "Grenade.", "Damage", 140, 0, GrenadeSpec.DamageMax),
+                (float)StrictJson.Number(nade, "Grenade.", "Radius", 4, GrenadeSpec.RadiusMin, GrenadeSpec.RadiusMax),
+                (float)StrictJson.Number(nade, "Grenade.", "Speed", 32, GrenadeSpec.SpeedMin, GrenadeSpec.SpeedMax),
                 StrictJson.Bool(nade, "Grenade.", "TrueDamage", false),
                 (float)StrictJson.Number(nade, "Grenade.", "EdgeShare", 0.5, 0, 1));
         }

@@ -280,12 +280,12 @@ internal static class HeavyWeapons
     /// Bay tags start at 7, so bay 0 is tag 7 and bay 1 is tag 8. Tag 10 is kept for withdrawing a
     /// call, so a bay index must never map onto it.
     /// </summary>
-    private static byte Tag(int bay) => (byte)(7 + bay);
+    private static byte Tag(int bay) => (byte)((byte)DataTag.Rack + bay);
     /// <summary>
     /// The inverse of Tag. Tag 7 gives bay 0, and a tag below 7 gives a negative bay, which OnData
     /// rejects.
     /// </summary>
-    private static int BayOf(byte tag) => tag - 7;
+    private static int BayOf(byte tag) => tag - (byte)DataTag.Rack;
 
     private static OrdnanceClaimable AddClaimable(Rack rack, OrdnancePod pod,
         UnityEngine.Vector3 position, float openAfter)
@@ -383,7 +383,7 @@ internal static class HeavyWeapons
                 {
                     Supplies.Remove((summoner, throwId));
                     OrdnanceApi.ClearState(HeavyWeaponPayload.Type, summoner, throwId);
-                    OrdnanceApi.SendData(HeavyWeaponPayload.Type, summoner, throwId, 10, Array.Empty<byte>());
+                    OrdnanceApi.SendData(HeavyWeaponPayload.Type, summoner, throwId, (byte)DataTag.RackUnavailable, Array.Empty<byte>());
                     OrdnanceDelivery.HostReportPodEmpty(summoner, throwId);
                     return;
                 }
@@ -642,7 +642,7 @@ internal static class HeavyWeapons
     /// one bay each.</summary>
     internal static void OnData(OrdnancePayloadData d)
     {
-        if (d.Tag == 10)
+        if (d.Tag == (byte)DataTag.RackUnavailable)
         {
             // Tag 10 must carry no data. Any payload under it is ignored.
             if (d.Data.Length != 0) return;

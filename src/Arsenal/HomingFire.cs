@@ -59,7 +59,7 @@ internal static partial class HomingFire
         // Summing the six coordinates makes a single finiteness test catch any NaN or infinity;
         // shots longer than 150 m are dropped too.
         if (!(float.IsFinite(origin.x + origin.y + origin.z + quarry.x + quarry.y + quarry.z)
-            && ForgeCore.Vec.SqrLength(quarry - origin) <= 150f * 150f)) return;
+            && ForgeCore.Vec.SqrLength(quarry - origin) <= HomingShot.MaxReach * HomingShot.MaxReach)) return;
         if (ForgeCore.Session.IsHost)
         {
             // The host relays only shots the sender claims for itself and only from a known

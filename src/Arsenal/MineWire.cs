@@ -76,7 +76,7 @@ internal static class MineWire
         count = bytes[0];
         // The length must match count exactly, so trailing or missing bytes reject the whole
         // burst.
-        if (count < 1 || count > 36 || bytes.Length != HeaderBytes + count * 4)
+        if (count < 1 || count > DeployableSpec.MaxMines || bytes.Length != HeaderBytes + count * 4)
             return false;
         lying = BinaryPrimitives.ReadUInt64LittleEndian(bytes.AsSpan(1));
         burst = BinaryPrimitives.ReadUInt64LittleEndian(bytes.AsSpan(9));

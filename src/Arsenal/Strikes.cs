@@ -299,7 +299,7 @@ internal static class Strikes
                 var ahead = Ahead(rotation);
                 // The run begins 1.2 s after the call; the same 1.2 goes to clients in the strafe
                 // record so their sweep starts in step.
-                var firstAt = now + 1.2f;
+                var firstAt = now + StrikeTiming.StrafeLeadSeconds;
                 // The run stops where geometry does.
                 var reach = ClearAhead(e.Position, ahead, spec.Length);
                 Runs.Add(new Run
@@ -313,7 +313,7 @@ internal static class Strikes
                 });
                 Send(call, DataTag.Strafe, Wire.Strafe(new StrafeRecord(
                     e.Position.x, e.Position.y, e.Position.z, ahead.x, ahead.z,
-                    reach, spec.Speed, 1.2f, spec.Width * 0.5f)));
+                    reach, spec.Speed, StrikeTiming.StrafeLeadSeconds, spec.Width * 0.5f)));
                 break;
             }
             case StrikeKind.Hunter:
@@ -322,7 +322,7 @@ internal static class Strikes
                     Call = call,
                     Beacon = e.Position,
                     LastPoint = e.Position,
-                    GivesUpAt = now + 5f,
+                    GivesUpAt = now + StrikeTiming.HunterSearchSeconds,
                     LastSend = now
                 });
                 break;
@@ -545,15 +545,16 @@ internal static class Strikes
             {
                 // LockUntil is zero only before the first lock. The Max means a retarget never
                 // shortens a lock already running.
-                h.LockUntil = Math.Max(h.LockUntil, now + (h.LockUntil <= 0 ? 1f : 0.35f));
+                h.LockUntil = Math.Max(h.LockUntil, now + (h.LockUntil <= 0 ? StrikeTiming.HunterLockSeconds : StrikeTiming.HunterRelockSeconds));
             }
         }
 
         if (target == null && now >= h.GivesUpAt)
         {
             SendLaser(h, LaserPhase.Abort, h.Beacon + (Vec.Up * 0.1f), h.Beacon.y, 0f, now);
-            // The refund takes 30 as a double; what that number means is set by RefundCall.
-            Plugin.Session.RefundCall(h.Call.Summoner, h.Call.Definition.Key, 30d);
+            // The refund takes HunterMissCooldown as a double; what that number means is set by
+            // RefundCall.
+            Plugin.Session.RefundCall(h.Call.Summoner, h.Call.Definition.Key, StrikeTiming.HunterMissCooldown);
             return true;
         }
 

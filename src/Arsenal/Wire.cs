@@ -208,7 +208,7 @@ internal static class Wire
     /// rack is 192, which equals MaxDataBytes.
     /// </summary>
     public const int RackBytes = 4 + 4 + 25 * 4;
-    public const int MaxDataBytes = 192;
+    public const int MaxDataBytes = OrdnanceApi.MaxDataBytes;
 
     public static byte[] Shell(in ShellRecord r)
     {
@@ -423,7 +423,7 @@ internal static class Wire
         Put(s, 8, r.Z);
         Put(s, 9, r.Yaw);
         // The twelve tunings go in indices 10 to 21, at bytes 40 to 87.
-        for (int i = 0; i < 12; i++)
+        for (int i = 0; i < ArchetypeTuning.Count; i++)
             Put(s, 10 + i, r.Spec.Tuning[i]);
 
         // -1 where the carried shell does not deal true damage, so it reads back as such.
@@ -525,7 +525,7 @@ internal static class Wire
 
     private static float[] Tuned(ReadOnlySpan<byte> s)
     {
-        var values = new float[12];
+        var values = new float[ArchetypeTuning.Count];
         for (int i = 0; i < values.Length; i++)
             values[i] = F(s, 8 + i);
         return values;
