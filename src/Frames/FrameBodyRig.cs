@@ -23,11 +23,11 @@ internal static class FrameBodyRig
     {
         // Only the model tree names are checked here. The bones in PoseLinks themselves are not,
         // so a rig that lacks them still passes.
-        foreach (ForgeVisual.PoseLink c in PoseLinks)
+        foreach (ForgeVisual.PoseLink link in PoseLinks)
         {
-            if (!has(c.Model))
+            if (!has(link.Model))
             {
-                yield return ("Model", c.Model);
+                yield return ("Model", link.Model);
             }
         }
 

@@ -79,12 +79,12 @@ internal sealed class FrameCarry
         if (inventory.WieldedSlot == InventorySlot.InLevelCarry) return inventory.WieldedItem;
         // A stowed one only counts when asked for.
         if (!stows) return null;
-        var backpack = pilot.Owner;
-        if (backpack == null || !PlayerBackpackManager.TryGetBackpack(backpack, out var bag)
+        var owner = pilot.Owner;
+        if (owner == null || !PlayerBackpackManager.TryGetBackpack(owner, out var bag)
             || bag == null
-            || !bag.TryGetBackpackItem(InventorySlot.InLevelCarry, out var slot)
-            || slot == null || !slot.IsLoaded) return null;
-        var instance = slot.Instance;
+            || !bag.TryGetBackpackItem(InventorySlot.InLevelCarry, out var item)
+            || item == null || !item.IsLoaded) return null;
+        var instance = item.Instance;
         if (instance == null) return null;
         // The item already held keeps its wrapper.
         return _item != null && instance.Pointer == _item.Pointer ? _item : instance.TryCast<ItemEquippable>();
@@ -147,16 +147,16 @@ internal sealed class FrameCarry
         transform.rotation = follows ? chest!.rotation * _hungTurn : suit.rotation;
         var centreOffset = Zero;
         var depthExtent = 0.0f;
-        if (Extent(out var b))
+        if (Extent(out var bounds))
         {
             // Offsetting by the bounds centre puts the visual middle, not the pivot, on the
             // anchor.
-            centreOffset = b.center - transform.position;
+            centreOffset = bounds.center - transform.position;
             var fwd = suit.forward;
-            var e = b.size;
+            var size = bounds.size;
             // Projected depth along the suit's forward: a 0.4 by 0.6 by 0.2 box with forward along
             // z gives 0.2; turned 45 degrees about y it gives about 0.42.
-            depthExtent = MathF.Abs(fwd.x) * e.x + MathF.Abs(fwd.y) * e.y + MathF.Abs(fwd.z) * e.z;
+            depthExtent = MathF.Abs(fwd.x) * size.x + MathF.Abs(fwd.y) * size.y + MathF.Abs(fwd.z) * size.z;
         }
 
         Vector3 anchor;

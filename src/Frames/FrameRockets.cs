@@ -55,10 +55,10 @@ namespace ForgeOrdnance.Frames
             {
                 // Seed and index alone fix each shell's offset and delay, which is what lets every
                 // client come to the same spread without sending it.
-                FrameRules.RocketShot(m.Seed, i, spec.Spread, out float sx, out float sz, out float fire);
+                FrameRules.RocketShot(m.Seed, i, spec.Spread, out float sx, out float sz, out float delay);
                 Rocket shot = new Rocket
                 {
-                    Start = now + fire, Damage = spec.Damage, Radius = spec.Radius, Speed = spec.Speed, Index = i,
+                    Start = now + delay, Damage = spec.Damage, Radius = spec.Radius, Speed = spec.Speed, Index = i,
                     Unit = unit, Round = spec.Launcher.Round,
                     To = target + new Vector3(sx, 0f, sz),
                 };
@@ -152,14 +152,13 @@ namespace ForgeOrdnance.Frames
         /// </summary>
         private static void Aim(ref Rocket r, Vector3 from)
         {
-            float half = Vector3.Distance(from, r.To);
+            float distance = Vector3.Distance(from, r.To);
             r.From = from;
-            // half is the full straight-line distance. The 0.05 floor keeps the divide in Tick
-            // finite for a shell aimed at its own tube.
-            r.Duration = Math.Max(0.05f, half / r.Speed);
+            // The 0.05 floor keeps the divide in Tick finite for a shell aimed at its own tube.
+            r.Duration = Math.Max(0.05f, distance / r.Speed);
             // Apex height is 8% of the run, capped at 3: a 20-unit shot peaks at 1.6, and anything
             // past 37.5 peaks at 3.
-            r.Arc = Math.Min(3f, half * 0.08f);
+            r.Arc = Math.Min(3f, distance * 0.08f);
         }
 
         private static Vector3 Point(in Rocket r, float t)

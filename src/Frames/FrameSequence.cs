@@ -174,14 +174,14 @@ internal static class FrameSequence
         float x, float z, float yawDegrees, float ahead, out float ax, out float az)
     {
         // The heading is given in degrees, while MathF.Sin and MathF.Cos take radians.
-        var h = yawDegrees * MathF.PI / 180;
+        var yawRadians = yawDegrees * MathF.PI / 180;
 
         // Sine goes on x and cosine on z, so a heading of 0 points along +z and a heading of 90
         // points along +x. For example, starting from (0, 0) at a heading of 90 with ahead set to
         // 2, the result is about (2, 0).
-        ax = x + (MathF.Sin(h) * ahead);
+        ax = x + (MathF.Sin(yawRadians) * ahead);
         // A negative ahead value gives the point behind rather than in front.
-        az = z + (MathF.Cos(h) * ahead);
+        az = z + (MathF.Cos(yawRadians) * ahead);
     }
 }
 

@@ -12,7 +12,7 @@ namespace ForgeOrdnance.Frames {
         private static readonly string[] Marks = new[] { "shield", "heat", "objective", "teammate", "arrow-around" };
         private static readonly string[] Damage = new[] { "damage-front", "damage-back", "damage-left", "damage-right" };
 
-        private static readonly Dictionary<string, UnityEngine.Sprite> Registered = new();
+        private static readonly Dictionary<string, UnityEngine.Sprite> Resolved = new();
         private static readonly HashSet<string> Expected = new();
         private static readonly Dictionary<string, string> FullNames = new();
 
@@ -56,7 +56,7 @@ namespace ForgeOrdnance.Frames {
         }
 
         private static UnityEngine.Sprite Lookup(string key, bool mark) {
-            if (Registered.TryGetValue(key, out var sprite)) return sprite;
+            if (Resolved.TryGetValue(key, out var sprite)) return sprite;
 
             // A mark model isn't a Pack icon: the badge is its model's own file, under a
             // full name the pack can see, because a full name always means the pack.
@@ -66,7 +66,7 @@ namespace ForgeOrdnance.Frames {
             // Until the driver has registered the folder, the first draw can land
             // before it. Keep the key and ask again next draw; once the sprite is
             // there, or the palette has settled, the answer stays cached.
-            if (sprite != null || _settled) Registered[key] = sprite;
+            if (sprite != null || _settled) Resolved[key] = sprite;
             return sprite;
         }
 
@@ -264,11 +264,11 @@ namespace ForgeOrdnance.Frames {
         internal static bool AnyInside(FrameRecord r, UnityEngine.Vector3 feet) {
             if (!FrameRules.BarrierUp(r)) return false;
             var at = feet + ForgeCore.Vec.Up * 1.2f;
-            float reach2 = r.Spec.Shield.Radius * r.Spec.Shield.Radius;
+            float radiusSquared = r.Spec.Shield.Radius * r.Spec.Shield.Radius;
             foreach (var enemy in ForgeCore.Enemies.Near(at, r.Spec.Shield.Radius)) {
                 // Near may return bodies past the exact radius; the squared compare trims them
                 // against the sphere.
-                if (ForgeCore.Vec.SqrLength(enemy.Position - at) > reach2) continue;
+                if (ForgeCore.Vec.SqrLength(enemy.Position - at) > radiusSquared) continue;
                 if (Pushable(enemy)) return true;
             }
             return false;
@@ -357,12 +357,12 @@ namespace ForgeOrdnance.Frames {
             // Chain from bind-pose bone space to root space: inverse bind pose, then the skin's
             // local-to-world, then the root's world-to-local. It uses the bind pose, so the pod's
             // placement does not depend on the pose the bone is in when Create runs.
-            var local = root.worldToLocalMatrix * skin.transform.localToWorldMatrix
+            var boneToRoot = root.worldToLocalMatrix * skin.transform.localToWorldMatrix
                       * bindposes[index].inverse;
-            // Pre-multiplying by local.inverse turns a TRS authored in root space into the bone's
+            // Pre-multiplying by boneToRoot.inverse turns a TRS authored in root space into the bone's
             // local space. Parented to the bone, the pod then lands at the authored root position
             // and angles in the bind pose.
-            var offset = local.inverse * UnityEngine.Matrix4x4.TRS(
+            var offset = boneToRoot.inverse * UnityEngine.Matrix4x4.TRS(
                 new UnityEngine.Vector3(launcher.X, launcher.Y, launcher.Z),
                 UnityEngine.Quaternion.Euler(launcher.Pitch, launcher.Yaw, launcher.Roll),
                 UnityEngine.Vector3.one);
@@ -400,7 +400,7 @@ namespace ForgeOrdnance.Frames {
         private static float NoseReach(UnityEngine.GameObject round) {
             var filter = round.GetComponentInChildren<UnityEngine.MeshFilter>(true);
             if (filter == null || filter.sharedMesh == null) return 0f;
-            var b = filter.sharedMesh.bounds;
+            var bounds = filter.sharedMesh.bounds;
             // Starts at MinValue so that a mesh lying wholly behind the origin still gives its
             // true, negative, reach.
             float nose = float.MinValue;
@@ -408,9 +408,9 @@ namespace ForgeOrdnance.Frames {
             // box.
             for (int i = 0; i < 8; i++) {
                 var corner = new UnityEngine.Vector3(
-                    (i & 1) == 0 ? b.min.x : b.max.x,
-                    (i & 2) == 0 ? b.min.y : b.max.y,
-                    (i & 4) == 0 ? b.min.z : b.max.z);
+                    (i & 1) == 0 ? bounds.min.x : bounds.max.x,
+                    (i & 2) == 0 ? bounds.min.y : bounds.max.y,
+                    (i & 4) == 0 ? bounds.min.z : bounds.max.z);
                 // Measured in the round's own space, so whichever corner leads
                 // along the muzzle sets the reach.
                 nose = System.Math.Max(nose, round.transform.InverseTransformPoint(
