@@ -188,5 +188,5 @@ internal sealed class FrameCarry
     /// The world bounds of the item's renderers; false when they have no size.
     /// </summary>
     private bool Extent(out Bounds bounds) =>
-        ForgeVisual.Models.WorldBounds(_renderers, out bounds) && ((Vector3)bounds.size).SqrLength() > 1e-6f;
+        ForgeVisual.Models.WorldBounds(_renderers, out bounds) && bounds.size.SqrLength() > 1e-6f;
 }

@@ -67,8 +67,7 @@ internal static class FrameCheckpoint
                     $"Cannot restore exosuit {entry.ThrowId}: checkpoint model {entry.State.Spec} is unavailable.");
             }
             FrameRecord record = new(entry.Thrower, entry.ThrowId, spec);
-            FrameStateMessage state = entry.State;
-            if (!state.ApplyTo(record, now))
+            if (!entry.State.ApplyTo(record, now))
             {
                 throw new System.InvalidOperationException($"Invalid checkpoint state for exosuit {entry.ThrowId}.");
             }

@@ -211,9 +211,8 @@ namespace ForgeOrdnance.Frames {
             var r = unit.Record;
             var at = new UnityEngine.Vector3(r.X, r.Y + 1.2f, r.Z);
             int pushed = 0;
-            foreach (var enemy in ForgeCore.Enemies.Near(at, r.Spec.Shield.Radius)) {
+            foreach (var body in ForgeCore.Enemies.Near(at, r.Spec.Shield.Radius)) {
                 if (pushed >= Budget) break;
-                var body = enemy;
                 var target = body.Position;
                 if (!FrameRules.Repels(r, target.x, target.y, target.z)) continue;
                 // The cooldown is written before the push, so one refused
@@ -241,11 +240,10 @@ namespace ForgeOrdnance.Frames {
         // Shove the enemies around a wrecked suit with the ordinary push.
         internal static void Wrecked(Player.PlayerAgent pilot, UnityEngine.Vector3 at) {
             int shoved = 0;
-            foreach (var enemy in ForgeCore.Enemies.Near(at, WreckReach)) {
+            foreach (var body in ForgeCore.Enemies.Near(at, WreckReach)) {
                 // shoved counts every candidate, not only successful pushes, so at most
                 // WreckBudget enemies are tried.
                 if (shoved++ >= WreckBudget) break;
-                var body = enemy;
                 var dir = body.Position - at;
                 dir.y = 0f;
                 if (ForgeCore.Vec.SqrLength(dir) < 0.01f) dir = pilot.Rotation * ForgeCore.Vec.Forward;
