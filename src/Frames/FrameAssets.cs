@@ -55,7 +55,7 @@ internal static class FrameAssets
         {
             // Only this call demands the body-follow nodes at spec load; launcher models are
             // checked just for existing.
-            Model(spec.Model).FollowsBodies(FrameBodyRig.PoseLinks, FrameBodyRig.ArmReach, 9);
+            Model(spec.Model).FollowsBodies(FrameBodyRig.PoseLinks, FrameBodyRig.ArmReach, FrameBodyRig.RightHandLink);
             if (launcher != null)
             {
                 step = "Rockets.Launcher.Pod";

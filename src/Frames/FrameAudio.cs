@@ -49,7 +49,7 @@ internal static class FrameAudio
 
     private static PlayOptions[] BuildSections()
     {
-        var sections = new PlayOptions[5];
+        var sections = new PlayOptions[FrameBootScreen.Groups];
         for (var i = 0; i < sections.Length; i++)
         {
             // Pitch climbs 0.08 per section: 0.88, 0.96, 1.04, 1.12, 1.20 for indices 0 to 4. Any

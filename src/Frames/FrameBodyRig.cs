@@ -159,7 +159,7 @@ internal static class FrameBodyRig
     /// <summary>The GTFO rig's arm reaches over their links: left 4/5/6, right 7/8/9.</summary>
     internal static readonly ForgeVisual.PoseReach[] ArmReach =
     [
-        new(4, 5, 6),
-        new(7, 8, 9),
+        new(LeftUpperArmLink, 5, LeftHandLink),
+        new(RightUpperArmLink, 8, RightHandLink),
     ];
 }

@@ -37,7 +37,7 @@ internal sealed class FrameHud
     private const float RetrySeconds = 1f;
 
     // The cockpit parts, CockpitPart's members in order.
-    private const int PartCount = 7;
+    private const int PartCount = CockpitParts.Count;
 
     private FrameHudModel _model;
     private FrameWords _words;
@@ -667,8 +667,8 @@ internal sealed class FrameHud
             Show(_subtitles, false);
             _aim?.ClearMark();
             _link?.PowerDown(down);
-            // The visor is kept until the power-down is 78 % through.
-            if (down >= 0.78f)
+            // The visor is kept until 0.78 s into the power-down.
+            if (down >= FrameBootScreen.DownDark)
                 _visor?.Hide();
         }
         catch (Exception e)
@@ -994,7 +994,7 @@ internal sealed class FrameHud
         if (_power != null)
             return;
 
-        var panels = new float[10][];
+        var panels = new float[FrameBootScreen.PanelCount][];
         for (int p = 0; p < panels.Length; p++)
         {
             int count = FrameBootScreen.VertexCount(p);

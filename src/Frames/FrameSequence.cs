@@ -17,10 +17,7 @@ internal static class FrameSequence
     /// <summary>When the plates start to close on entering, and the pilot stops being shown.</summary>
     public const float Black = 1.9f;
 
-    /// <summary>
-    /// EnterFade uses its own local 0.3 s, so changing this value alone does not change the
-    /// entering fade.
-    /// </summary>
+    /// <summary>How long the entering fade runs, ending at <see cref="Black"/>.</summary>
     public const float FadeSeconds = 0.3f;
 
     /// <summary>
@@ -45,9 +42,6 @@ internal static class FrameSequence
 
     public const float HandBackSeconds = 0.25f;
 
-    /// <summary>
-    /// ExitPlates passes 0 as its start directly rather than reading this value.
-    /// </summary>
     public const float ExitOpenStart = 0;
 
     /// <summary>By when the exit's opening clip has played through, in seconds into the exit.</summary>
@@ -127,7 +121,7 @@ internal static class FrameSequence
     /// <see cref="ExitClipStart"/> and holds open thereafter.
     /// </summary>
     public static PlatePose ExitPlates(float elapsed, float openLength) =>
-        new(false, Play(elapsed, 0, ExitClipStart, openLength));
+        new(false, Play(elapsed, ExitOpenStart, ExitClipStart, openLength));
 
     /// <summary>
     /// The key the plates stand on after landing: held open until <see cref="CloseAfterLand"/>,
@@ -157,13 +151,11 @@ internal static class FrameSequence
     /// </summary>
     public static float EnterFade(float elapsed)
     {
-        // This mirrors FadeSeconds. The fade runs from 1.6 s to 1.9 s, ending exactly at Black.
-        const float FADE = 0.3F;
-
+        // The fade runs from 1.6 s to 1.9 s, ending exactly at Black.
         // For example, an elapsed time of 1.6 or less gives 0, 1.75 gives 0.5, and 1.9 or more
         // gives 1. The clamp keeps the result at 1 after Black, so the pilot stays fully faded
         // once hidden.
-        return Math.Clamp((elapsed - (Black - FADE)) / FADE, 0, 1);
+        return Math.Clamp((elapsed - (Black - FadeSeconds)) / FadeSeconds, 0, 1);
     }
 
     /// <summary>

@@ -142,7 +142,7 @@ internal struct StepGate
     {
         // Example: with the last admit at 1.0, a call at 1.1 is refused and one at 1.25 is
         // admitted. A call at 0.5 (the clock went back) is admitted and resets the window.
-        if (_any && now - _last < 0.2f && now >= _last) return false;
+        if (_any && now - _last < Gait.MinStepGap && now >= _last) return false;
         _any = true;
         _last = now;
         return true;

@@ -209,7 +209,7 @@ namespace ForgeOrdnance.Frames {
         // body always reaches the host near enough to be decided on it.
         internal static void Host(FrameUnit unit, Player.PlayerAgent pilot, float now) {
             var r = unit.Record;
-            var at = new UnityEngine.Vector3(r.X, r.Y + 1.2f, r.Z);
+            var at = new UnityEngine.Vector3(r.X, r.Y + FrameRules.DomeHeight, r.Z);
             int pushed = 0;
             foreach (var body in ForgeCore.Enemies.Near(at, r.Spec.Shield.Radius)) {
                 if (pushed >= Budget) break;
@@ -261,7 +261,7 @@ namespace ForgeOrdnance.Frames {
         // hope: stop the frame at the holo, not on the centre of the mass shoving.
         internal static bool AnyInside(FrameRecord r, UnityEngine.Vector3 feet) {
             if (!FrameRules.BarrierUp(r)) return false;
-            var at = feet + ForgeCore.Vec.Up * 1.2f;
+            var at = feet + ForgeCore.Vec.Up * FrameRules.DomeHeight;
             float radiusSquared = r.Spec.Shield.Radius * r.Spec.Shield.Radius;
             foreach (var enemy in ForgeCore.Enemies.Near(at, r.Spec.Shield.Radius)) {
                 // Near may return bodies past the exact radius; the squared compare trims them
