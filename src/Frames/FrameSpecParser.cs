@@ -237,9 +237,9 @@ internal static class FrameSpecParser
             var seam = 0;
             // Seam must be a JSON boolean; strings or numbers such as "true" or 1 are rejected
             // rather than coerced.
-            if (part.TryGetProperty("Seam", out var node2))
+            if (part.TryGetProperty("Seam", out var seamNode))
             {
-                seam = node2.ValueKind switch
+                seam = seamNode.ValueKind switch
                 {
                     JsonValueKind.True => 1,
                     JsonValueKind.False => 0,

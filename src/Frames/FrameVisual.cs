@@ -806,8 +806,8 @@ internal sealed partial class FrameVisual
     internal void Shot(Vector3 origin, Vector3 target)
     {
         if (HeldMuzzle(out Vector3 bone)) origin = bone;
-        if (FramesFxSlots.GunMuzzle is {} gunless)
-            ForgeVisual.Fx.Play(gunless, origin, target - origin);
+        if (FramesFxSlots.GunMuzzle is {} muzzleFx)
+            ForgeVisual.Fx.Play(muzzleFx, origin, target - origin);
         // A burst's three are two tracers.
         int frame = Time.frameCount;
         // The tracer count resets with each new frame, so no more than two are drawn in one frame.

@@ -793,9 +793,9 @@ internal static class FrameWorld
         // it is looked up again.
         if (Level.IsPlayer(cached, lookup) && index >= 0 && index < players.Count)
         {
-            PlayerAgent now = players[index];
+            PlayerAgent atIndex = players[index];
             // Compares native pointers, since two wrappers may stand for one object.
-            if (Level.IsPlayer(now, lookup) && now.Pointer == cached.Pointer) return cached;
+            if (Level.IsPlayer(atIndex, lookup) && atIndex.Pointer == cached.Pointer) return cached;
         }
 
         PlayerAgent agent = Level.PlayerByLookup(lookup, out index);

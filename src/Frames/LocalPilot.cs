@@ -498,7 +498,7 @@ namespace ForgeOrdnance.Frames
 
             // The cockpit lift raises the eye to the suit's eye height for as long as the player
             // is in the suit.
-            var lift = _phase is FrameState.Piloted or FrameState.Entering or FrameState.Exiting ? _cockpit : 0f;
+            var lift = _phase is FrameState.Piloted or FrameState.Entering or FrameState.Exiting ? _cockpitLift : 0f;
             _view.Lift(lift);
         }
 
@@ -589,22 +589,22 @@ namespace ForgeOrdnance.Frames
             if (FocusStateManager.CurrentState == eFocusState.FPS && !FrameWorld.IsDown(agent) && !FrameWorld.IsSeized(agent))
             {
                 var camera = agent.FPSCamera;
-                var eye = agent.Position;
-                var eye2 = camera != null ? camera.transform.forward : agent.Rotation * Vec.Forward;
-                eye2.y = 0f;
+                var feet = agent.Position;
+                var facing = camera != null ? camera.transform.forward : agent.Rotation * Vec.Forward;
+                facing.y = 0f;
                 var best = HintDistance;
 
                 foreach (var unit in FrameWorld.All)
                 {
                     var f = unit.Record;
                     if (f.State != FrameState.Idle || unit.Visual == null) continue;
-                    var d = new Vector3(f.X - eye.x, 0f, f.Z - eye.z);
+                    var d = new Vector3(f.X - feet.x, 0f, f.Z - feet.z);
                     var n = Vec.Length(d);
                     // Frames more than 1.5 m above or below are skipped, so a suit on another
                     // floor is not offered.
-                    if (n > best || System.Math.Abs(f.Y - eye.y) > 1.5f) continue;
+                    if (n > best || System.Math.Abs(f.Y - feet.y) > 1.5f) continue;
                     // Only a frame the player is looking toward.
-                    if (n > 0.5f && Vec.Dot(d / n, eye2.normalized) < 0.3f) continue;
+                    if (n > 0.5f && Vec.Dot(d / n, facing.normalized) < 0.3f) continue;
                     best = n;
                     target = unit;
                     var bodyForward = Quaternion.Euler(0f, f.Yaw, 0f) * Vec.Forward;
@@ -626,14 +626,14 @@ namespace ForgeOrdnance.Frames
             if (target == null) { ClearPrompt(); return; }
 
             var words = Hud.Words;
-            var f2 = target.Record;
+            var targetRecord = target.Record;
             if (!ahead)
             {
                 BoardPrompt?.Show(words.BoardHeader, words.BoardBehind);
                 BoardPrompt?.Progress(-1f);
                 // The boarding spot behind the frame is marked.
-                FrameSequence.Ahead(f2.X, f2.Z, f2.Yaw, -0.85f, out var mx, out var mz);
-                Hud.Around(new Vector3(mx, f2.Y, mz));
+                FrameSequence.Ahead(targetRecord.X, targetRecord.Z, targetRecord.Yaw, -0.85f, out var mx, out var mz);
+                Hud.Around(new Vector3(mx, targetRecord.Y, mz));
                 ResetBoardHold();
                 return;
             }
@@ -643,9 +643,9 @@ namespace ForgeOrdnance.Frames
             // Built only when one of them changes, never every frame.
             var key = UIKitKeys.Binding(InputAction.Use, "E");
             var armor = (int)System.Math.Round(100f * System.Math.Clamp(
-                f2.Armor / System.Math.Max(1f, f2.Spec.Armor), 0f, 1f));
+                targetRecord.Armor / System.Math.Max(1f, targetRecord.Spec.Armor), 0f, 1f));
             var ammo = (int)System.Math.Round(100f * System.Math.Clamp(
-                (float)(f2.Magazine + f2.Reserve) / System.Math.Max(1, f2.Spec.Weapon.Magazine + f2.Spec.Weapon.Reserve), 0f, 1f));
+                (float)(targetRecord.Magazine + targetRecord.Reserve) / System.Math.Max(1, targetRecord.Spec.Weapon.Magazine + targetRecord.Spec.Weapon.Reserve), 0f, 1f));
             if (key != _promptKey || armor != _promptArmor || ammo != _promptAmmo || words != _promptWords)
             {
                 _promptKey = key;
@@ -740,7 +740,7 @@ namespace ForgeOrdnance.Frames
                 var eyeOffset = camera.transform.position.y - agent.Position.y;
                 // The lift is how far the suit's eye sits above the player's own eye, never
                 // negative.
-                _cockpit = Math.Max(0f, spec.EyeHeight - eyeOffset);
+                _cockpitLift = Math.Max(0f, spec.EyeHeight - eyeOffset);
                 // Any lease left from an earlier ride is disposed before a new one is taken.
                 _view?.Dispose();
                 _view = CameraLease.Take("EvtaNix.ForgeOrdnance");
@@ -1129,7 +1129,7 @@ namespace ForgeOrdnance.Frames
             _dressed = false;
             if (!keepView) { _handing = false; EndView(); }
             _inside = _out = _placed = _handedBack = false;
-            _cockpit = 0f;
+            _cockpitLift = 0f;
             _sprinting = _sprintBonus = false;
             Step("cockpit phase", () => Hud.Sync(CockpitPhase.Off, Time.time));
             Step("cockpit", Hud.Hide);
@@ -1199,7 +1199,7 @@ namespace ForgeOrdnance.Frames
 
         static CameraLease _view;
 
-        static float _cockpit;
+        static float _cockpitLift;
         static bool _inside, _out, _placed, _handedBack;
         static bool _exitFound;
         static bool _settled;

@@ -60,7 +60,7 @@ internal static partial class MechGun
 
     internal static SlotRounds? Incoming(int suitStock)
     {
-        if (Loan.Pending is not { } project) return null;
+        if (Loan.Pending is null) return null;
         var bulletCost = ForgeCore.LoanedGun.TryLocalSpecial(out var backpack, out _) ? backpack.AmmoStorage.SpecialAmmo.CostOfBullet : 0f;
         return SuitGunStock.Incoming(Loan, ClipSize, bulletCost, suitStock);
     }

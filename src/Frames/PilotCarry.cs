@@ -6,8 +6,8 @@ internal static class PilotCarry
     internal static bool Releases(PlayerInventoryBase inventory)
     {
         if (!LocalPilot.Piloting) return false;
-        var wielded = ForgeCore.Players.Local?.Inventory;
-        return FrameRules.CarryBlockReleased(wielded != null && wielded.Pointer == inventory.Pointer,
+        var localInventory = ForgeCore.Players.Local?.Inventory;
+        return FrameRules.CarryBlockReleased(localInventory != null && localInventory.Pointer == inventory.Pointer,
             true, LocalPilot.CarriesHeavy);
     }
 
@@ -16,7 +16,7 @@ internal static class PilotCarry
         // Hides a heavy item on the pilot's back only while another slot is wielded.
         if (slot != Player.InventorySlot.InLevelCarry || !LocalPilot.Piloting
             || !LocalPilot.CarriesHeavy) return false;
-        var wielded = ForgeCore.Players.Local?.Inventory;
-        return wielded != null && wielded.WieldedSlot != Player.InventorySlot.InLevelCarry;
+        var localInventory = ForgeCore.Players.Local?.Inventory;
+        return localInventory != null && localInventory.WieldedSlot != Player.InventorySlot.InLevelCarry;
     }
 }
