@@ -1135,8 +1135,7 @@ internal sealed partial class FrameVisual
     {
         // The local pilot sees no barrier effect on his own mech.
         if (_pilotLocal) return;
-        Transform space = _transform;
-        FrameFx.Barrier(hit, _chest != null ? _chest.position : space.position + Vec.Up * 1.4f, SuitGlow);
+        FrameFx.Barrier(hit, _chest != null ? _chest.position : _transform.position + Vec.Up * 1.4f, SuitGlow);
     }
 
     private void ExplosionFx()

@@ -625,8 +625,7 @@ internal static class FrameWorld
             return;
         }
 
-        bool seized = IsSeized(pilot);
-        if (FrameRules.Interrupted(r, seized, pos.x, pos.y, pos.z))
+        if (FrameRules.Interrupted(r, IsSeized(pilot), pos.x, pos.y, pos.z))
         {
             // A taken pilot is ejected where the suit stands, without a ground lookup.
             FrameRules.Eject(r, r.X, r.Y, r.Z, r.Yaw);

@@ -572,8 +572,7 @@ namespace ForgeOrdnance.Frames
         static bool Taken(FrameRecord r, PlayerAgent agent)
         {
             var pos = agent.Position;
-            var seized = FrameWorld.IsSeized(agent);
-            return FrameRules.Interrupted(r, seized, pos.x, pos.y, pos.z);
+            return FrameRules.Interrupted(r, FrameWorld.IsSeized(agent), pos.x, pos.y, pos.z);
         }
 
         /// <summary>
@@ -1015,8 +1014,7 @@ namespace ForgeOrdnance.Frames
                     var door = collider.GetComponentInParent<LG_WeakDoor>();
                     if (door != null)
                     {
-                        var status = door.LastStatus;
-                        var passable = status is eDoorStatus.Open or eDoorStatus.Opening or eDoorStatus.Destroyed;
+                        var passable = door.LastStatus is eDoorStatus.Open or eDoorStatus.Opening or eDoorStatus.Destroyed;
                         // Open, opening or destroyed doors are passed through; a door already hit
                         // waits 0.4 s before it can be hit again.
                         if (passable || DoorHitAt.TryGetValue(door.Pointer, out var until) && now < until) continue;

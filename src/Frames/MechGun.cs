@@ -146,7 +146,7 @@ internal static partial class MechGun
     {
         var gun = archetype.m_weapon;
         return archetype.m_firing && gun != null && !gun.WasCollected
-            && ((ItemEquippable)gun).GetCurrentClip() > 0 && archetype.PreFireCheck();
+            && gun.GetCurrentClip() > 0 && archetype.PreFireCheck();
     }
 
     internal static void ReloadAsked(BulletWeapon weapon, float native, float factor)
