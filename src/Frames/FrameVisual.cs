@@ -405,7 +405,7 @@ internal sealed partial class FrameVisual
             case FrameState.Destroyed:
                 float age = now - _stateStart;
                 _transform.position = new Vector3(record.X, record.Y, record.Z)
-                    + Vec.Down * FrameEffectsPlan.WreckSink(age, 12f) * 2.5f;
+                    + Vec.Down * FrameEffectsPlan.WreckSink(age, FrameRules.WreckSeconds) * 2.5f;
                 WreckFx(now, age);
                 break;
         }
@@ -510,10 +510,10 @@ internal sealed partial class FrameVisual
                 Conceal(!FrameSequence.PilotShownExiting(walked));
                 // The pilot's pose plays from 0.78 s into the exit for EjectSeconds; before that
                 // he is still inside, which is when a local pilot's own view stays hidden.
-                float pose = walked - .78f;
+                float pose = walked - FrameSequence.EjectStepAt;
                 if (pose >= 0 && pose < EjectSeconds) PoseBody(r, pose);
                 else _body?.Stop();
-                Own(_pilotLocal && walked < .78f);
+                Own(_pilotLocal && walked < FrameSequence.EjectStepAt);
                 TickLight(false);
                 _carry.Release();
                 Unpose();
@@ -697,8 +697,8 @@ internal sealed partial class FrameVisual
             {
                 FrameState.Arriving => ArriveSeconds,
                 FrameState.Entering => FrameSequence.EnterSeconds,
-                FrameState.Exiting => 2.0466666f,
-                FrameState.Destroyed => 12f,
+                FrameState.Exiting => FrameSequence.ExitSeconds,
+                FrameState.Destroyed => FrameRules.WreckSeconds,
                 _ => 0f,
             };
             if (length > 0f)
@@ -741,7 +741,7 @@ internal sealed partial class FrameVisual
                 // A live entry starts its plate events from before zero so none are skipped; a
                 // replay skips those already behind it.
                 SkipPlateSounds(replayed ? FrameSequence.EnterPlates(now - _stateStart, OpenLength, CloseLength) : new PlatePose(false, -1f));
-                float power = _stateStart + 1.9f;
+                float power = _stateStart + FrameSequence.Black;
                 // Boot at 1.9 s into entry and the link voice a steady link time after it, each
                 // only if that moment is still ahead.
                 if (power >= now) _bootAt = power;
@@ -1190,7 +1190,7 @@ internal sealed partial class FrameVisual
 
     private void WreckFx(float now, float age)
     {
-        float life = 12f;
+        float life = FrameRules.WreckSeconds;
         float fire = FrameEffectsPlan.WreckFire(age, life);
         bool flame = fire > .02f && now >= _nextWreckFlame;
         // Flames come faster as the fire grows, every 0.16 s at full strength and at most every
@@ -1217,7 +1217,7 @@ internal sealed partial class FrameVisual
         Vector3 at = default;
         if (r.State == FrameState.Destroyed)
         {
-            wreck = FrameEffectsPlan.WreckFire(now - _stateStart, 12f);
+            wreck = FrameEffectsPlan.WreckFire(now - _stateStart, FrameRules.WreckSeconds);
             at = _transform.position + Vec.Up * 1.4f;
         }
         else if (r.Sieged && r.State == FrameState.Piloted && !_pilotLocal)

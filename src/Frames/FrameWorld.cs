@@ -75,7 +75,7 @@ internal static class FrameWorld
     {
         r.State = arrival == OrdnanceArrivalMode.Direct ? FrameState.Idle : FrameState.Arriving;
         // Arriving lasts 3.5 seconds; a direct arrival ends its state at once.
-        r.StateEndsAt = arrival == OrdnanceArrivalMode.Direct ? Now : Now + 3.5f;
+        r.StateEndsAt = arrival == OrdnanceArrivalMode.Direct ? Now : Now + FrameVisual.ArriveSeconds;
     }
 
     internal static void Arrived(OrdnancePresentation p)
@@ -133,7 +133,7 @@ internal static class FrameWorld
         // SendState returning false marks the state as not taken; HostTick then resends it with a
         // bumped sequence once NextSend passes.
         unit.RetainPending = !OrdnanceApi.SendState(FramesPayload.Type, r.Thrower, r.ThrowId,
-            1, NetBody.Of(ref state));
+            FrameMessages.StateTag, NetBody.Of(ref state));
 
         // The host's own pilot is told of an ejection directly.
         if (ejection != FrameEjection.None && LocalPilot.Unit == unit) LocalPilot.Ejected(ejection);
@@ -143,7 +143,7 @@ internal static class FrameWorld
     {
         // Any other tag, or a suit this host no longer has, passes the carried bytes through
         // unchanged.
-        if (tag != 1 || !ById.TryGetValue((thrower, throwId), out FrameUnit unit)) return data;
+        if (tag != FrameMessages.StateTag || !ById.TryGetValue((thrower, throwId), out FrameUnit unit)) return data;
         if (!NetBody.TryRead(data, out FrameStateMessage state)) return data;
         // The stored body is replaced by the suit's current state but keeps the stored message's
         // sequence, so receivers order it like the original.
@@ -158,7 +158,7 @@ internal static class FrameWorld
 
     internal static void OnData(OrdnancePayloadData data)
     {
-        if (data.Tag != 1) { Plugin.Logger.ErrorOnce("frames-data-tag", $"A suit message came with the tag {data.Tag}, which this version does not know."); return; }
+        if (data.Tag != FrameMessages.StateTag) { Plugin.Logger.ErrorOnce("frames-data-tag", $"A suit message came with the tag {data.Tag}, which this version does not know."); return; }
         if (Session.IsHost) return;
         if (!NetBody.TryRead(data.Data, out FrameStateMessage state))
         { Plugin.Logger.ErrorOnce($"Exosuit state of {data.Data.Length} bytes does not match this version; update Forge Ordnance Frames."); return; }
@@ -640,7 +640,7 @@ internal static class FrameWorld
         if (FrameRules.BarrierUp(r) && now >= unit.NextRepel)
         {
             // A push every 0.25 seconds at most.
-            unit.NextRepel = now + 0.25f;
+            unit.NextRepel = now + FrameRepel.Interval;
             FrameRepel.Host(unit, pilot, now);
         }
     }

@@ -231,7 +231,7 @@ namespace ForgeOrdnance.Frames
             {
                 case FrameState.Entering:
                     // Inside once the climb has settled.
-                    if (!_inside && !taken && elapsed >= 1.9f) GetInside(unit, agent, now);
+                    if (!_inside && !taken && elapsed >= FrameSequence.Black) GetInside(unit, agent, now);
                     if (_poweredOn || _inside) PowerOn(unit, agent, now);
                     else Hud.Entering(FrameSequence.EnterFade(elapsed));
                     // Controls come back only once the mounting sequence has ended.
@@ -242,7 +242,7 @@ namespace ForgeOrdnance.Frames
                     Hud.Leaving(_down, now);
                     // 0.78 s into the exit the cockpit goes dark; the HUD is synced at once rather
                     // than waiting for the end of the tick.
-                    if (!_dark && _down >= 0.78f) { _dark = true; SyncHud(agent, now); }
+                    if (!_dark && _down >= FrameBootScreen.DownDark) { _dark = true; SyncHud(agent, now); }
                     if (!taken) Leave(unit, agent, elapsed, now);
                     break;
                 case FrameState.Piloted:
@@ -273,7 +273,7 @@ namespace ForgeOrdnance.Frames
                 _poweredOn = true;
                 // During entry the boot clock is backdated to the settle point, so a late call
                 // does not replay the start-up from zero.
-                _bootStart = _phase == FrameState.Entering ? _phaseStart + 1.9f : now;
+                _bootStart = _phase == FrameState.Entering ? _phaseStart + FrameSequence.Black : now;
                 _bootTone = 0;           // replays from the lowest tone
                 _voiced = false;
                 Dress(unit, agent);
@@ -298,10 +298,10 @@ namespace ForgeOrdnance.Frames
             }
             // Once assembled the tone index jumps to 5, so tones skipped by a long frame are not
             // played in a burst.
-            if (boot >= Plan.Assembled) { _bootTone = 5; return; }
+            if (boot >= Plan.Assembled) { _bootTone = FrameBootScreen.Groups; return; }
             // Several tones can play in one frame if the boot clock passed more than one
             // threshold.
-            while (_bootTone < 5 && boot >= Plan.ToneAt(_bootTone))
+            while (_bootTone < FrameBootScreen.Groups && boot >= Plan.ToneAt(_bootTone))
                 FrameAudio.Local(FrameSound.HudSection, FrameAudio.Section(_bootTone++));
         }
 
@@ -485,7 +485,7 @@ namespace ForgeOrdnance.Frames
                     {
                         // A 2 cm near clip keeps the body's own geometry around the eye from
                         // blocking the view.
-                        _view.NearClip(0.02f);
+                        _view.NearClip(FrameSequence.NearClip);
                         _view.Look(body.Eye, body.EyeRotation);
                         _handFrom = body.Eye;
                         _handFromLook = body.EyeRotation;
@@ -554,7 +554,7 @@ namespace ForgeOrdnance.Frames
         {
             if (!_handing) return;
             // The camera eases from the body's last eye pose to the player's camera over 0.25 s.
-            var a = Ease.Smoothstep((now - _handBackAt) / 0.25f);
+            var a = Ease.Smoothstep((now - _handBackAt) / FrameSequence.HandBackSeconds);
             var agent = Players.Local;
             var camera = agent == null || agent.WasCollected ? null : agent.FPSCamera;
             // Finishing ends the view only if no suit is held; during a held suit the lease stays
@@ -729,7 +729,7 @@ namespace ForgeOrdnance.Frames
             _dark = false;
             // Tones start as already played; PowerOn resets this to 0 when a fresh start-up
             // begins.
-            _bootTone = 5;
+            _bootTone = FrameBootScreen.Groups;
             _wasSprintBonus = false;
             Heat.Reset();
             Hud.Board(unit.Record, Plan);
@@ -778,7 +778,7 @@ namespace ForgeOrdnance.Frames
                         // from the first frame.
                         _bootStart = now - Plan.Settled;
                         _boot = Plan.Settled;
-                        _bootTone = 5;
+                        _bootTone = FrameBootScreen.Groups;
                         _voiced = true;
                         Dress(unit, agent);
                     }
@@ -1187,7 +1187,7 @@ namespace ForgeOrdnance.Frames
         static readonly SprintHeat Heat = new();
         static FrameUnit _unit;
         static FrameUnit _boardTarget;
-        static int _bootTone = 5;
+        static int _bootTone = FrameBootScreen.Groups;
         static string _promptKey = "";
         static string _promptLine = "";
         static int _promptArmor = -1;

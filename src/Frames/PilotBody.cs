@@ -60,8 +60,8 @@ internal sealed class PilotBody
             var problems = "";
             // The exit clip must be 1.6 s within 0.02 s, and the skeleton must face +z; a NaN toe
             // offset also fails this test.
-            if (Math.Abs(exit.length - 1.6f) > 0.02f)
-                problems += " PilotExit is " + ForgeCore.Log.Num(exit.length) + " s (expected " + ForgeCore.Log.Num(1.6f) + ");";
+            if (Math.Abs(exit.length - PilotMotion.ExitSeconds) > 0.02f)
+                problems += " PilotExit is " + ForgeCore.Log.Num(exit.length) + " s (expected " + ForgeCore.Log.Num(PilotMotion.ExitSeconds) + ");";
             if (!(toesForward > 0f))
                 problems += " the skeleton does not face forward (left toe " + ForgeCore.Log.Num(toesForward) + " m ahead of the foot);";
             if (problems.Length > 0)
