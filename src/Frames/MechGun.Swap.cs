@@ -79,7 +79,7 @@ internal static partial class MechGun
             return;
         }
 
-        if (SuitInSlot) Track(now);
+        if (SuitInSlot) Track(backpack, item, now);
     }
 
     private static void SuitArrived(PlayerBackpack backpack, BulletWeapon gun, float now)
@@ -113,9 +113,9 @@ internal static partial class MechGun
     }
 
     /// <summary>The suit gun's rounds as it stands in the slot, its reload, its recoil in hand, and its end when spent.</summary>
-    private static void Track(float now)
+    private static void Track(PlayerBackpack backpack, BackpackItem item, float now)
     {
-        if (!ForgeCore.LoanedGun.TryLocalSpecial(out var backpack, out var item) || !item.IsLoaded) return;
+        if (!item.IsLoaded) return;
         var gun = item.Instance?.TryCast<BulletWeapon>();
         if (gun == null || gun.WasCollected || gun.Pointer != _gun)
         {
