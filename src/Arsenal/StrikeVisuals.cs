@@ -63,7 +63,6 @@ internal static class StrikeVisuals
         internal float Radius;
         internal StrikeEffects.Cloud Cloud = null!;
         internal GameObject Owner = null!;
-        internal float Ends;
         internal float NextBeat;
         internal bool Open;
     }
@@ -197,7 +196,7 @@ internal static class StrikeVisuals
         foreach (var (call, area) in Areas)
         {
             area.Cloud.Tick(now);
-            if (now >= area.Ends) { Retire(area); Ended.Add(call); continue; }
+            if (now >= area.Cloud.Ends) { Retire(area); Ended.Add(call); continue; }
             if (area.Open && area.Kind == StrikeKind.Stasis && now >= area.NextBeat)
             {
                 area.NextBeat = now + StrikeTiming.StasisBeatSeconds;
@@ -361,7 +360,7 @@ internal static class StrikeVisuals
         var area = new Area
         {
             Kind = r.Kind, Centre = centre, Radius = r.Radius, Owner = owner, Open = true,
-            Ends = now + r.Seconds, NextBeat = now + StrikeTiming.StasisBeatSeconds,
+            NextBeat = now + StrikeTiming.StasisBeatSeconds,
             Cloud = StrikeEffects.CreateCloud(r.Kind, centre, r.Radius, StrikeFx.WarnColour(r.Kind), now, now + r.Seconds),
         };
         Areas[call] = area;
@@ -388,8 +387,7 @@ internal static class StrikeVisuals
         StasisSlow.Remove(call.Item1, call.Item2);
         if (!Areas.TryGetValue(call, out var area) || !area.Open) return;
         area.Open = false;
-        area.Ends = Math.Min(area.Ends, now + AreaFadeSeconds);
-        area.Cloud.Ends = area.Ends;
+        area.Cloud.Ends = Math.Min(area.Cloud.Ends, now + AreaFadeSeconds);
     }
 
     private static void Retire(Area area)
