@@ -42,7 +42,7 @@ internal sealed class FrameHudModel
         ArmorFraction = Math.Clamp(r.Armor / Math.Max(1f, spec.Armor), 0f, 1f);
 
         ShieldSpec shield = spec.Shield;
-        BarrierShown = shield != null && (!FrameRules.Planted(r) || shield.WhileSieged);
+        BarrierShown = FrameRules.BarrierMayStand(r);
         BarrierFraction = shield != null && r.ShieldUp ? Math.Clamp(r.Shield / shield.Capacity, 0f, 1f) : 0f;
         BarrierRecovery = shield == null || r.ShieldUp ? -1f
             : Math.Clamp(r.Shield / (shield.Capacity * shield.RaiseFraction), 0f, 1f);

@@ -248,10 +248,12 @@ internal static class FrameRules
         return true;
     }
 
+    /// <summary>The suit has a barrier, and it may stand where the suit is: while planted only if it may.</summary>
+    public static bool BarrierMayStand(FrameRecord r) => r.Spec.Shield != null && (!Planted(r) || r.Spec.Shield.WhileSieged);
+
     /// <summary>The barrier stands around a ridden suit while charged, and while planted only if it may.</summary>
     public static bool BarrierUp(FrameRecord r) =>
-        r.Spec.Shield != null && r.ShieldUp && r.Shield > 0f && r.HasPilot && r.State == FrameState.Piloted
-        && (!Planted(r) || r.Spec.Shield.WhileSieged);
+        BarrierMayStand(r) && r.ShieldUp && r.Shield > 0f && r.HasPilot && r.State == FrameState.Piloted;
 
     /// <summary>
     /// Whether the dome of a suit whose pilot stands at p keeps a shot from s off the target t: the
