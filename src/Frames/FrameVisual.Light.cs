@@ -53,8 +53,7 @@ internal sealed partial class FrameVisual
         }
         light.color = new Color(spec.R, spec.G, spec.B, _lightColour.a);
         // The spot shows only while the lamp is lit, and never before the wearer's own eyes.
-        Vector3 head = _head != null ? _head.position : _transform.position + Vec.Up * 1.9f;
-        Glow(light.enabled && !_pilotLocal, head + _transform.forward * LampAhead);
+        Glow(light.enabled && !_pilotLocal, HeadPosition + _transform.forward * LampAhead);
     }
 
     // The game's IK has placed the pilot's hands after this frame's pose was copied: the copy is

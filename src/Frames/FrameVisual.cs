@@ -127,11 +127,14 @@ internal sealed partial class FrameVisual
     private ForgeVisual.TrailStyle _chargeStyle;
     private bool _kicked;
     internal float StateStart => _stateStart;
+    /// <summary>The suit's head, or where a head stands above its root when the model has none.</summary>
+    private Vector3 HeadPosition => _head != null ? _head.position : _transform.position + Vec.Up * 1.9f;
+
     internal Vector3 NameAt
     {
         get
         {
-            Vector3 eye = _head != null ? _head.position : _transform.position + Vec.Up * 1.9f;
+            Vector3 eye = HeadPosition;
             return new Vector3(eye.x, eye.y + _helmetAboveHead + NameGap, eye.z);
         }
     }
