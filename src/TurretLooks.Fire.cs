@@ -34,19 +34,13 @@ internal static partial class TurretLooks
 
     /// <summary>
     /// The host's aim: the point the sentry's detection is aiming at, or null while it holds no
-    /// target. The target is remembered by pointer.
+    /// target.
     /// </summary>
     private static Vector3? AimPoint(Look look)
     {
         var detection = look.Detection;
         var aim = detection != null && !detection.WasCollected && detection.HasTarget ? detection.TargetAimTrans : null;
-        if (Gone(aim))
-        {
-            look.TargetPointer = 0;
-            return null;
-        }
-        look.TargetPointer = aim!.Pointer;
-        return aim.position;
+        return Gone(aim) ? null : aim!.position;
     }
 
     /// <summary>
