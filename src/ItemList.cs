@@ -32,8 +32,6 @@ internal static class ItemList
         foreach (var item in items.EnumerateArray())
         {
             string at = "Items[" + index++ + "].";
-            if (item.ValueKind != JsonValueKind.Object)
-                throw new StrictJsonException(at.TrimEnd('.'), "must be an object.");
             StrictJson.OnlyKnown(item, at, EntryFields);
             var (id, name) = StrictJson.Reference(item, at, "Item");
             uint block = resolve(id, name) ?? throw new StrictJsonException(at + "Item",
