@@ -129,8 +129,7 @@ internal static class FrameBodyRig
     private static ForgeVisual.BodyMeasure Measure(ForgeVisual.BodyBone bone) => bone switch
     {
         ForgeVisual.BodyBone.Thigh_L or ForgeVisual.BodyBone.Shin_L or ForgeVisual.BodyBone.Foot_L or ForgeVisual.BodyBone.Toe_L
-            => ForgeVisual.BodyMeasure.ToHips,
-        ForgeVisual.BodyBone.Thigh_R or ForgeVisual.BodyBone.Shin_R or ForgeVisual.BodyBone.Foot_R or ForgeVisual.BodyBone.Toe_R
+            or ForgeVisual.BodyBone.Thigh_R or ForgeVisual.BodyBone.Shin_R or ForgeVisual.BodyBone.Foot_R or ForgeVisual.BodyBone.Toe_R
             => ForgeVisual.BodyMeasure.ToHips,
         _ => ForgeVisual.BodyMeasure.None
     };
