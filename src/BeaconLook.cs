@@ -172,6 +172,12 @@ internal static class BeaconLook
         }
     }
 
+    /// <summary>
+    /// Whether the hidden anchor stands shown: its own visibility, except that an anchor with
+    /// children was disabled by Hide, so its look is shown.
+    /// </summary>
+    private static bool Shown(Renderer anchor) => anchor.enabled || anchor.transform.childCount > 0;
+
     private static MeshRenderer[] Mount(Renderer anchor, Vector3 anchorScale,
         ForgeVisual.ModelHandle model, ItemMode mode)
     {
@@ -239,9 +245,8 @@ internal static class BeaconLook
 
         Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<MeshRenderer> renderers = modelObject.GetComponentsInChildren<MeshRenderer>(true);
 
-        // The look starts with the anchor's visibility; an anchor with children was disabled by
-        // Hide, so its look is shown.
-        bool state = anchor.enabled || anchorTransform.childCount > 0;
+        // The look starts with the anchor's visibility.
+        bool state = Shown(anchor);
         foreach (MeshRenderer renderer in renderers)
         {
             if (renderer != null && renderer.enabled != state)
@@ -290,9 +295,8 @@ internal static class BeaconLook
                 continue;
             }
 
-            // The look follows the hidden anchor's visibility; an anchor with children was disabled
-            // by Hide, so its look stays shown.
-            bool show = entry.Source.enabled || entry.Source.transform.childCount > 0;
+            // The look follows the hidden anchor's visibility.
+            bool show = Shown(entry.Source);
             foreach (MeshRenderer renderer in entry.Ours)
             {
                 if (renderer != null
