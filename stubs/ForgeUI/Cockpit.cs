@@ -80,7 +80,6 @@ namespace ForgeUI
         public string Id { get; }
         public HudSlot Slot { get; }
         public HudElement HudElement { get; } = new();
-        internal bool Warmed { get; set; }
 
         public bool Visible
         {
@@ -178,14 +177,6 @@ namespace ForgeUI
                 HudOut.Line("game HUD " + Parts + (value ? " hidden" : " shown") + " (" + Id + ")");
             }
         }
-
-        /// <summary>Host-facing: the kit takes the hide back.</summary>
-        public void Release(string reason)
-        {
-            if (!_active) return;
-            Active = false;
-            Released?.Invoke(reason);
-        }
     }
 
     public sealed class ChatLook
@@ -235,14 +226,6 @@ namespace ForgeUI
                 HudOut.Line("chat " + (value ? "moved to " + Region : "back in place") + " (" + Id + ")");
             }
         }
-
-        /// <summary>Host-facing: the kit takes the chat move back.</summary>
-        public void Release(string reason)
-        {
-            if (!_active) return;
-            Active = false;
-            Released?.Invoke(reason);
-        }
     }
 
     // ------------------------------------------------------------------ banners and notices
@@ -251,25 +234,18 @@ namespace ForgeUI
     {
         private readonly UIKitMod _mod;
 
-        internal HudBanner(UIKitMod mod, string id, int priority)
+        internal HudBanner(UIKitMod mod, string id)
         {
             _mod = mod;
             Id = id;
-            Priority = priority;
         }
 
         public string Id { get; }
-        public int Priority { get; }
         public string? Text { get; private set; }
-        public NoticeTone Tone { get; private set; }
-        public float Until { get; private set; }
-        public bool IsShown => Text != null && Time.time < Until;
 
         public void Show(UIText text, NoticeTone tone, float seconds, Sprite? icon)
         {
             Text = text.Resolve(_mod);
-            Tone = tone;
-            Until = Time.time + seconds;
             HudOut.Line("banner " + Id + " (" + tone + "): " + Text);
         }
 
@@ -284,7 +260,6 @@ namespace ForgeUI
     public sealed class HudNotices
     {
         private readonly UIKitMod _mod;
-        private readonly List<string> _lines = new();
 
         internal HudNotices(UIKitMod mod, string id)
         {
@@ -293,12 +268,10 @@ namespace ForgeUI
         }
 
         public string Id { get; }
-        public IReadOnlyList<string> Lines => _lines;
 
         public void Push(UIText text, NoticeTone tone, float seconds)
         {
             string shown = text.Resolve(_mod);
-            _lines.Add(shown);
             HudOut.Line("notice " + Id + " (" + tone + "): " + shown);
         }
     }
@@ -975,7 +948,6 @@ namespace ForgeUI
     public sealed class HudWaypoints
     {
         private readonly UIKitMod _mod;
-        private readonly Dictionary<int, Waypoint> _points = new();
         private int _next;
 
         internal HudWaypoints(UIKitMod mod, string id, int capacity)
@@ -987,8 +959,7 @@ namespace ForgeUI
 
         public string Id { get; }
         public int Capacity { get; }
-        public int Count => _points.Count;
-        public IReadOnlyCollection<Waypoint> Points => _points.Values;
+        public int Count => _lines.Count;
         public bool ShowDistance { get; set; } = true;
         public bool EdgeArrow { get; set; } = true;
         public float FadeStart { get; set; }
@@ -999,34 +970,25 @@ namespace ForgeUI
         /// <summary>Adds a waypoint; a default id when full.</summary>
         public WaypointId Add(ref Waypoint point)
         {
-            if (_points.Count >= Capacity) return default;
-            _points[++_next] = point;
+            if (_lines.Count >= Capacity) return default;
             var line = "waypoint " + Id + ": " + point.Label.Resolve(_mod) + " at " + point.Position;
-            _lines[_next] = line;
+            _lines[++_next] = line;
             // Cleared and added again just as it was, it stays on screen unchanged.
             if (!_cleared.Contains(line)) HudOut.Line(line);
             return new WaypointId(_next);
         }
 
-        public bool Move(WaypointId id, Vector3 position)
-        {
-            if (!_points.TryGetValue(id.Value, out var point)) return false;
-            point.Position = position;
-            _points[id.Value] = point;
-            return true;
-        }
+        public bool Move(WaypointId id, Vector3 position) => _lines.ContainsKey(id.Value);
 
         public void Remove(WaypointId id)
         {
-            _lines.Remove(id.Value);
-            if (_points.Remove(id.Value)) HudOut.Line("waypoint " + Id + " removed");
+            if (_lines.Remove(id.Value)) HudOut.Line("waypoint " + Id + " removed");
         }
 
         public void Clear()
         {
             _cleared = new HashSet<string>(_lines.Values);
             _lines.Clear();
-            _points.Clear();
         }
 
         private readonly Dictionary<int, string> _lines = new();
@@ -1042,9 +1004,6 @@ namespace ForgeUI
         private int _warmed;
 
         internal void Register(HudWidget widget) => _widgets.Add(widget);
-
-        /// <summary>Host-facing: the mod's HUD pieces.</summary>
-        public IReadOnlyList<HudWidget> Widgets => _widgets;
 
         /// <summary>Host-facing: draws every shown piece once (prints the readings that changed).</summary>
         public void DrawHud()
@@ -1066,7 +1025,7 @@ namespace ForgeUI
         public GameChatMove MoveGameChat(string id, HudRegion region, int priority, float width, int lines)
             => new(id, region, priority, width, lines);
 
-        public HudBanner AddBanner(string id, int priority) => Layer(id, new HudBanner(this, id, priority));
+        public HudBanner AddBanner(string id, int priority) => Layer(id, new HudBanner(this, id));
         public HudNotices AddNotices(string id) => Layer(id, new HudNotices(this, id));
         public HudBootMessage AddBootMessage(string id, BootMessageBeats beats, BootMessageLook look)
             => Layer(id, new HudBootMessage(id, beats, look));

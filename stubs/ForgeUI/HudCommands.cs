@@ -115,22 +115,11 @@ namespace ForgeUI
 
         // What it shows now (host-facing).
         public bool Shown { get; private set; }
-        public CommandListMode Mode { get; private set; }
         public IReadOnlyList<CommandItem> Items { get; private set; } = Array.Empty<CommandItem>();
         public IReadOnlyList<ArrowDirection> Typed { get; private set; } = Array.Empty<ArrowDirection>();
-        public CommandItem? Held { get; private set; }
-        public string? Notice { get; private set; }
-        public float NoticeUntil { get; private set; }
         public string HintLine => string.Join(" ", _hint.Select(p => p.Shown(_mod)));
-        /// <summary>The last line printed.</summary>
-        public string Line => _lastLine;
 
-        public void Notify(string text, float seconds)
-        {
-            Notice = text;
-            NoticeUntil = Time.time + seconds;
-            HudOut.Line(Id + " notice: " + text);
-        }
+        public void Notify(string text, float seconds) => HudOut.Line(Id + " notice: " + text);
 
         public void Hide()
         {
@@ -144,10 +133,8 @@ namespace ForgeUI
         public void Show(CommandListMode mode, IReadOnlyList<CommandItem> items, IReadOnlyList<ArrowDirection> typed, CommandItem? held)
         {
             Shown = true;
-            Mode = mode;
             Items = items.Take(MaxItems).ToList();
             Typed = typed.ToList();
-            Held = held;
             var s = new StringBuilder(Id).Append(" [").Append(Title.Resolve(_mod)).Append("] ").Append(mode);
             if (mode == CommandListMode.Holding && held != null)
                 s.Append(": ").Append(Ready.Resolve(_mod)).Append(' ').Append(held.Name).Append(" - ").Append(Throw.Resolve(_mod));
@@ -252,16 +239,10 @@ namespace ForgeUI
 
     public sealed partial class UIKitMod
     {
-        private readonly List<HudCommandList> _lists = new();
         private readonly Dictionary<string, InteractPrompt> _prompts = new(StringComparer.Ordinal);
-        private readonly List<NavMarkerHandle> _markers = new();
 
         public HudCommandList AddCommandList(string id, UIText title, UIText ready, UIText throwText, int maxItems, int maxCode)
-        {
-            var list = new HudCommandList(this, id, title, ready, throwText, maxItems, maxCode);
-            _lists.Add(list);
-            return list;
-        }
+            => new(this, id, title, ready, throwText, maxItems, maxCode);
 
         public InteractPrompt AddInteractPrompt(string id)
         {
@@ -270,15 +251,6 @@ namespace ForgeUI
         }
 
         public NavMarkerHandle AddCountdownMarker(Vector3 position, UIText label, float arriveAt, Color colour)
-        {
-            var marker = new NavMarkerHandle(position, label, arriveAt, colour, label.Resolve(this));
-            _markers.Add(marker);
-            return marker;
-        }
-
-        // Host-facing reads.
-        public IReadOnlyList<HudCommandList> CommandLists => _lists;
-        public InteractPrompt? PromptOf(string id) => _prompts.TryGetValue(id, out var p) ? p : null;
-        public IReadOnlyList<NavMarkerHandle> Markers => _markers;
+            => new(position, label, arriveAt, colour, label.Resolve(this));
     }
 }

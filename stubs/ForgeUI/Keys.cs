@@ -24,7 +24,7 @@ namespace ForgeUI
     }
 
     /// <summary>
-    /// One bindable key of a mod. Pressed/Held/Released read UnityEngine.Input by the bound key's name this frame.
+    /// One bindable key of a mod. Pressed/Held read UnityEngine.Input by the bound key's name this frame.
     /// </summary>
     public sealed class KeyAction
     {
@@ -59,7 +59,6 @@ namespace ForgeUI
 
         public bool Pressed => Input.GetKeyDown(Key);
         public bool Held => Input.GetKey(Key);
-        public bool Released => Input.GetKeyUp(Key);
 
         /// <summary>Host-facing: the player rebinds the action in the key settings.</summary>
         public void Rebind(string key)

@@ -24,7 +24,6 @@ namespace ForgeUI
 
         public Sprite? Icon { get; }
         public string Text { get; }
-        public bool IsEmpty => Icon == null && Text.Length == 0;
 
         public static readonly LobbyStripItem Empty = new(null, "");
 

@@ -24,9 +24,6 @@ namespace ForgeUI
 
         public static explicit operator UIText(string plain) => Plain(plain);
 
-        public bool IsKey => _isKey;
-        public bool IsEmpty => string.IsNullOrEmpty(_value);
-
         /// <summary>The shown text: an id looks itself up in the mod's texts (the id when it has none).</summary>
         public string Resolve(UIKitMod? mod) => _isKey ? (mod != null ? mod.Text(_value) : _value) : _value ?? "";
 
@@ -88,14 +85,6 @@ namespace ForgeUI
                 }
             }
             return texts;
-        }
-
-        /// <summary>Host-facing: sets one text of one language.</summary>
-        public void Set(string language, string id, string text)
-        {
-            if (!_byLanguage.TryGetValue(language, out var table))
-                _byLanguage[language] = table = new Dictionary<string, string>(StringComparer.Ordinal);
-            table[id] = text;
         }
 
         public bool TryText(string id, out string text)

@@ -11,9 +11,6 @@ namespace ForgeUI
     {
         private static readonly Dictionary<string, UIKitMod> Mods = new(StringComparer.Ordinal);
         private static readonly Dictionary<string, Sprite> Icons = new(StringComparer.OrdinalIgnoreCase);
-        private static readonly Dictionary<string, Func<string>> GearNames = new(StringComparer.Ordinal);
-        private static readonly HashSet<uint> HiddenInWeaponList = new();
-        private static readonly List<string> ChatLines = new();
 
         /// <summary>One handle per mod id; the same id gives the same handle.</summary>
         public static UIKitMod Mod(string id)
@@ -37,7 +34,7 @@ namespace ForgeUI
         }
 
         /// <summary>The game's active language.</summary>
-        public static string Language { get; private set; } = UITexts.FallbackLanguage;
+        public static string Language { get; } = UITexts.FallbackLanguage;
 
         public static event Action? LanguageChanged;
 
@@ -65,20 +62,13 @@ namespace ForgeUI
         internal static Sprite NewSprite(string name) => new Sprite { name = name };
 
         /// <summary>The weapon list leaves out this item id.</summary>
-        public static void HideInWeaponList(uint itemId) => HiddenInWeaponList.Add(itemId);
+        public static void HideInWeaponList(uint itemId) { }
 
         /// <summary>The name the game shows for gear carrying this marker, asked each time it is shown.</summary>
-        public static void GearName(string marker, Func<string> name) => GearNames[marker] = name;
+        public static void GearName(string marker, Func<string> name) { }
 
         /// <summary>A line in the game's chat.</summary>
-        public static void PostChatNotice(string text)
-        {
-            ChatLines.Add(text);
-            HudOut.Line("chat: " + text);
-        }
-
-        /// <summary>Host-facing: the chat lines posted so far.</summary>
-        public static IReadOnlyList<string> Chat => ChatLines;
+        public static void PostChatNotice(string text) => HudOut.Line("chat: " + text);
     }
 
     /// <summary>One mod's handle on the kit: its texts and what it adds to the screens.</summary>
@@ -93,23 +83,12 @@ namespace ForgeUI
 
         public string Id { get; }
 
-        /// <summary>Host-facing: the mod's own language texts (none: every id shows as itself).</summary>
-        public UITexts? OwnTexts { get; set; }
+        /// <summary>The text of an id: the mod has no language texts of its own, so the id itself.</summary>
+        public string Text(string key) => key;
 
-        /// <summary>The text of an id in the active language; the id itself when there is none.</summary>
-        public string Text(string key)
-            => OwnTexts != null && OwnTexts.TryText(key, out var text) ? text : key;
-
-        /// <summary>The text of an id filled with the arguments; an id with no text shows the id and the arguments.</summary>
+        /// <summary>The text of an id filled with the arguments: having no text, the id and the arguments.</summary>
         public string Text(string key, params object[] args)
-        {
-            if (OwnTexts != null && OwnTexts.TryText(key, out var text))
-            {
-                try { return string.Format(System.Globalization.CultureInfo.InvariantCulture, text, args); }
-                catch (FormatException) { return text; }
-            }
-            return args == null || args.Length == 0 ? key : key + " " + string.Join(" ", args);
-        }
+            => args == null || args.Length == 0 ? key : key + " " + string.Join(" ", args);
 
         /// <summary>A bindable key; null (with an error line) when it cannot be added.</summary>
         public KeyAction? AddKeyAction(string name, string nameKey, string group, string key, KeyMode mode,
