@@ -105,9 +105,6 @@ namespace ForgeVisual
             var folder = Path.GetDirectoryName(caller.Location);
             return Path.GetFullPath(Path.Combine(string.IsNullOrEmpty(folder) ? "." : folder, path));
         }
-
-        /// <summary>Host: forget every pack (a fresh start).</summary>
-        public static void Clear() => Packs.Clear();
     }
 
     /// <summary>One node of a model: its path, local position and what it carries.</summary>

@@ -75,8 +75,6 @@ namespace ForgeVisual
             return set;
         }
 
-        public int Count => _slots.Count;
-
         /// <summary>The slot with this id; null when the set does not declare it.</summary>
         public FxHandle? Find(string id) => _slots.TryGetValue(id ?? "", out var handle) ? handle : null;
     }
@@ -232,24 +230,21 @@ namespace ForgeVisual
     public static class PointLights
     {
         private static int _lastId;
-        private static readonly Dictionary<int, (Vector3 At, float Strength)> Lit = new();
-
-        /// <summary>The lights held now, by handle (the host may read them).</summary>
-        public static IReadOnlyDictionary<int, (Vector3 At, float Strength)> Held => Lit;
+        private static readonly HashSet<int> Lit = new();
 
         /// <summary>A short flash that fades over the spec's life.</summary>
         public static void Flash(Vector3 at, in PointLightSpec spec, float now, float gain) =>
             Console.WriteLine($"[fx] light flash at {Log.Where(at)} range {spec.Range:0.##} strength {spec.Intensity * gain:0.##}");
 
-        /// <summary>Holds a light under a handle (0 makes a new one), moving it and setting its strength.</summary>
+        /// <summary>Holds a light under a handle (0 makes a new one), moving it and setting its strength (only the handle is kept).</summary>
         public static void Hold(ref int handle, Vector3 at, in PointLightSpec spec, float now, float strength)
         {
-            if (handle == 0 || !Lit.ContainsKey(handle))
+            if (handle == 0 || !Lit.Contains(handle))
             {
                 handle = ++_lastId;
                 Console.WriteLine($"[fx] light on at {Log.Where(at)} range {spec.Range:0.##}");
             }
-            Lit[handle] = (at, spec.Intensity * strength);
+            Lit.Add(handle);
         }
 
         public static void Release(ref int handle)

@@ -17,7 +17,6 @@ namespace ForgeVisual
         public bool Shown { get; private set; }
         public Color Colour { get; private set; }
         public float Size { get; private set; }
-        public Vector3 Position => Alive ? _node.position : default;
 
         /// <summary>A spot under <paramref name="parent"/> at a local offset; null without a parent.</summary>
         public static GlowSpot? Create(Transform parent, Vector3 local)
@@ -73,8 +72,6 @@ namespace ForgeVisual
     /// <summary>A mark painted on the ground: a disc of a radius, or a strip along a heading.</summary>
     public sealed class GroundMarker
     {
-        private static readonly List<GroundMarker> All = new();
-
         private GroundMarker(Vector3 at, float radius, Color colour, GroundMarkerStyle style)
         {
             Position = at;
@@ -83,9 +80,6 @@ namespace ForgeVisual
             Hot = colour;
             Style = style;
         }
-
-        /// <summary>The markers on the ground now (the host may read them).</summary>
-        public static IReadOnlyList<GroundMarker> Live => All;
 
         public Vector3 Position { get; private set; }
         public float Radius { get; }
@@ -111,7 +105,6 @@ namespace ForgeVisual
         {
             if (!(radius > 0f)) return null;
             var marker = new GroundMarker(at, radius, colour, style) { Reach = reach > 0f ? reach : radius };
-            All.Add(marker);
             Console.WriteLine($"[fx] {style} marker at {Log.Where(at)} radius {radius:0.##}");
             return marker;
         }
@@ -125,7 +118,6 @@ namespace ForgeVisual
             {
                 Reach = halfWidth, Direction = direction.normalized, HalfLength = halfLength, Moving = moving,
             };
-            All.Add(marker);
             Console.WriteLine($"[fx] {style} strip at {Log.Where(centre)} {2f * halfWidth:0.##} wide, {2f * halfLength:0.##} long");
             return marker;
         }
@@ -146,7 +138,6 @@ namespace ForgeVisual
         {
             if (!Alive) return;
             Alive = false;
-            All.Remove(this);
             Console.WriteLine($"[fx] {Style} marker at {Log.Where(Position)} removed");
         }
     }

@@ -1,6 +1,5 @@
 // Stand-in for ForgeVisual (renderer): outlines drawn around enemies, per enemy or for every enemy at once.
 using System;
-using System.Collections.Generic;
 using Enemies;
 
 namespace ForgeVisual
@@ -32,7 +31,6 @@ namespace ForgeVisual
         {
             if (_removed) return;
             _removed = true;
-            Outlines.All.Remove(this);
             Console.WriteLine($"[fx] outline off {Enemy?.name}");
         }
     }
@@ -65,13 +63,8 @@ namespace ForgeVisual
 
     public static class Outlines
     {
-        internal static readonly List<OutlineHandle> All = new();
-
         /// <summary>Whether outlines are drawn at all (the player's setting; the host may change it).</summary>
         public static bool Enabled { get; set; } = true;
-
-        /// <summary>The outlines on enemies now (the host may read them).</summary>
-        public static IReadOnlyList<OutlineHandle> Live => All;
 
         /// <summary>Outlines one enemy; the highest order wins where outlines meet. Null when outlines are off or
         /// the enemy is gone.</summary>
@@ -79,7 +72,6 @@ namespace ForgeVisual
         {
             if (!Enabled || enemy == null || enemy.WasCollected) return null;
             var handle = new OutlineHandle(owner, enemy, colour, order);
-            All.Add(handle);
             Console.WriteLine($"[fx] outline on {enemy.name}");
             return handle;
         }

@@ -138,7 +138,6 @@ namespace ForgeVisual
         }
 
         public bool Alive => _look != null;
-        public bool Active => Alive && _look.activeSelf;
 
         public void SetColor(string property, Color colour)
         {

@@ -27,7 +27,6 @@ namespace ForgeVisual
         public Texture2D Texture { get; }
         public int Columns { get; }
         public int Rows { get; }
-        public int Cells => Columns * Rows;
         public FxBlend Blend { get; }
         /// <summary>Whether its sprites may be dropped first when the pool is full.</summary>
         public bool Sheddable { get; }
@@ -104,22 +103,17 @@ namespace ForgeVisual
         public override int GetHashCode() => Id;
     }
 
-    /// <summary>A ring of decals: once full, the oldest gives way.</summary>
+    /// <summary>A ring of decals: once full, the oldest gives way (here each placed decal is only printed).</summary>
     public sealed class DecalRing
     {
-        private readonly Queue<SpriteSpawn> _placed = new();
-
         internal DecalRing(int capacity) { Capacity = capacity; }
 
         public int Capacity { get; }
-        public int Count => _placed.Count;
         public bool Alive { get; internal set; } = true;
 
         public void Place(ref SpriteSpawn spawn)
         {
             if (!Alive || Capacity <= 0) return;
-            while (_placed.Count >= Capacity) _placed.Dequeue();
-            _placed.Enqueue(spawn);
             Console.WriteLine($"[fx] decal {spawn.Sheet?.Id} at {Log.Where(spawn.Position)} size {spawn.Size0:0.##}");
         }
     }
@@ -132,13 +126,8 @@ namespace ForgeVisual
     /// <summary>One pool for every sprite: emitted ones play out by themselves, attached ones are moved by their owner.</summary>
     public static class SpritePool
     {
-        private sealed class Attached
-        {
-            internal SpriteSpawn Spawn;
-            internal float Size, Aspect = 1f, Angle;
-        }
-
-        private static readonly Dictionary<int, Attached> Live = new();
+        // The attached sprites now, by id: their sheet's id (printed when they go).
+        private static readonly Dictionary<int, string> Live = new();
         private static readonly System.Random Rng = new(7);
         private static int _lastId;
 
@@ -152,34 +141,22 @@ namespace ForgeVisual
         {
             if (spawn.Sheet == null) return Sprite.None;
             var id = ++_lastId;
-            Live[id] = new Attached { Spawn = spawn, Size = spawn.Size0 };
+            Live[id] = spawn.Sheet.Id;
             Console.WriteLine($"[fx] sprite {spawn.Sheet.Id} shown at {Log.Where(spawn.Position)}");
             return new Sprite(id);
         }
 
-        public static void Move(Sprite sprite, Vector3 position, Vector3 velocity)
-        {
-            if (Live.TryGetValue(sprite.Id, out var s)) { s.Spawn.Position = position; s.Spawn.Velocity = velocity; }
-        }
+        public static void Move(Sprite sprite, Vector3 position, Vector3 velocity) { }
 
-        public static void Resize(Sprite sprite, float size, float aspect)
-        {
-            if (Live.TryGetValue(sprite.Id, out var s)) { s.Size = size; s.Aspect = aspect; }
-        }
+        public static void Resize(Sprite sprite, float size, float aspect) { }
 
-        public static void Turn(Sprite sprite, float radians)
-        {
-            if (Live.TryGetValue(sprite.Id, out var s)) s.Angle = radians;
-        }
+        public static void Turn(Sprite sprite, float radians) { }
 
-        public static void Recolour(Sprite sprite, Color colour)
-        {
-            if (Live.TryGetValue(sprite.Id, out var s)) s.Spawn.Colour0 = s.Spawn.Colour1 = colour;
-        }
+        public static void Recolour(Sprite sprite, Color colour) { }
 
         public static void Kill(Sprite sprite)
         {
-            if (Live.Remove(sprite.Id, out var s)) Console.WriteLine($"[fx] sprite {s.Spawn.Sheet?.Id} gone");
+            if (Live.Remove(sprite.Id, out var sheet)) Console.WriteLine($"[fx] sprite {sheet} gone");
         }
 
         /// <summary>A fresh ring of decals of its own.</summary>

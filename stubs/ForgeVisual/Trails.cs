@@ -81,9 +81,6 @@ namespace ForgeVisual
 
         private static readonly List<Trail> Out = new();
 
-        /// <summary>The trails out now (the host may read them).</summary>
-        public static int Count => Out.Count;
-
         /// <summary>A trail starting at a point in a style; null when every trail is out.</summary>
         public static Trail? Rent(Vector3 at, TrailStyle style)
         {
