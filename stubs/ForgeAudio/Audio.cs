@@ -89,7 +89,6 @@ namespace ForgeAudio
         private readonly Dictionary<string, float> _cues;
         private readonly List<AudioHandle> _playing = new();
         private bool _disposed;
-        private bool _warm;
 
         internal AudioLibrary(string id, Dictionary<string, float> cues)
         {
@@ -117,12 +116,7 @@ namespace ForgeAudio
         }
 
         /// <summary>Readies the bank; true once it is ready.</summary>
-        public bool Prewarm()
-        {
-            if (_disposed) return false;
-            _warm = true;
-            return _warm;
-        }
+        public bool Prewarm() => !_disposed;
 
         public void StopAll(float fadeSeconds = 0f)
         {
