@@ -15,8 +15,6 @@ namespace ForgeCore
 
         public string Id { get; }
 
-        public void Info(string message) => Console.WriteLine($"[log] {Id}: {message}");
-        public void Warning(string message) => Console.WriteLine($"[warn] {Id}: {message}");
         public void Error(string message) => Console.WriteLine($"[error] {Id}: {message}");
 
         /// <summary>Prints the message the first time this text is logged.</summary>

@@ -9,13 +9,8 @@ namespace ForgeCore
 {
     public static class Settings
     {
-        static readonly Dictionary<string, ConfigFile> Adopted = new(StringComparer.Ordinal);
-
-        /// <summary>ForgeCore takes a mod's config file under its id (a second adoption replaces the first).</summary>
-        public static void Adopt(string id, ConfigFile config) => Adopted[id] = config;
-
-        /// <summary>The config adopted under an id, if any.</summary>
-        public static bool TryGet(string id, out ConfigFile config) => Adopted.TryGetValue(id, out config!);
+        /// <summary>ForgeCore takes a mod's config file under its id; the stand-in keeps nothing of it.</summary>
+        public static void Adopt(string id, ConfigFile config) { }
     }
 
     public static class ContentFolders
@@ -85,7 +80,6 @@ namespace ForgeCore
         }
 
         public int Capacity { get; }
-        public int Spare => _spare.Count;
 
         public bool TryTake(out T item)
         {

@@ -6,14 +6,13 @@ namespace ForgeCore
 {
     /// <summary>
     /// Mods register per-frame work under their id; the host runs each frame's RunUpdate, then
-    /// RunLateUpdate, and RunQuit once at the end. A handler that throws is logged under its id
-    /// and the others still run.
+    /// RunLateUpdate (the game never quits here, so quit work is taken and never run). A handler
+    /// that throws is logged under its id and the others still run.
     /// </summary>
     public static class Frame
     {
         static readonly List<(string Id, Action Run)> Updates = new();
         static readonly List<(string Id, Action Run)> LateUpdates = new();
-        static readonly List<(string Id, Action Run)> Quits = new();
 
         /// <summary>Game time in seconds: the same clock as UnityEngine.Time.time.</summary>
         public static float GameTime => UnityEngine.Time.time;
@@ -23,7 +22,7 @@ namespace ForgeCore
 
         public static void OnUpdate(string id, Action run) => Updates.Add((id, run));
         public static void OnLateUpdate(string id, Action run) => LateUpdates.Add((id, run));
-        public static void OnQuit(string id, Action run) => Quits.Add((id, run));
+        public static void OnQuit(string id, Action run) { }
 
         /// <summary>Work ForgeCore itself does each frame before the mods' updates (e.g. request time-outs).</summary>
         internal static event Action? BeforeUpdate;
@@ -37,9 +36,6 @@ namespace ForgeCore
 
         /// <summary>Host: this frame's late updates.</summary>
         public static void RunLateUpdate() => Run(LateUpdates);
-
-        /// <summary>Host: the game quits.</summary>
-        public static void RunQuit() => Run(Quits);
 
         static void Run(List<(string Id, Action Run)> handlers)
         {

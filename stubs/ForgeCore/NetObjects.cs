@@ -1,5 +1,5 @@
 // Stand-in for ForgeCore (support library): the channel's requests, events, byte streams, tables, checkpoint copy and
-// lobby values, in-process. What goes to other peers is recorded in Net.Sent; what comes from them is fed in by the host.
+// lobby values, in-process. What goes to other peers goes nowhere, and nothing comes from them.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -65,23 +65,21 @@ namespace ForgeCore
         readonly Action<NetAsk> _serve;
         readonly List<(Action<NetAnswer> Answered, float Deadline)> _waiting = new();
 
-        internal NetRequest(NetChannel channel, string name, int version, Action<NetAsk> serve, int maxBytes)
+        internal NetRequest(NetChannel channel, string name, Action<NetAsk> serve, int maxBytes)
         {
             _channel = channel;
             Name = name;
-            Version = version;
             _serve = serve;
             MaxBytes = maxBytes;
             Frame.BeforeUpdate += Expire;
         }
 
         public string Name { get; }
-        public int Version { get; }
         public int MaxBytes { get; }
 
         /// <summary>
         /// Asks the host; answered is called once: with the host's answer, NoHost when there is
-        /// none, Refused when its channel does not match, TimedOut when no answer came in time.
+        /// none, TimedOut when no answer came in time.
         /// </summary>
         public void AskHost(byte[] body, Action<NetAnswer> answered, double timeoutSeconds)
         {
@@ -89,24 +87,14 @@ namespace ForgeCore
                 throw new ArgumentException($"request '{Name}' body is {body.Length} bytes; the limit is {MaxBytes}.", nameof(body));
             var master = NetPeers.Master;
             if (master == 0) { answered(new NetAnswer(NetAnswerStatus.NoHost, Array.Empty<byte>())); return; }
-            if (!NetPeers.IsHost && _channel.State(master) is PeerState.HostIncompatible or PeerState.Incompatible)
-            {
-                answered(new NetAnswer(NetAnswerStatus.Refused, Array.Empty<byte>()));
-                return;
-            }
             var entry = (Answered: answered, Deadline: Frame.UnscaledTime + (float)timeoutSeconds);
             _waiting.Add(entry);
+            // The host is another peer: no answer comes, so the request times out.
+            if (!NetPeers.IsHost) return;
             Action<NetAnswer> reply = answer =>
             {
                 if (_waiting.Remove(entry)) entry.Answered(answer);
             };
-            if (!NetPeers.IsHost)
-            {
-                // The host is another peer: the body goes out; a reply comes only through Reply.
-                Net.Send(_channel, Name, master, body);
-                _remote.Add((master, reply));
-                return;
-            }
             // This peer is the host: its own handler serves the request.
             var ask = new NetAsk(NetPeers.Local, (byte[])body.Clone(), reply);
             try { _serve(ask); }
@@ -115,26 +103,6 @@ namespace ForgeCore
                 Log.For(_channel.Id).Error($"request '{Name}' handler failed: {e}");
                 reply(new NetAnswer(NetAnswerStatus.NoAnswer, Array.Empty<byte>()));
             }
-        }
-
-        readonly List<(ulong Host, Action<NetAnswer> Reply)> _remote = new();
-
-        /// <summary>Host: the remote host answers this peer's oldest open request on this lane.</summary>
-        public bool Reply(byte[] body)
-        {
-            if (_remote.Count == 0) return false;
-            var (_, reply) = _remote[0];
-            _remote.RemoveAt(0);
-            reply(new NetAnswer(NetAnswerStatus.Answered, (byte[])body.Clone()));
-            return true;
-        }
-
-        /// <summary>Host: another peer asks this peer (the host); the answer is recorded in Net.Sent.</summary>
-        public NetAsk Receive(ulong from, byte[] body)
-        {
-            var ask = new NetAsk(from, (byte[])body.Clone(), answer => Net.Send(_channel, Name, from, answer.Body));
-            _serve(ask);
-            return ask;
         }
 
         void Expire()
@@ -156,19 +124,14 @@ namespace ForgeCore
         readonly NetChannel _channel;
         readonly Action<ulong, T> _handler;
 
-        internal NetEvent(NetChannel channel, string name, Action<ulong, T> handler, NetDelivery delivery)
+        internal NetEvent(NetChannel channel, Action<ulong, T> handler)
         {
             _channel = channel;
-            Name = name;
             _handler = handler;
-            Delivery = delivery;
         }
 
-        public string Name { get; }
-        public NetDelivery Delivery { get; }
-
         /// <summary>Sends to every other peer.</summary>
-        public void Broadcast(T message) => Net.Send(_channel, Name, 0, NetBody.Of(ref message));
+        public void Broadcast(T message) { }
 
         /// <summary>Sends to the host (this peer's own handler when it is the host); false with no matching host.</summary>
         public bool ToHost(T message)
@@ -176,18 +139,14 @@ namespace ForgeCore
             var master = NetPeers.Master;
             if (master == 0) return false;
             if (NetPeers.IsHost) { Receive(NetPeers.Local, message); return true; }
-            if (!_channel.HostReady) return false;
-            Net.Send(_channel, Name, master, NetBody.Of(ref message));
-            return true;
+            return _channel.HostReady;
         }
 
         /// <summary>Sends to one player (this peer's own handler when it is that player); false for a peer not ready.</summary>
         public bool To(ulong player, T message)
         {
             if (player == NetPeers.Local) { Receive(player, message); return true; }
-            if (!_channel.PeerReady(player)) return false;
-            Net.Send(_channel, Name, player, NetBody.Of(ref message));
-            return true;
+            return _channel.PeerReady(player);
         }
 
         /// <summary>Host: a message from a peer reaches this peer's handler (as its bytes, like the wire).</summary>
@@ -201,33 +160,20 @@ namespace ForgeCore
     /// <summary>A raw byte message to every other peer.</summary>
     public sealed class NetBytes
     {
-        readonly NetChannel _channel;
-        readonly Action<ulong, byte[]> _handler;
-
-        internal NetBytes(NetChannel channel, string name, int version, Action<ulong, byte[]> handler, NetDelivery delivery, int maxBytes)
+        internal NetBytes(string name, int maxBytes)
         {
-            _channel = channel;
             Name = name;
-            Version = version;
-            _handler = handler;
-            Delivery = delivery;
             MaxBytes = maxBytes;
         }
 
         public string Name { get; }
-        public int Version { get; }
-        public NetDelivery Delivery { get; }
         public int MaxBytes { get; }
 
         public void Broadcast(byte[] body)
         {
             if (body.Length > MaxBytes)
                 throw new ArgumentException($"'{Name}' body is {body.Length} bytes; the limit is {MaxBytes}.", nameof(body));
-            Net.Send(_channel, Name, 0, body);
         }
-
-        /// <summary>Host: bytes from a peer reach this peer's handler.</summary>
-        public void Receive(ulong sender, byte[] body) => _handler(sender, (byte[])body.Clone());
     }
 
     /// <summary>Host-owned rows every peer sees; Changed(key, row, present) on each write or removal.</summary>
@@ -235,9 +181,6 @@ namespace ForgeCore
     {
         readonly Dictionary<K, V> _rows = new();
 
-        internal NetTable(string name) { Name = name; }
-
-        public string Name { get; }
         public IReadOnlyDictionary<K, V> Rows => _rows;
         public event Action<K, V, bool>? Changed;
 
@@ -277,15 +220,13 @@ namespace ForgeCore
     {
         readonly Dictionary<K, byte[]> _rows = new();
 
-        internal NetByteTable(string name, int version, int maxBytes)
+        internal NetByteTable(string name, int maxBytes)
         {
             Name = name;
-            Version = version;
             MaxBytes = maxBytes;
         }
 
         public string Name { get; }
-        public int Version { get; }
         public int MaxBytes { get; }
         public IReadOnlyDictionary<K, byte[]> Rows => _rows;
         public event Action<K, byte[]?>? Changed;
@@ -334,15 +275,13 @@ namespace ForgeCore
     {
         byte[]? _value;
 
-        internal NetCheckpointCopy(string name, int version, int maxBytes)
+        internal NetCheckpointCopy(string name, int maxBytes)
         {
             Name = name;
-            Version = version;
             MaxBytes = maxBytes;
         }
 
         public string Name { get; }
-        public int Version { get; }
         public int MaxBytes { get; }
         public byte[]? Value => _value == null ? null : (byte[])_value.Clone();
 
@@ -356,15 +295,10 @@ namespace ForgeCore
 
     /// <summary>
     /// A value each lobby member publishes. Set changes this peer's own (Local, LocalVersion);
-    /// Changed(player) is raised when another member's value arrives. Version 0: nothing published.
+    /// Changed(player) would be raised when another member's value arrives, and none does. Version 0: nothing published.
     /// </summary>
     public sealed class NetLobbyValue
     {
-        readonly Dictionary<ulong, (byte[]? Value, int Version)> _members = new();
-
-        internal NetLobbyValue(string name) { Name = name; }
-
-        public string Name { get; }
         public byte[]? Local { get; private set; }
         public int LocalVersion { get; private set; }
         public event Action<ulong>? Changed;
@@ -379,19 +313,10 @@ namespace ForgeCore
         public bool TryGet(ulong player, out byte[] value)
         {
             if (player == NetPeers.Local) { value = Local!; return Local != null; }
-            value = _members.TryGetValue(player, out var held) ? held.Value! : null!;
-            return value != null;
+            value = null!;
+            return false;
         }
 
-        public int VersionOf(ulong player)
-            => player == NetPeers.Local ? LocalVersion : _members.TryGetValue(player, out var held) ? held.Version : 0;
-
-        /// <summary>Host: another member publishes a value (null withdraws it).</summary>
-        public void Receive(ulong player, byte[]? value)
-        {
-            var version = _members.TryGetValue(player, out var held) ? held.Version : 0;
-            _members[player] = (value == null ? null : (byte[])value.Clone(), version + 1);
-            Changed?.Invoke(player);
-        }
+        public int VersionOf(ulong player) => player == NetPeers.Local ? LocalVersion : 0;
     }
 }

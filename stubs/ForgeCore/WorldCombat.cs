@@ -169,16 +169,7 @@ namespace ForgeCore
         {
             Console.WriteLine("[fx] explosion at " + Log.Pos(position) + " r=" + Log.Num(radius));
             Console.WriteLine("[sound] explosion");
-            foreach (var enemy in Enemies.Near(position, radius))
-            {
-                var aim = Enemies.AimPoint(enemy);
-                if (!Level.HasSight(position, aim)) continue;
-                var share = 1f - MathF.Sqrt(Enemies.BodyGap(enemy, position)) / Math.Max(radius, 1e-4f);
-                if (share <= 0f) continue;
-                var away = aim - position;
-                away = away.sqrMagnitude > 1e-6f ? away.normalized : Vector3.up;
-                enemy.Damage?.ExplosionDamage(damage * share, position, away * force);
-            }
+            AreaDamage(position, radius, damage, 0f, force, BlastLine.World, null);
         }
 
         /// <summary>Explosion damage straight to one enemy.</summary>

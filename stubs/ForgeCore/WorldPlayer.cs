@@ -9,11 +9,10 @@ using Agent = global::Agents.Agent;
 
 namespace ForgeCore
 {
-    /// <summary>Hits and infection reaching players, with one redirect and one gate per mod id.</summary>
+    /// <summary>Hits and infection reaching players, with one redirect per mod id; nothing infects here, so no gate is kept.</summary>
     public static class PlayerHits
     {
         static readonly Dictionary<string, Func<Dam_PlayerDamageBase, float, Agent, float>> Redirects = new(StringComparer.Ordinal);
-        static readonly Dictionary<string, Func<Dam_PlayerDamageBase, pInfection, bool>> Gates = new(StringComparer.Ordinal);
 
         static PlayerHits()
         {
@@ -22,18 +21,13 @@ namespace ForgeCore
                 foreach (var redirect in new List<Func<Dam_PlayerDamageBase, float, Agent, float>>(Redirects.Values))
                     asked.Value = redirect(asked.About.Item1, asked.Value, asked.About.Item2);
             };
-            World.Infection.Asked += asked =>
-            {
-                foreach (var gate in new List<Func<Dam_PlayerDamageBase, pInfection, bool>>(Gates.Values))
-                    if (asked.Value && !gate(asked.About.Item1, asked.About.Item2)) asked.Value = false;
-            };
         }
 
         /// <summary>Every hit on a player passes through `redirect` (receiver, damage, source) and takes what it returns.</summary>
         public static void Redirect(string id, Func<Dam_PlayerDamageBase, float, Agent, float> redirect) => Redirects[id] = redirect;
 
         /// <summary>Infection reaches a player only while every gate allows it.</summary>
-        public static void GateInfection(string id, Func<Dam_PlayerDamageBase, pInfection, bool> allow) => Gates[id] = allow;
+        public static void GateInfection(string id, Func<Dam_PlayerDamageBase, pInfection, bool> allow) { }
     }
 
     /// <summary>The local player's movement numbers, changed by the mods' rules.</summary>

@@ -121,9 +121,6 @@ namespace ForgeCore
     /// <summary>Swaps of guns in the local special slot.</summary>
     public static class LoanedGun
     {
-        /// <summary>A swap started by Equip is under way until EndSwap.</summary>
-        internal static bool Swapping { get; private set; }
-
         /// <summary>The local backpack and its special slot's item.</summary>
         public static bool TryLocalSpecial(out PlayerBackpack backpack, out BackpackItem item)
         {
@@ -147,7 +144,6 @@ namespace ForgeCore
         public static void Equip(GearIDRange gear)
         {
             Require(gear);
-            Swapping = true;
             StandIn.World.EquipGear(InventorySlot.GearSpecial, gear);
         }
 
@@ -178,6 +174,6 @@ namespace ForgeCore
         }
 
         /// <summary>The swap is over.</summary>
-        public static void EndSwap() => Swapping = false;
+        public static void EndSwap() { }
     }
 }
