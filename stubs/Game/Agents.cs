@@ -119,13 +119,11 @@ public class Dam_PlayerDamageBase : MonoBehaviour
     }
 }
 
-/// <summary>One hit zone of a player's body: passes hits to its damage base, scaled.</summary>
+/// <summary>One hit zone of a player's body; here hits reach the player's damage base directly, not through it.</summary>
 public class Dam_PlayerDamageLimb : MonoBehaviour
 {
-    public Dam_PlayerDamageBase m_base;
     public float m_damageMultiplier = 1f;
-    public void SetBaseDamagable(Dam_PlayerDamageBase damageBase) => m_base = damageBase;
-    public void ReceiveDamage(float damage, Agents.Agent sourceAgent) => m_base?.ReceiveDamage(damage * m_damageMultiplier, sourceAgent);
+    public void SetBaseDamagable(Dam_PlayerDamageBase damageBase) { }
 }
 
 /// <summary>The first-person camera at the player's eyes.</summary>
@@ -137,8 +135,6 @@ public class FPSCamera : MonoBehaviour
     /// <summary>Recoil's kick on top of the aim (x up, y right, degrees); it settles back over a moment.</summary>
     public Vector2 RecoilOffset;
     public Camera m_camera;
-    public Vector3 Position => transform.position;
-    public Vector3 Forward => transform.forward;
 
     /// <summary>Turns the view to look along a direction: the body takes the yaw, the eye the pitch.</summary>
     public void SetLookDirection(Vector3 direction)

@@ -113,7 +113,7 @@ namespace GameData
     }
 
     public enum eWardenObjectiveEventType { None = 0, OpenSecurityDoor = 1, SpawnEnemyWave = 9 }
-    public enum eWardenObjectiveEventTrigger { None = 0, OnStart = 1, OnMid = 2, OnEnd = 3 }
+    public enum eWardenObjectiveEventTrigger { None = 0 }
 
     /// <summary>One warden event: what it is, when it fires, where.</summary>
     public class WardenObjectiveEventData : Il2CppObjectBase
@@ -129,6 +129,6 @@ namespace GameData
     }
 }
 
-public enum eDimensionIndex { Reality = 0, Dimension_1 = 1, Dimension_2 = 2, Dimension_3 = 3 }
-public enum LG_LayerType { MainLayer = 0, SecondaryLayer = 1, ThirdLayer = 2 }
-public enum eLocalZoneIndex { Zone_0 = 0, Zone_1 = 1, Zone_2 = 2, Zone_3 = 3, Zone_4 = 4, Zone_5 = 5 }
+public enum eDimensionIndex { Reality = 0 }
+public enum LG_LayerType { MainLayer = 0 }
+public enum eLocalZoneIndex { Zone_0 = 0 }

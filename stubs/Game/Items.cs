@@ -48,7 +48,6 @@ public class GearReplicator : Il2CppObjectBase, SNetwork.IReplicator
 {
     public ushort Key { get; internal set; }
     public Gear.ItemEquippable Item { get; internal set; }
-    public SNetwork.IReplicator Replicator => this;
 }
 
 /// <summary>What a spawned item is, who made it, where it is.</summary>

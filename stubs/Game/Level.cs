@@ -16,7 +16,6 @@ namespace AIGraph
         public LevelGeneration.Dimension m_dimension;
         /// <summary>The node's point: its area's centre on the floor.</summary>
         public Vector3 Position;
-        public readonly List<AIG_CourseNode> m_links = new();
         public override string ToString() => "node " + NodeID;
     }
 }
@@ -65,7 +64,7 @@ namespace LevelGeneration
         public bool Contains(Vector3 p) => p.x >= m_bounds.min.x && p.x <= m_bounds.max.x && p.z >= m_bounds.min.z && p.z <= m_bounds.max.z;
     }
 
-    public enum eDoorStatus { Closed = 0, Open = 1, Opening = 2, Destroyed = 3, Closing = 4 }
+    public enum eDoorStatus { Closed = 0, Open = 1, Opening = 2, Destroyed = 3 }
     public enum eDoorDamageType { Bullet = 0, Explosion = 1, EnemyHeavy = 2, EnemyLight = 3 }
 
     /// <summary>A weak door: it takes damage and breaks at zero health.</summary>
@@ -88,7 +87,7 @@ namespace LevelGeneration
     }
 
     public enum ePickupItemStatus { PlacedInLevel = 0, PickedUp = 1 }
-    public enum ePickupItemInteractionType { None = 0, Place = 1, Pickup = 2 }
+    public enum ePickupItemInteractionType { Place = 1, Pickup = 2 }
 
     public struct pPickupPlacement
     {

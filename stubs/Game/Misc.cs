@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum eFocusState { None = 0, FPS = 1, Map = 2, Menu = 3, Dead = 4 }
+public enum eFocusState { FPS = 1 }
 
 public static class FocusStateManager
 {
@@ -93,7 +93,7 @@ public static class LayerManager
     internal static void Setup() => Physics.IgnoreLayerCollision(LAYER_PLAYER_MOVER, LAYER_PLAYER_SYNCED, true);
 }
 
-public enum eGameStateName { NoLobby = 0, Lobby = 1, Generating = 2, ReadyToStartLevel = 3, InLevel = 4, ExpeditionFail = 5, ExpeditionSuccess = 6 }
+public enum eGameStateName { NoLobby = 0, Generating = 2, InLevel = 4 }
 
 public static class GameStateManager
 {

@@ -12,7 +12,6 @@ namespace SNetwork
         public string NickName = "";
         public bool IsLocal;
         public bool IsBot;
-        public bool IsMaster => SNet.Master == this;
         internal int SlotIndex;
         public int PlayerSlotIndex() => SlotIndex;
         /// <summary>The player's body in the level, if it has one.</summary>
@@ -68,7 +67,6 @@ namespace SNetwork
     {
         ushort Key { get; }
         T? TryCast<T>() where T : class;
-        T Cast<T>() where T : class;
         bool WasCollected { get; }
     }
 
@@ -86,7 +84,6 @@ namespace SNetwork
         internal static void Add(IReplicator replicator) => Live[replicator.Key] = replicator;
         internal static void Remove(IReplicator replicator) { if (Live.TryGetValue(replicator.Key, out var r) && r == replicator) Live.Remove(replicator.Key); }
         public static bool TryGet(ushort key, out IReplicator replicator) => Live.TryGetValue(key, out replicator!);
-        public static IEnumerable<IReplicator> All => Live.Values;
         internal static void Reset() { Live.Clear(); _next = 0; }
     }
 

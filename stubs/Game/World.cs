@@ -4,23 +4,23 @@
 //   - Build:  World.Reset(); add data blocks (GameData.*.AddBlock); World.SetupItems() once the data is ready (the game's
 //             ItemSpawnManager.Setup, which plug-in patches see); World.BuildLevel(...) makes a dimension, a zone and a row
 //             of square areas on a flat floor (y = 0), each with a course node; World.AddLocalPlayer(...) puts the local
-//             player (this peer: network host and master) on the floor; AddPlayer / AddEnemy / AddWeakDoor / SpawnItem /
+//             player (this peer: network host and master) on the floor; AddPlayer / AddEnemy / SpawnItem /
 //             SpawnSentry / GiveItem / EquipGear fill it; World.Assets holds loaded assets by path.
 //   - Run:    each frame the host advances UnityEngine.Time, feeds UnityEngine.Input, then calls World.Step(dt). Step reads
 //             the game's input (InputMapper: WASD, LeftShift run, Space jump, Mouse0 fire/throw, R reload, E interact,
 //             F flashlight, Alpha1..6 and Q slots), moves the player, fires and reloads guns, builds gear parts, flies
 //             thrown items until they rest on the floor, runs sentries and enemy projectiles, and runs what was scheduled
-//             with World.After. Aim with World.Aim / Turn; ThrowHeld, PickUp, FireWardenEvent, MakeNoise, EnemyShoot,
-//             Warp, BuildParts, SetMaster, ReachCheckpoint / ReloadCheckpoint (pickups recalled: isRecall), EndLevel do
-//             those acts directly (MasterChanged, CheckpointReached, CheckpointReloaded, LevelEnded tell of them).
+//             with World.After. Aim with World.Aim; ThrowHeld, PickUp, FireWardenEvent, MakeNoise, EnemyShoot,
+//             Warp, BuildParts, SetMaster, ReachCheckpoint / ReloadCheckpoint (pickups recalled: isRecall) do
+//             those acts directly (MasterChanged, CheckpointReached, CheckpointReloaded tell of them).
 //   - Hook:   every act the game does runs through a GameAct (ItemCreated, SentrySetup, SentryStep, SentryFired,
 //             PickupState, ThrowableThrown, BulletWeaponFire, SyncedFire, Reload, BulletHit, GearPartsBuilt, Wielded,
 //             IkSolved): Before (may Skip), After (call.Ran), Failed. ItemSpawned fires for every replicated item.
 //             Values the game computes are asked through a Question (WalkVelocity, CarrySlowdown, JumpSpeed, StaminaDrain,
-//             Flinch, ReloadTime, PlayerNoise, PlayerHit, Infection, WieldBlocked, HideOnBack, ToolSlotPickup): listeners
+//             Flinch, ReloadTime, PlayerNoise, PlayerHit, WieldBlocked, HideOnBack, ToolSlotPickup): listeners
 //             change asked.Value. CameraPlaced runs after the eye camera is placed; BodySound / WeaponSound let a mod
 //             play its own footstep, landing, reload and dry-fire sounds (return true).
-//   - Read:   World.Local, Players, Enemies, Items, Sentries, Doors, Dimensions, Zones, Areas, CourseNodes, LevelKey,
+//   - Read:   World.Local, Players, Enemies, Items, Sentries, Dimensions, Areas, CourseNodes, LevelKey,
 //             FloorY, AreaAt / CourseNodeAt / FloorAt, GearLoadable; the game's own statics (SNet, PlayerManager,
 //             PlayerBackpackManager, InputMapper, FocusStateManager, GameDataBlockBase<T>) read the same world.
 // The five methods src patches (ItemSpawnManager.Setup/SetupItemPrefabs, ItemReplicationManager.ThrowItem,
@@ -63,8 +63,6 @@ namespace StandIn
         public static event Action<SNet_Player>? MasterChanged;
         public static event Action? CheckpointReached;
         public static event Action? CheckpointReloaded;
-        /// <summary>The expedition ended (true when won).</summary>
-        public static event Action<bool>? LevelEnded;
         /// <summary>After the local eye camera was placed this frame.</summary>
         public static event Action<FPSCamera>? CameraPlaced;
         /// <summary>A player's body makes a sound ("Footstep", "Land") at a point; a handler returning true played its own.</summary>
@@ -86,8 +84,6 @@ namespace StandIn
         public static readonly Question<PlayerAgent, float> PlayerNoise = new();
         /// <summary>The damage a hit does to a player, before health drops.</summary>
         public static readonly Question<(Dam_PlayerDamageBase Receiver, Agents.Agent Source), float> PlayerHit = new();
-        /// <summary>Whether infection is applied (value true = applied).</summary>
-        public static readonly Question<(Dam_PlayerDamageBase Receiver, pInfection Data), bool> Infection = new();
         /// <summary>Whether wielding is blocked while carrying (value true = blocked).</summary>
         public static readonly Question<PlayerInventoryBase, bool> WieldBlocked = new();
         /// <summary>Whether the local player's held item of a slot is hidden (value true = hidden).</summary>
@@ -100,14 +96,12 @@ namespace StandIn
         public static string LevelKey = "";
         public const float FloorY = 0f;
         public static readonly List<Dimension> Dimensions = new();
-        public static readonly List<LG_Zone> Zones = new();
         public static readonly List<LG_Area> Areas = new();
         public static readonly List<AIG_CourseNode> CourseNodes = new();
         public static readonly List<PlayerAgent> Players = new();
         public static readonly List<EnemyAgent> Enemies = new();
         public static readonly List<Item> Items = new();
         public static readonly List<SentryGunInstance> Sentries = new();
-        public static readonly List<LG_WeakDoor> Doors = new();
         public static PlayerAgent Local { get; private set; }
         /// <summary>The game's loaded assets by path (prefabs, effects); the host puts placeholders here.</summary>
         public static readonly Dictionary<string, UnityEngine.Object> Assets = new(StringComparer.Ordinal);
@@ -122,19 +116,13 @@ namespace StandIn
 
         // ------------------------------------------------------------------ setup
 
-        static World()
-        {
-            LayerManager.Setup();
-            ProjectileManager.Current = new GameObject("ProjectileManager").AddComponent<ProjectileManager>();
-        }
-
         /// <summary>Empties the world (not the data block tables).</summary>
         public static void Reset()
         {
-            foreach (var list in new System.Collections.IList[] { Items, Sentries, Enemies, Doors, Players, Areas })
+            foreach (var list in new System.Collections.IList[] { Items, Sentries, Enemies, Players, Areas })
                 foreach (var o in list) if (o is Component c && c != null) UnityEngine.Object.Destroy(c.gameObject);
-            Dimensions.Clear(); Zones.Clear(); Areas.Clear(); CourseNodes.Clear(); Players.Clear(); Enemies.Clear();
-            Items.Clear(); Sentries.Clear(); Doors.Clear(); Scheduled.Clear(); CheckpointStates.Clear(); Building.Clear(); Flying.Clear(); Glue.Clear();
+            Dimensions.Clear(); Areas.Clear(); CourseNodes.Clear(); Players.Clear(); Enemies.Clear();
+            Items.Clear(); Sentries.Clear(); Scheduled.Clear(); CheckpointStates.Clear(); Building.Clear(); Flying.Clear(); Glue.Clear();
             Local = null!;
             LevelKey = "";
             _nextNode = 0;
@@ -172,8 +160,6 @@ namespace StandIn
             Dimensions.Add(dimension);
             var zone = new LG_Zone { m_dimension = dimension, DimensionIndex = dimension.DimensionIndex, m_layer = new LG_Layer { m_type = LG_LayerType.MainLayer }, LocalIndex = eLocalZoneIndex.Zone_0, Alias = zoneAlias };
             dimension.Zones.Add(zone);
-            Zones.Add(zone);
-            AIG_CourseNode previous = null;
             for (var i = 0; i < areas; i++)
             {
                 var centre = new Vector3(0f, FloorY, i * size);
@@ -188,8 +174,6 @@ namespace StandIn
                 area.m_bounds = new Bounds(centre + Vector3.up * 4f, new Vector3(size, 8f, size));
                 var node = new AIG_CourseNode { NodeID = _nextNode++, m_area = area, m_zone = zone, m_dimension = dimension, Position = centre };
                 area.m_courseNode = node;
-                if (previous != null) { previous.m_links.Add(node); node.m_links.Add(previous); }
-                previous = node;
                 zone.m_areas.Add(area);
                 Areas.Add(area);
                 CourseNodes.Add(node);
@@ -244,7 +228,7 @@ namespace StandIn
             body.transform.SetParent(go.transform, false);
             var capsule = body.AddComponent<CapsuleCollider>();
             capsule.direction = 1; capsule.height = 1.8f; capsule.radius = 0.4f; capsule.center = new Vector3(0f, 0.9f, 0f);
-            body.AddComponent<Dam_PlayerDamageLimb>().SetBaseDamagable(damage);
+            body.AddComponent<Dam_PlayerDamageLimb>();
             var inventory = local ? go.AddComponent<PlayerInventoryLocal>() : go.AddComponent<PlayerInventoryBase>();
             inventory.Owner = agent;
             var lamp = new GameObject("Flashlight");
@@ -310,14 +294,6 @@ namespace StandIn
             CheckpointReloaded?.Invoke();
         }
 
-        /// <summary>Host: the expedition ends (won or lost); the game leaves the level.</summary>
-        public static void EndLevel(bool success)
-        {
-            GameStateManager.CurrentStateName = success ? eGameStateName.ExpeditionSuccess : eGameStateName.ExpeditionFail;
-            Console.WriteLine($"[hud] expedition {(success ? "complete" : "failed")}");
-            LevelEnded?.Invoke(success);
-        }
-
         /// <summary>Points the local player's view: body yaw and eye pitch (degrees, down positive).</summary>
         public static void Aim(float yaw, float pitch)
         {
@@ -326,13 +302,6 @@ namespace StandIn
             agent.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
             agent.FPSCamera.Pitch = Math.Clamp(pitch, -89f, 89f);
             PlaceCamera(agent);
-        }
-
-        public static void Turn(float yawDelta, float pitchDelta)
-        {
-            var agent = Local;
-            if (agent == null) return;
-            Aim(agent.transform.eulerAngles.y + yawDelta, agent.FPSCamera.Pitch + pitchDelta);
         }
 
         /// <summary>Puts a player at a point of a dimension, the body turned to `facing` (its yaw; the eye keeps its pitch).</summary>
@@ -423,19 +392,6 @@ namespace StandIn
             p.m_endLifeTime = Time.time + life;
             ProjectileManager.Current.m_projectiles.Add(p);
             return p;
-        }
-
-        public static LG_WeakDoor AddWeakDoor(Vector3 position, float yaw = 0f, float health = 30f)
-        {
-            var go = new GameObject("WeakDoor " + Doors.Count) { layer = LayerManager.LAYER_DYNAMIC };
-            go.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
-            var box = go.AddComponent<BoxCollider>();
-            box.center = new Vector3(0f, 1.5f, 0f);
-            box.size = new Vector3(3f, 3f, 0.2f);
-            var door = go.AddComponent<LG_WeakDoor>();
-            door.m_health = health;
-            Doors.Add(door);
-            return door;
         }
 
         // ------------------------------------------------------------------ items
