@@ -17,7 +17,6 @@ namespace BepInEx
     public sealed class BepInDependency : Attribute
     {
         public BepInDependency(string DependencyGUID, string VersionRange) { this.DependencyGUID = DependencyGUID; this.VersionRange = VersionRange; }
-        public BepInDependency(string DependencyGUID) : this(DependencyGUID, "") { }
         public string DependencyGUID { get; }
         public string VersionRange { get; }
     }
@@ -28,9 +27,9 @@ namespace BepInEx
         public static string BepInExRootPath { get; set; } = Path.GetFullPath("BepInEx");
         /// <summary>The plug-ins folder (the host may set it; by default under the root).</summary>
         public static string PluginPath { get => _pluginPath ?? Path.Combine(BepInExRootPath, "plugins"); set => _pluginPath = value; }
-        /// <summary>The config folder (the host may set it; by default under the root).</summary>
-        public static string ConfigPath { get => _configPath ?? Path.Combine(BepInExRootPath, "config"); set => _configPath = value; }
-        static string? _pluginPath, _configPath;
+        /// <summary>The config folder, under the root.</summary>
+        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
+        static string? _pluginPath;
     }
 }
 
@@ -41,14 +40,8 @@ namespace BepInEx.Unity.IL2CPP
     public abstract class BasePlugin
     {
         ConfigFile? _config;
-        /// <summary>The plug-in's config file, &lt;ConfigPath&gt;/&lt;GUID&gt;.cfg.</summary>
-        public ConfigFile Config => _config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Guid() + ".cfg"));
-
-        string Guid()
-        {
-            foreach (var a in GetType().GetCustomAttributes(typeof(BepInPlugin), false)) return ((BepInPlugin)a).GUID;
-            return GetType().Name;
-        }
+        /// <summary>The plug-in's config file.</summary>
+        public ConfigFile Config => _config ??= new ConfigFile();
 
         public abstract void Load();
         public virtual bool Unload() => false;
@@ -63,13 +56,8 @@ namespace BepInEx.Unity.IL2CPP.Utils
 
 namespace BepInEx.Unity.IL2CPP.Hook
 {
-    /// <summary>src only imports this namespace: a native detour, declared.</summary>
-    public interface INativeDetour : IDisposable
-    {
-        IntPtr OriginalTrampoline { get; }
-        void Apply();
-        void Undo();
-    }
+    // src only imports this namespace; an empty namespace is not kept in the assembly, so it holds a marker type.
+    internal static class NamespaceMarker { }
 }
 
 namespace HarmonyLib

@@ -1,10 +1,5 @@
 // Stand-in for BepInEx.Configuration (loader): the plug-in's config file, which the plug-in hands to the support mod.
 namespace BepInEx.Configuration
 {
-    public class ConfigFile
-    {
-        public ConfigFile(string configPath) => ConfigFilePath = configPath;
-
-        public string ConfigFilePath { get; }
-    }
+    public class ConfigFile { }
 }
