@@ -13,11 +13,7 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => _items.Count;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
         public void RemoveAt(int index) => _items.RemoveAt(index);
-        public void Insert(int index, T item) => _items.Insert(index, item);
-        public bool Contains(T item) => _items.Contains(item);
-        public int IndexOf(T item) => _items.IndexOf(item);
         public void Clear() => _items.Clear();
         public T[] ToArray() => _items.ToArray();
 

@@ -1,15 +1,6 @@
-// Stand-in for Il2CppInterop (loader): ClassInjector, here a plain registry of the types the plug-in registers.
-using System;
-using System.Collections.Generic;
-
+// Stand-in for Il2CppInterop (loader): the class-injection namespace, which src only imports.
 namespace Il2CppInterop.Runtime.Injection
 {
-    public static class ClassInjector
-    {
-        static readonly HashSet<Type> _registered = new();
-        public static void RegisterTypeInIl2Cpp<T>() where T : class => _registered.Add(typeof(T));
-        public static void RegisterTypeInIl2Cpp(Type type) => _registered.Add(type);
-        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class => _registered.Contains(typeof(T));
-        public static bool IsTypeRegisteredInIl2Cpp(Type type) => _registered.Contains(type);
-    }
+    // src only imports this namespace; an empty namespace is not kept in the assembly, so it holds a marker type.
+    internal static class NamespaceMarker { }
 }
