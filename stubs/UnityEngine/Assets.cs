@@ -13,30 +13,18 @@ namespace UnityEngine
     {
         readonly Dictionary<string, object> _props = new();
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name;
-            foreach (var kv in source._props) _props[kv.Key] = kv.Value;
-        }
         public Shader shader { get; set; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public void SetColor(string name, Color value) => _props[name] = value;
         public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
-        public void SetFloat(string name, float value) => _props[name] = value;
-        public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetTexture(string name, Texture value) => _props[name] = value;
-        public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null!;
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
-        public TextureWrapMode wrapMode { get; set; }
     }
 
     public class Texture2D : Texture
@@ -47,30 +35,9 @@ namespace UnityEngine
             base.width = width; base.height = height; format = textureFormat;
         }
         public TextureFormat format { get; }
-        public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
     }
 
-    public struct Rect
-    {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Vector2 position => new(x, y);
-        public Vector2 size => new(width, height);
-        public Vector2 center => new(x + width / 2f, y + height / 2f);
-        public bool Contains(Vector2 p) => p.x >= x && p.x < x + width && p.y >= y && p.y < y + height;
-    }
-
-    public class Sprite : Object
-    {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
-    }
+    public class Sprite : Object { }
 
     public class Mesh : Object
     {
@@ -95,8 +62,6 @@ namespace UnityEngine
         public float weight0, weight1, weight2, weight3;
     }
 
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
-
     public class AnimationClip : Object
     {
         readonly Dictionary<string, SortedList<float, (Vector3 position, Quaternion rotation)>> _keys = new();
@@ -114,7 +79,6 @@ namespace UnityEngine
             set => _length = value;
         }
         public float frameRate { get; set; } = 30f;
-        public WrapMode wrapMode { get; set; }
         public bool legacy { get; set; }
 
         /// <summary>Poses the object's nodes as the clip has them at this time (between keys: blended).</summary>
@@ -147,51 +111,23 @@ namespace UnityEngine
     {
         public AnimationClip clip { get; internal set; }
         public string name { get; internal set; } = "";
-        public float time { get; set; }
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
-        public float speed { get; set; } = 1f;
-        public float weight { get; set; }
-        public bool enabled { get; set; }
-        public float length => clip?.length ?? 0f;
-        public WrapMode wrapMode { get; set; }
     }
 
     public class Animation : Behaviour, System.Collections.IEnumerable
     {
         readonly List<AnimationState> _states = new();
-        public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
-        public WrapMode wrapMode { get; set; }
 
         public AnimationState this[string name] { get { foreach (var s in _states) if (s.name == name) return s; return null!; } }
         public void AddClip(AnimationClip clip, string newName)
         {
             var old = this[newName];
             if (old != null) _states.Remove(old);
-            _states.Add(new AnimationState { clip = clip, name = newName, wrapMode = clip.wrapMode });
+            _states.Add(new AnimationState { clip = clip, name = newName });
         }
         public AnimationClip GetClip(string name) => this[name]?.clip!;
-        public bool Play() => clip != null && Play(clip.name);
-        public bool Play(string animation)
-        {
-            var s = this[animation];
-            if (s == null) return false;
-            foreach (var o in _states) o.enabled = false;
-            s.enabled = true; s.weight = 1f; s.time = 0f;
-            return true;
-        }
-        public void Stop() { foreach (var s in _states) s.enabled = false; }
-        public void Stop(string name) { var s = this[name]; if (s != null) s.enabled = false; }
         public System.Collections.IEnumerator GetEnumerator() => _states.GetEnumerator();
     }
 
-    public class Animator : Behaviour
-    {
-        readonly Dictionary<string, object> _params = new();
-        public float speed { get; set; } = 1f;
-        public void SetFloat(string name, float value) => _params[name] = value;
-        public float GetFloat(string name) => _params.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void Play(string stateName) => _params["$state"] = stateName;
-        public void Play(string stateName, int layer, float normalizedTime) => _params["$state"] = stateName;
-    }
+    public class Animator : Behaviour { }
 }

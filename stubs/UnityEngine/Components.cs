@@ -12,10 +12,8 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         /// <summary>World box around the collider (a plain collider is a unit box at its transform).</summary>
         public virtual Bounds bounds => new(transform.position, Vector3.Scale(transform.lossyScale, Vector3.one));
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
     public class BoxCollider : Collider
@@ -24,16 +22,6 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
         public override Bounds bounds => new(transform.TransformPoint(center), Abs(Vector3.Scale(transform.lossyScale, size)));
         internal static Vector3 Abs(Vector3 v) => new(MathF.Abs(v.x), MathF.Abs(v.y), MathF.Abs(v.z));
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public override Bounds bounds
-        {
-            get { var s = transform.lossyScale; float r = radius * MathF.Max(MathF.Abs(s.x), MathF.Max(MathF.Abs(s.y), MathF.Abs(s.z))); return new(transform.TransformPoint(center), Vector3.one * (2f * r)); }
-        }
     }
 
     public class CapsuleCollider : Collider
@@ -54,34 +42,10 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-    }
-
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            velocity += mode switch
-            {
-                ForceMode.Impulse => force / mass,
-                ForceMode.VelocityChange => force,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                _ => force / mass * Time.fixedDeltaTime,
-            };
-        }
-        public void AddTorque(Vector3 torque) => angularVelocity += torque / mass * Time.fixedDeltaTime;
-        public void AddTorque(Vector3 torque, ForceMode mode) => angularVelocity += mode == ForceMode.VelocityChange ? torque : torque / mass;
         bool _sleeping;
         public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; _sleeping = true; }
         public bool IsSleeping() => _sleeping && velocity.sqrMagnitude == 0f && angularVelocity.sqrMagnitude == 0f;
@@ -95,9 +59,7 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null!; set => _materials = value == null ? Array.Empty<Material>() : new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone(); }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         protected virtual Mesh? DrawnMesh { get { var filter = GetComponent<MeshFilter>(); return filter != null ? filter.sharedMesh : null; } }
         /// <summary>Box in the renderer's own space: the mesh's box unless set, else a unit box.</summary>
         public Bounds localBounds
@@ -164,20 +126,14 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
-
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
 
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
     }
 
     public class Camera : Behaviour
@@ -189,5 +145,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1, ShadowsOnly = 3 }
 }

@@ -53,9 +53,6 @@ namespace UnityEngine
             var x = q * Vector3.right * s.x; var y = q * Vector3.up * s.y; var z = q * Vector3.forward * s.z;
             return new Matrix4x4(new Vector4(x.x, x.y, x.z, 0f), new Vector4(y.x, y.y, y.z, 0f), new Vector4(z.x, z.y, z.z, 0f), new Vector4(pos.x, pos.y, pos.z, 1f));
         }
-        public static Matrix4x4 Translate(Vector3 v) => TRS(v, Quaternion.identity, Vector3.one);
-        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-        public static Matrix4x4 Scale(Vector3 s) => TRS(Vector3.zero, Quaternion.identity, s);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -100,7 +97,6 @@ namespace UnityEngine
                 return m;
             }
         }
-        public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
 
         public Vector3 lossyScale
         {

@@ -14,8 +14,6 @@ namespace UnityEngine
         public virtual string name { get => _name; set => _name = value; }
         /// <summary>True once Destroy ran on it (the host may read it).</summary>
         public bool IsDestroyed => _destroyed;
-        /// <summary>Objects kept across scene loads (host may read).</summary>
-        public static readonly HashSet<Object> Kept = new();
 
         public int GetInstanceID() => _id;
 
@@ -25,11 +23,9 @@ namespace UnityEngine
         {
             if (obj is null || obj._destroyed) return;
             obj._destroyed = true;
-            Kept.Remove(obj);
             obj.OnDestroyed();
         }
-        public static void Destroy(Object obj, float t) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object target) { if (target is not null) Kept.Add(target); }
+        public static void DontDestroyOnLoad(Object target) { }
 
         static bool Alive(Object? o) => o is not null && !o._destroyed;
         public static implicit operator bool(Object? o) => Alive(o);
@@ -50,22 +46,15 @@ namespace UnityEngine
         readonly List<Component> _components = new();
         bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
             transform = new Transform();
             Attach(transform);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) AddComponent(t);
-        }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _activeSelf = value;
@@ -88,15 +77,8 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public T GetComponent<T>() => transform.GetComponent<T>();
-        public Component GetComponent(Type type) => transform.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => transform.TryGetComponent(out component);
-        public T[] GetComponents<T>() => transform.GetComponents<T>();
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => transform.GetComponentsInParent<T>(includeInactive);
 
         protected override void OnDestroyed()
         {
@@ -113,13 +95,9 @@ namespace UnityEngine
 
         public GameObject gameObject => _gameObject!;
         public Transform transform => _gameObject!.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public override string name { get => _gameObject?.name ?? base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
 
         public T GetComponent<T>() { foreach (var c in gameObject.Components) if (c is T t) return t; return default!; }
-        public Component GetComponent(Type type) { foreach (var c in gameObject.Components) if (type.IsInstanceOfType(c)) return c; return null!; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>() { var list = new List<T>(); foreach (var c in gameObject.Components) if (c is T t) list.Add(t); return list.ToArray(); }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -127,7 +105,6 @@ namespace UnityEngine
             var all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default!;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -146,14 +123,6 @@ namespace UnityEngine
                 foreach (var c in t.gameObject.Components) if (c is T x) return x;
             return default!;
         }
-        public T GetComponentInParent<T>(bool includeInactive) => GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (var t = transform; t != null; t = t.parent)
-                foreach (var c in t.gameObject.Components) if (c is T x) list.Add(x);
-            return list.ToArray();
-        }
 
         protected override void OnDestroyed() => _gameObject?.Detach(this);
     }
@@ -163,11 +132,5 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public MonoBehaviour() { }
-        public MonoBehaviour(IntPtr pointer) { }
-    }
-
-    public enum Space { World = 0, Self = 1 }
+    public class MonoBehaviour : Behaviour { }
 }
