@@ -22,7 +22,7 @@ public class HeavyWeaponTests
             HostRun.CallIn("heavy", "Weapon", "arsenal.HeavyWeapon", "nogear", "\"Model\":\"Arsenal:rocket\",\"Gear\":\"Laser\""),
             HostRun.CallIn("heavy", "Weapon", "arsenal.HeavyWeapon", "nomodel", "\"Model\":\"Nope:gun\",\"Gear\":3")) + "]";
         string output = HostRun.Play("level A1 3\ngear GearSpecial 4\ncontrol PlaceAhead heavy.mg 2 direct\nwait 3\n" +
-            "control Racks\nmove -0.45 0 0.5\n" + Claim + "tap LeftShift\nwait 2\ntap LeftShift\nwait 2\ntap G\nwait 1\n" +
+            "control Racks\nmove -0.45 0 0.5\n" + Claim + "hold LeftShift 1\ntap Q\nwait 2\ntap Q\nwait 2\ntap G\nwait 1\n" +
             "move 0 0 20\naim 0 0\ncontrol PlaceAhead heavy.amr 2 direct Supply=2;Restock=2\nwait 3\nmove 0 0 20.5\n" + Claim +
             "enemy Striker 0 0 32 100\naim 0 2\nhold Mouse0 3\nwait 3\n" + Claim + "tap G\nwait 3\ncontrol Racks\n",
             ("heavy.forge", content));
@@ -40,10 +40,10 @@ public class HeavyWeaponTests
         Assert.Contains("[world] the special slot is lent to EvtaNix.ForgeOrdnance.Arsenal", output);
         Assert.Contains("[hud] GearSpecial ammo 33 (50/100)", output);
         Assert.Contains("[sound] weapon.handover", output);
-        // Sprint swaps to the own weapon and back, the heavy gun's ammunition kept meanwhile; G gives it back with
-        // the own weapon's ammunition.
+        // Q, not sprinting, swaps to the own weapon and back, the heavy gun's ammunition kept meanwhile; G gives it
+        // back with the own weapon's ammunition.
         int swapped = output.IndexOf("[hud] wields Shotgun (GearSpecial)");
-        Assert.True(swapped > 0 && output.IndexOf("[hud] GearSpecial ammo 33 (50/100)", swapped) > 0);
+        Assert.True(swapped > output.IndexOf("> tap Q") && output.IndexOf("[hud] GearSpecial ammo 33 (50/100)", swapped) > 0);
         Assert.Contains("[hud] GearSpecial ammo 20 (100/100)", output);
         // The tuned rifle hits for 50, runs dry after its 3 rounds and goes back by itself.
         Assert.Equal(2, HostRun.Count(output, "Striker takes 50 bullet damage"));

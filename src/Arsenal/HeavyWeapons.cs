@@ -1244,7 +1244,7 @@ internal static class HeavyWeapons
     private static bool SwitchPressed(Player.PlayerAgent agent, Gear.BulletWeapon weapon, float now) =>
         now >= _switchReadyAt && !weapon.IsReloading && FocusStateManager.CurrentState == eFocusState.FPS
         && agent.Inventory?.WieldedItem?.ItemDataBlock?.inventorySlot == InventorySlot.GearSpecial
-        && InputMapper.GetButtonDown?.Invoke(InputAction.Sprint, eFocusState.FPS) == true;
+        && InputMapper.GetButtonDown?.Invoke(InputAction.Ability1, eFocusState.FPS) == true;
 
     /// <summary>Records the heavy weapon's reserve and clip, tells the host, and brings the original back.</summary>
     private static void Stash(PlayerBackpack backpack, Gear.BulletWeapon heavy, float now)

@@ -15,7 +15,7 @@ public static class FocusStateManager
 
 public enum InputAction
 {
-    None = 0, MoveHorizontal, MoveVertical, Fire, Aim, Reload, Use, Interact, Jump, Crouch, Run, Sprint, Flashlight,
+    None = 0, MoveHorizontal, MoveVertical, Fire, Aim, Reload, Use, Interact, Jump, Crouch, Run, Flashlight,
     Ability1, WeaponPrimary, WeaponSecondary, WeaponTertiary, WeaponMelee, SelectResourcePack, SelectConsumable,
     SwitchLocker, SwitchPrev, SwitchNext, SwitchWeapon, Throw,
 }
@@ -28,7 +28,7 @@ public static class InputMapper
     {
         [InputAction.Fire] = "Mouse0", [InputAction.Aim] = "Mouse1", [InputAction.Reload] = "R",
         [InputAction.Use] = "E", [InputAction.Interact] = "E", [InputAction.Jump] = "Space",
-        [InputAction.Crouch] = "LeftControl", [InputAction.Run] = "LeftShift", [InputAction.Sprint] = "LeftShift",
+        [InputAction.Crouch] = "LeftControl", [InputAction.Run] = "LeftShift",
         [InputAction.Flashlight] = "F", [InputAction.Ability1] = "Q", [InputAction.Throw] = "Mouse0",
         [InputAction.WeaponPrimary] = "Alpha1", [InputAction.WeaponSecondary] = "Alpha2",
         [InputAction.WeaponTertiary] = "Alpha3", [InputAction.SelectResourcePack] = "Alpha4",
